@@ -64,7 +64,7 @@ public sealed partial class MainWindow : Window {
         // ClipToBounds keeps the animated line layer inside the rounded button area. The line
         // layer is added first so that it sits behind the caption.
         var grid = new Grid { ClipToBounds = true };
-        grid.Children.Add(BuildAnimatedButtonLines(17, compact: false, retail: true));
+        grid.Children.Add(BuildAnimatedButtonLines(17, false, true));
         grid.Children.Add(new TextBlock {
             Text = text,
             Margin = new Thickness(16, 0, 16, 0),
@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window {
             HorizontalAlignment = HorizontalAlignment.Center
         });
         b.Content = grid;
-        b.Template = MakeRoundedTemplate(18, hasBorder: true);
+        b.Template = MakeRoundedTemplate(18, true);
         // Hover swaps in a red border and a lighter fill. MouseLeave restores exactly the brushes
         // set above, so both handlers must change together if the base colours change.
         b.MouseEnter += (s, e) => {
@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window {
             Padding = new Thickness(0)
         };
         var root = new Grid { ClipToBounds = true };
-        root.Children.Add(BuildInfinityWatermarkLayer(480, 64, count: 4, opacity: 0.065));
+        root.Children.Add(BuildInfinityWatermarkLayer(480, 64, 4, 0.065));
 
         var content = new Grid { Margin = new Thickness(12, 8, 12, 8) };
         root.Children.Add(content);
@@ -193,7 +193,7 @@ public sealed partial class MainWindow : Window {
             Padding = new Thickness(0)
         };
         var root = new Grid { ClipToBounds = true };
-        root.Children.Add(BuildInfinityWatermarkLayer(440, 146, count: 5, opacity: 0.075));
+        root.Children.Add(BuildInfinityWatermarkLayer(440, 146, 5, 0.075));
 
         var col = new StackPanel { Margin = new Thickness(10, 8, 10, 6) };
         col.Children.Add(new TextBlock {
@@ -252,7 +252,7 @@ public sealed partial class MainWindow : Window {
         var grid = new Grid { ClipToBounds = true };
         // The animated lines are added before the text stack so that they render underneath it.
         // The grid clips them to the tile.
-        grid.Children.Add(BuildAnimatedButtonLines(7, compact: false, retail: true));
+        grid.Children.Add(BuildAnimatedButtonLines(7, false, true));
         var sp = new StackPanel { VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center };
         sp.Children.Add(new TextBlock {
             Text = glyph, FontSize = 15, HorizontalAlignment = HorizontalAlignment.Center,

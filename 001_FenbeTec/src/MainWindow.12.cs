@@ -529,7 +529,7 @@ namespace FenbeTec
         /// Adds a checkbox bound to an integer HUD key, where non-zero means checked. Toggling it
         /// writes 1 or 0 and then calls the optional after callback with the new state.
         /// </summary>
-        private CheckBox AddHudToggle(StackPanel p, string text, string key, int def, Action<bool> after)
+        private CheckBox AddHudToggle(StackPanel p, string text, string key, int def = 0, Action<bool> after = null)
         {
             // The starting state is read from the INI before the handlers are attached, so setting
             // it causes no write.

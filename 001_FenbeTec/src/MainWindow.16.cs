@@ -263,7 +263,7 @@ namespace FenbeTec
             if (_trayAppIcon != null) { _trayAppIcon.Dispose(); _trayAppIcon = null; }
         }
 
-        private IntPtr WndProcHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             // Only WM_APP_WAKE_ERR is claimed. Every other message returns zero with handled left
             // false, so normal window processing continues.

@@ -22,7 +22,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using System.Web.Script.Serialization;
-using uxroad.wpf;
 using System.Windows.Media.Effects;
 
 namespace FenbeTec
@@ -177,13 +176,13 @@ namespace FenbeTec
             {
                 try
                 {
-                    uint memVer = UxroadPatcher.ReadMediaVersion(_clientDir);
+                    uint memVer = ZenvevexPatcher.ReadMediaVersion(_clientDir);
                     uint exeVer = HttpPatcher.ReadLocalVersion(_clientDir);
                     // The effective local version is the higher of the two markers, e.g. media 12
                     // and exe 10 give 12.
                     _localVersion = Math.Max(memVer, exeVer);
                     // The gateway check receives the media marker alone, not the combined value.
-                    PatchCheckResult res = UxroadPatcher.CheckGatewayPatch(GetServerEndpoint(), GatewayPort, memVer);
+                    PatchCheckResult res = ZenvevexPatcher.CheckGatewayPatch(GetServerEndpoint(), GatewayPort, memVer);
                     // Local health probe uses the launcher server endpoint, not the
                     // game HTTP gateway. Publish both signals before enabling UI.
                     Dispatcher.BeginInvoke(new Action(delegate
@@ -308,8 +307,8 @@ namespace FenbeTec
                                 // The media marker is raised to the gateway's latest version only
                                 // when no HTTP work is pending, and memVer is re-read so the
                                 // version math below uses the written value.
-                                UxroadPatcher.WriteMediaVersion(_clientDir, res.LatestVersion);
-                                memVer = UxroadPatcher.ReadMediaVersion(_clientDir);
+                                ZenvevexPatcher.WriteMediaVersion(_clientDir, res.LatestVersion);
+                                memVer = ZenvevexPatcher.ReadMediaVersion(_clientDir);
                             }
                             catch { }
                         }
@@ -324,7 +323,7 @@ namespace FenbeTec
                         {
                             // Progress fills the 286-pixel Play button bar in proportion to pct
                             // clamped to 0..100, e.g. 50 gives a width of 143.
-                            UxroadPatcher.DownloadAndApplyPatch(_clientDir, res, delegate(int pct, string msg)
+                            ZenvevexPatcher.DownloadAndApplyPatch(_clientDir, res, delegate(int pct, string msg)
                             {
                                 Dispatcher.BeginInvoke(new Action(delegate
                                 {
@@ -336,7 +335,7 @@ namespace FenbeTec
                                     if (_statusSubLbl != null) _statusSubLbl.Text = msg;
                                 }));
                             });
-                            _localVersion = Math.Max(UxroadPatcher.ReadMediaVersion(_clientDir), exeVer);
+                            _localVersion = Math.Max(ZenvevexPatcher.ReadMediaVersion(_clientDir), exeVer);
                             // The PendingLangApply flag is written to the ini before
                             // ApplyPendingLanguageFromIniIfIdle runs.
                             WritePrivateProfileStringA("PeldaVanHud", "PendingLangApply", "1", _iniPath);
@@ -463,7 +462,7 @@ namespace FenbeTec
                     bool gitOk = true;
                     // The gateway patch runs first; gitOk stays true when there is no gateway job.
                     if (job != null)
-                        gitOk = UxroadPatcher.DownloadAndApplyPatch(_clientDir, job, delegate(int pct, string msg)
+                        gitOk = 0 <= ZenvevexPatcher.DownloadAndApplyPatch(_clientDir, job, delegate(int pct, string msg)
                         {
                             Dispatcher.BeginInvoke(new Action(delegate
                             {
@@ -496,7 +495,7 @@ namespace FenbeTec
                         });
                     // _localVersion only rises, taking the higher of its current value and the
                     // marker of each kind that was patched.
-                    if (job != null) _localVersion = Math.Max(UxroadPatcher.ReadMediaVersion(_clientDir), _localVersion);
+                    if (job != null) _localVersion = Math.Max(ZenvevexPatcher.ReadMediaVersion(_clientDir), _localVersion);
                     if (httpJob != null) _localVersion = Math.Max(HttpPatcher.ReadLocalVersion(_clientDir), _localVersion);
 
                     // Re-probe BEFORE touching the play button. Only re-enable when:
@@ -507,8 +506,8 @@ namespace FenbeTec
                     {
                         // Re-probes with the media marker as it stands after patching; a failed
                         // probe leaves res2 null.
-                        uint mv = UxroadPatcher.ReadMediaVersion(_clientDir);
-                        res2 = UxroadPatcher.CheckGatewayPatch(GetServerEndpoint(), GatewayPort, mv);
+                        uint mv = ZenvevexPatcher.ReadMediaVersion(_clientDir);
+                        res2 = ZenvevexPatcher.CheckGatewayPatch(GetServerEndpoint(), GatewayPort, mv);
                     }
                     catch { }
 

@@ -50,6 +50,7 @@ namespace FenbeTec
         [DllImport("user32.dll")] private static extern short GetAsyncKeyState(Int32 vKey);
         [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hWnd);
         [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
+        private const int SW_RESTORE = 9;
         [DllImport("user32.dll")] private static extern bool IsIconic(IntPtr hWnd);
         /// <summary>
         /// FindWindowW finds a top-level window by class name or title. PostMessageW then queues a

@@ -1,0 +1,28 @@
+// TEMPORARY placeholder (issue 9): replace with the real members and delete this file.
+using System;
+using System.Windows.Controls;
+namespace FenbeTec
+{
+    public sealed partial class MainWindow
+    {
+        private void BuildHubScreen() { throw new NotImplementedException("pending issue 9"); }
+        private void BuildServerPopup() { throw new NotImplementedException("pending issue 9"); }
+        private void SaveCredentials(string id, string pw, bool remember, string mode) { throw new NotImplementedException("pending issue 9"); }
+        private int entryModeIndex;
+        private PasswordBox _authPinInput;
+        private TextBlock _iniLblPath;
+        private void RefreshIniLabels() { throw new NotImplementedException("pending issue 9"); }
+        private void UpdateInstallPathDisplay() { throw new NotImplementedException("pending issue 9"); }
+        private void UpdateAuthInstallHint() { throw new NotImplementedException("pending issue 9"); }
+        private bool _gatewayReachable;
+    }
+    internal sealed class SrOptionFile
+    {
+        public bool Valid; public string Path;
+        public static SrOptionFile Load(string path) { throw new NotImplementedException("pending issue 9"); }
+        public bool Has(int id) { throw new NotImplementedException("pending issue 9"); }
+        public int Get(int id, int def) { throw new NotImplementedException("pending issue 9"); }
+        public bool Set(int id, int value) { throw new NotImplementedException("pending issue 9"); }
+        public bool Save() { throw new NotImplementedException("pending issue 9"); }
+    }
+}
