@@ -187,7 +187,7 @@ namespace FenbeTec {
         private void UpdatePhaseVisibility() {
             _isUpdatingUi = true;
             try {
-                bool hasSession = (_keepSession && !string.IsNullOrEmpty(_activeId) && !string.IsNullOrEmpty(_activePw));
+                bool hasSession = ((_keepSession || _signedInThisRun) && !string.IsNullOrEmpty(_activeId) && !string.IsNullOrEmpty(_activePw));
                 _authScreen.Visibility = hasSession ? Visibility.Collapsed : Visibility.Visible;
                 _hubScreen.Visibility = hasSession ? Visibility.Visible : Visibility.Collapsed;
 
@@ -262,7 +262,7 @@ namespace FenbeTec {
                         _authErrorLbl.Visibility = Visibility.Visible; return;
                     }
                     if (resp.StartsWith("AUTH_OK|", StringComparison.Ordinal)) {
-                        _activeId = id; _activePw = pw; _keepSession = keepChecked;
+                        _activeId = id; _activePw = pw; _keepSession = keepChecked; _signedInThisRun = true;
                         SaveActiveSession(_keepSession, false);
                         if (!_autoLoginInGame) SaveCredentials(id, pw, true, entryModeIndex == 0 ? "ACCOUNT" : "CHARACTER");
                         _sqlCharName = ExtractVal(resp, "char", "-"); int lvv = 0, sv = 0;

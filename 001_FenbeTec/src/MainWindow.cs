@@ -433,6 +433,11 @@ namespace FenbeTec
         private readonly List<string> _friends = new List<string>();
         private readonly List<PresenceRow> _livePresence = new List<PresenceRow>();
         private bool _keepSession, _persistOnExit = true, _autoLoginInGame = true, _ultraHd = true, _wideZoom = true;
+        /// <summary>
+        /// Set by a good sign-in in this run: the hub is shown whether or not the session is kept,
+        /// which only decides what is saved for the next start.
+        /// </summary>
+        private bool _signedInThisRun;
         private bool _voiceEnabled = true, _voiceSelfMute, _voicePtt = true;
         private int _voicePttVk = 0x56; private int _voiceMasterVol = 100;
         private int _voiceInDev = -1, _voiceOutDev = -1;
