@@ -542,7 +542,7 @@ namespace FenbeTec
             {
                 try
                 {
-                    using (var rk = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\ZenveVex"))
+                    using (var rk = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\UxRoad"))
                     {
                         if (rk != null)
                             rk.SetValue("LastClientDir", _clientDir, Microsoft.Win32.RegistryValueKind.String);
