@@ -6,7 +6,9 @@ dotnet build tests/FenbeTec.Tests/FenbeTec.Tests.csproj -nologo -v q
 pkgs=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 log=$(mktemp)
 set +e
-mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/FenbeTec.Tests/bin/Debug/net48/FenbeTec.Tests.dll "$@" | tee "$log"
+# The installer tests write under the user folders: give the run its own home.
+home=$(mktemp -d)
+HOME=$home XDG_DATA_HOME=$home/.local/share mono "$pkgs/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests/FenbeTec.Tests/bin/Debug/net48/FenbeTec.Tests.dll "$@" | tee "$log"
 rc=${PIPESTATUS[0]}
 set -e
 # The runner's summary as one plain line: "tests: N passed, N failed, N skipped".
