@@ -16,13 +16,4 @@ namespace FenbeTec
         private void UpdateAuthInstallHint() { throw new NotImplementedException("pending issue 9"); }
         private bool _gatewayReachable;
     }
-    internal sealed class SrOptionFile
-    {
-        public bool Valid; public string Path;
-        public static SrOptionFile Load(string path) { throw new NotImplementedException("pending issue 9"); }
-        public bool Has(int id) { throw new NotImplementedException("pending issue 9"); }
-        public int Get(int id, int def) { throw new NotImplementedException("pending issue 9"); }
-        public bool Set(int id, int value) { throw new NotImplementedException("pending issue 9"); }
-        public bool Save() { throw new NotImplementedException("pending issue 9"); }
-    }
 }
