@@ -85,12 +85,13 @@ namespace FenbeTec
         private const string DeepVerifyRev = "509";
         /// <summary>
         /// Builds a new array on each call, so a caller that changes it affects no other caller.
-        /// The single base ends in a slash, so a file name appended directly lands under that
-        /// folder.
+        /// The single base is the first line of HttpPatchBase.txt beside the launcher, or the
+        /// public patch folder when that file is missing.
         /// </summary>
         private static string[] HttpPatchBases()
         {
-            return new string[] { "https://gamehub.example/setup/patch/" };
+            string b = UxInstallCipher.ReadSetting("HttpPatchBase.txt");
+            return new string[] { b.Length > 0 ? b : "https://gamehub.example/setup/patch/" };
         }
         private const string CrashReportUrl = "https://gamehub.example/api/v1/launcher/crash.php";
         private const string ProfileApiUrl = "https://gamehub.example/api/v1/launcher/profile.php";

@@ -58,9 +58,15 @@ namespace FenbeTec
         /// </summary>
         public static string GetServerHost()
         {
+            return ReadSetting("ServerHost.txt");
+        }
+
+        /// <summary>The first non-empty trimmed line of a file beside the launcher, or "".</summary>
+        public static string ReadSetting(string fileName)
+        {
             try
             {
-                string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServerHost.txt");
+                string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, fileName);
                 if (!File.Exists(file)) return "";
                 foreach (string line in File.ReadAllLines(file))
                     if (line.Trim().Length > 0) return line.Trim();
