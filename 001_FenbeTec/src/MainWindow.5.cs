@@ -510,6 +510,7 @@ namespace FenbeTec
                         }
                     }
                     catch { }
+                    _gatewayReachable = gwOk;
 
                     // online_status.php bakım durumunu (açık/kapalı + açılış saati) bildirir;
                     // bakım işaretliyse gateway erişilebilir olsa da sunucu kapalı sayılır.

@@ -264,10 +264,10 @@ namespace FenbeTec {
                     if (resp.StartsWith("AUTH_OK|", StringComparison.Ordinal)) {
                         _activeId = id; _activePw = pw; _keepSession = keepChecked; _signedInThisRun = true;
                         SaveActiveSession(_keepSession, false);
-                        if (!_autoLoginInGame) SaveCredentials(id, pw, true, entryModeIndex == 0 ? "ACCOUNT" : "CHARACTER");
+                        if (!_autoLoginInGame) UpsertSavedAccount(id, pw);
                         _sqlCharName = ExtractVal(resp, "char", "-"); int lvv = 0, sv = 0;
                         int.TryParse(ExtractVal(resp, "lv", "0"), out lvv); int.TryParse(ExtractVal(resp, "silk", "0"), out sv);
-                        _sqlLevel = lvv; _sqlSilk = sv; _authPinInput.Clear();
+                        _sqlLevel = lvv; _sqlSilk = sv; _pwBox.Clear();
                         UpdatePhaseVisibility();
                     } else if (resp.StartsWith("AUTH_ERR|", StringComparison.Ordinal)) {
                         _authErrorLbl.Text = L.T("Kullanıcı adı veya parola yanlış.", "Wrong username or password.");
