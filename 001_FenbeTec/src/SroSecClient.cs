@@ -177,6 +177,7 @@ namespace FenbeTec
                 }
                 // Fields sit at fixed offsets: count seed at 9, check seed at 13, Blowfish seed at
                 // 17, p at 25, g at 29 and the server value A at 33, so 37 bytes is the minimum.
+                // Despite their names, p is the base and g the modulus (see the calls below).
                 if ((mode & 0x0E) == 0x0E && body.Length >= 37)
                 {
                     uint s = BitConverter.ToUInt32(body, 9);
@@ -197,8 +198,8 @@ namespace FenbeTec
                     // by 79225, so the result is at least 100.
                     uint seedPkt = BitConverter.ToUInt32(rnd, 0) & 0x7FFFFFFF;
                     if (seedPkt < 100) seedPkt += 79225;
-                    // GPowXModP takes the modulus first and the base last; these two calls produce
-                    // the value sent back (B) and the shared value (K).
+                    // GPowXModP takes the modulus first and the base last, so these two calls give
+                    // B = p^x mod g, the value sent back, and K = A^x mod g, the shared value.
                     _B = GPowXModP(g, seedPkt, p);
                     _K = GPowXModP(g, seedPkt, _A);
                     // The first Blowfish key mixes B and A with K and K's low 2 bits; the
@@ -330,7 +331,7 @@ namespace FenbeTec
         /// intermediates so that products of two values below 2^32 cannot overflow. Example: G=3,
         /// X=5, P=7 gives 243 mod 7 = 5.
         /// </summary>
-        static uint GPowXModP(uint P, uint X, uint G)
+        internal static uint GPowXModP(uint P, uint X, uint G)
         {
             ulong result = 1, baseVal = G;
             while (X != 0)
@@ -347,7 +348,7 @@ namespace FenbeTec
         /// mod 4 + kb), all modulo 256. Example: byte 0x10 with key byte 0x01 and kb 3 gives 0x10 ^
         /// 0x14 = 0x04.
         /// </summary>
-        static ulong KeyTransformValue(ulong v, uint key, byte kb)
+        internal static ulong KeyTransformValue(ulong v, uint key, byte kb)
         {
             byte[] val = BitConverter.GetBytes(v);
             byte[] k = BitConverter.GetBytes(key);
