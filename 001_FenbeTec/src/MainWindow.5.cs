@@ -487,7 +487,7 @@ namespace FenbeTec
             // The background work then uses the values seen at poll time, and a single dispatcher
             // callback applies all results.
             string curId = _activeId;
-            bool signedIn = _keepSession && !string.IsNullOrEmpty(curId);
+            bool signedIn = (_keepSession || _signedInThisRun) && !string.IsNullOrEmpty(curId);
             bool gameOpen = Process.GetProcessesByName("zenvevex_client").Length > 0;
 
             UpdateGameRunningState(gameOpen);
