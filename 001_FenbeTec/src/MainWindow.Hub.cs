@@ -67,7 +67,7 @@ namespace FenbeTec
             _hubLangEnBtn.Margin = new Thickness(6, 0, 8, 0);
             right.Children.Add(_hubLangTrBtn);
             right.Children.Add(_hubLangEnBtn);
-            _topProfileTxt = new TextBlock { Text = _activeId + " ▾", VerticalAlignment = VerticalAlignment.Center };
+            _topProfileTxt = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
             _topProfileBtn = MakeSecondaryButton("");
             _topProfileBtn.Content = _topProfileTxt;
             _topProfileBtn.Click += (s, e) => _profilePopover.Visibility =
@@ -110,7 +110,7 @@ namespace FenbeTec
             head.Children.Add(_profileAvatarCircle);
             var who = new StackPanel();
             Grid.SetColumn(who, 1);
-            _profileNameLbl = new TextBlock { Text = _activeId, Foreground = Brushes.White, FontSize = 13.5, FontWeight = FontWeights.Bold };
+            _profileNameLbl = new TextBlock { Foreground = Brushes.White, FontSize = 13.5, FontWeight = FontWeights.Bold };
             _profileCharLbl = new TextBlock { Foreground = BrushHex("#A1A1AA"), FontSize = 11, TextTrimming = TextTrimming.CharacterEllipsis };
             _profileDot = new Ellipse { Width = 8, Height = 8, Fill = BrushHex("#22C55E"), Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center };
             _profileStateLbl = new TextBlock { Text = L.T("Launcher'da • Çevrimiçi", "In launcher • Online"), Foreground = BrushHex("#4ADE80"), FontSize = 11 };
