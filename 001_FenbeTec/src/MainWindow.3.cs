@@ -451,9 +451,11 @@ namespace FenbeTec
             };
             versionStack.Children.Add(_authPatchTopLbl);
             _authPatchTopBadge.Child = versionStack;
-            // Marking the event handled stops the button-up from bubbling further. The badge
-            // applies an update only when one is pending and no patch is running; in every other
-            // case the click does nothing.
+            // Marking the press handled keeps it from reaching the right area's drag, which would
+            // swallow the release, and marking the release handled stops it bubbling further. The
+            // badge applies an update only when one is pending and no patch is running; in every
+            // other case the click does nothing.
+            _authPatchTopBadge.MouseLeftButtonDown += (s, e) => e.Handled = true;
             _authPatchTopBadge.MouseLeftButtonUp += (s, e) =>
             {
                 e.Handled = true;

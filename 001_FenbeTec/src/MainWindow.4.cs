@@ -365,9 +365,9 @@ namespace FenbeTec
                 // Snapping makes the value a multiple of 5, so the int cast loses nothing. For
                 // example, 35.0 becomes 35.
                 _voiceMasterVol = (int)_voiceVolSlider.Value;
-                // The number is appended after the prefix. At 35 the English label reads "PARTY
-                // OUTPUT VOLUME: %35".
-                _voiceVolLbl.Text = L.T("PARTİ ÇIKIŞ SES SEVİYESİ: %", "PARTY OUTPUT VOLUME: %") + _voiceMasterVol;
+                // Each language keeps the form of the initial label. At 35 the English label reads
+                // "PARTY OUTPUT VOLUME: 35%".
+                _voiceVolLbl.Text = L.T("PARTİ ÇIKIŞ SES SEVİYESİ: %" + _voiceMasterVol, "PARTY OUTPUT VOLUME: " + _voiceMasterVol + "%");
                 SaveVoiceSettings();
             };
             leftSp.Children.Add(_voiceVolSlider);

@@ -901,7 +901,7 @@ namespace FenbeTec
                                 || t.IndexOf("CDDJMem", StringComparison.Ordinal) >= 0
                                 || (t.IndexOf('<') >= 0 && t.IndexOf('>') > t.IndexOf('<') && (t.Contains("==") || t.Contains("!=") || t.Contains("->"))))
                             {
-                                if (!found.Contains(t)) found.Add(t.Trim());
+                                if (!found.Contains(t.Trim())) found.Add(t.Trim());
                             }
                         }
                         cur.Length = 0;

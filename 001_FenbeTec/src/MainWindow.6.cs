@@ -778,7 +778,7 @@ namespace FenbeTec
         /// Connects to the relay over TCP, waiting at most 1000 ms for the connect. It writes one
         /// command line and collects reply lines until END or until the stream closes. It returns
         /// an empty list if the connect times out, and whatever was read so far if any later step
-        /// throws.
+        /// throws, a reply line that takes over 5 seconds included.
         /// </summary>
         private static List<string> ReadRelayList(string cmdLine)
         {
@@ -790,6 +790,7 @@ namespace FenbeTec
                     var ar = tcp.BeginConnect(GetServerEndpoint(), RelayPort, null, null);
                     if (ar.AsyncWaitHandle.WaitOne(1000) && tcp.Connected)
                     {
+                        tcp.ReceiveTimeout = 5000;
                         using (var ns = tcp.GetStream())
                         using (var writer = new StreamWriter(ns, new UTF8Encoding(false)) { AutoFlush = true })
                         using (var reader = new StreamReader(ns, Encoding.UTF8))

@@ -44,6 +44,7 @@ namespace FenbeTec
                     // catches an attempt that finished without connecting; either way null is
                     // returned and the using block disposes the client.
                     if (!aR.AsyncWaitHandle.WaitOne(1500) || !tcp.Connected) return null;
+                    tcp.ReceiveTimeout = 5000;
                     // The writer uses UTF-8 without a byte order mark, so the relay's first line
                     // doesn't begin with BOM bytes. AutoFlush sends the command at WriteLine;
                     // without it the text would sit in the writer's buffer while ReadLine waited
@@ -56,9 +57,9 @@ namespace FenbeTec
                         // must hold no line breaks; San gives field values that form, otherwise
                         // the relay would see more than one line.
                         wr.WriteLine(cmdLine);
-                        // Only the first reply line is read. ReadLine has no timeout of its own,
-                        // and it returns null if the server closes the connection before sending a
-                        // line.
+                        // Only the first reply line is read. The socket's 5-second receive timeout
+                        // ends a wait for a reply that never comes in the catch, and ReadLine
+                        // returns null if the server closes the connection before sending a line.
                         return rd.ReadLine();
                     }
                 }

@@ -323,7 +323,7 @@ namespace FenbeTec
                         {
                             // Progress fills the 286-pixel Play button bar in proportion to pct
                             // clamped to 0..100, e.g. 50 gives a width of 143.
-                            ZenvevexPatcher.DownloadAndApplyPatch(_clientDir, res, delegate(int pct, string msg)
+                            int appliedFiles = ZenvevexPatcher.DownloadAndApplyPatch(_clientDir, res, delegate(int pct, string msg)
                             {
                                 Dispatcher.BeginInvoke(new Action(delegate
                                 {
@@ -340,9 +340,10 @@ namespace FenbeTec
                             // ApplyPendingLanguageFromIniIfIdle runs.
                             WritePrivateProfileStringA("PeldaVanHud", "PendingLangApply", "1", _iniPath);
                             ApplyPendingLanguageFromIniIfIdle();
-                            // anyPatch is cleared once the call returns; if the call throws,
-                            // anyPatch stays set and the patch is cached below.
-                            anyPatch = false;
+                            // anyPatch is cleared only when every file was applied; if a file
+                            // failed or the call throws, anyPatch stays set and the patch is
+                            // cached below.
+                            anyPatch = appliedFiles < res.Files.Count;
                         }
                         catch { }
                     }
@@ -460,9 +461,10 @@ namespace FenbeTec
                 try
                 {
                     bool gitOk = true;
-                    // The gateway patch runs first; gitOk stays true when there is no gateway job.
+                    // The gateway patch runs first; gitOk is false when one of its files was not
+                    // applied, and stays true when there is no gateway job.
                     if (job != null)
-                        gitOk = 0 <= ZenvevexPatcher.DownloadAndApplyPatch(_clientDir, job, delegate(int pct, string msg)
+                        gitOk = job.Files.Count <= ZenvevexPatcher.DownloadAndApplyPatch(_clientDir, job, delegate(int pct, string msg)
                         {
                             Dispatcher.BeginInvoke(new Action(delegate
                             {

@@ -129,7 +129,7 @@ namespace FenbeTec
                         // who wrote the blob; any other user gets an exception, which the outer
                         // catch swallows.
                         byte[] plain = System.Security.Cryptography.ProtectedData.Unprotect(blob, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                        string combined = Encoding.ASCII.GetString(plain);
+                        string combined = Encoding.UTF8.GetString(plain);
                         // Each line is key=value and is split at the first '=', so a value may
                         // itself contain '='. A line with no '=' or with an empty key is skipped,
                         // and unknown keys are ignored.
@@ -156,7 +156,7 @@ namespace FenbeTec
                 if (File.Exists(_accountsPath))
                 {
                     byte[] raw = File.ReadAllBytes(_accountsPath);
-                    // Same layout as the session file but with the "NOA1" header and UTF-8 text; a
+                    // Same layout and UTF-8 text as the session file but with the "NOA1" header; a
                     // wrong header means no accounts are loaded.
                     if (raw.Length > 4 && raw[0] == (byte)'N' && raw[1] == (byte)'O' && raw[2] == (byte)'A' && raw[3] == (byte)'1')
                     {
@@ -191,7 +191,7 @@ namespace FenbeTec
                 // "id=abc\npw=x\nkeep=1\nautologin=0\n"; a null id or password is written as an
                 // empty value.
                 var combined = "id=" + (_activeId ?? "") + "\npw=" + (_activePw ?? "") + "\nkeep=" + (keep ? "1" : "0") + "\nautologin=" + (autoLogin ? "1" : "0") + "\n";
-                var plain = Encoding.ASCII.GetBytes(combined);
+                var plain = Encoding.UTF8.GetBytes(combined);
                 byte[] blob = System.Security.Cryptography.ProtectedData.Protect(plain, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
                 using (var fs = File.Create(_sessionPath))
                 {

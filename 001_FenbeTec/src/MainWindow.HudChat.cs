@@ -300,7 +300,9 @@ namespace FenbeTec
             header.MouseLeftButtonDown += OnChatHeaderDown;
             header.MouseMove += OnChatHeaderMove;
             header.MouseLeftButtonUp += OnChatHeaderUp;
-            header.MouseLeftButtonDown += (s, e) => { if (e.ClickCount == 2) ToggleChatMinimized(); };
+            // OnChatHeaderDown marks the press handled, so the double-click handler asks for handled
+            // presses too, and leaves those on the header's slider and buttons to them.
+            header.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler((s, e) => { if (e.ClickCount == 2 && !(e.OriginalSource is Slider) && !IsInsideButtonOrSlider(e.OriginalSource as DependencyObject)) ToggleChatMinimized(); }), true);
             dock.Children.Add(header);
 
             // Gövde: sol konuşma listesi + sağ mesajlar/giriş

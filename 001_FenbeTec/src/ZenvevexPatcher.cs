@@ -203,6 +203,7 @@ namespace FenbeTec
                 "server_dep\\silkroad\\textdata\\textevent"
             };
 
+            bool ok = true;
             WithWritableFile(mediaPath, delegate
             {
                 using (Pk2Archive archive = new Pk2Archive(mediaPath, ZenvevexSecurity.GetPk2Key(), false))
@@ -210,12 +211,12 @@ namespace FenbeTec
                     foreach (string b in bases)
                     {
                         byte[] content = archive.TryReadFile(b + suf);
-                        if (content != null && content.Length > 0)
-                            archive.WriteFile(b + ".txt", content);
+                        if (content != null && content.Length > 0 && !archive.WriteFile(b + ".txt", content))
+                            ok = false;
                     }
                 }
             });
-            return true;
+            return ok;
         }
 
         // ---------- DownloadServer yama kontrolu ----------
@@ -458,8 +459,8 @@ namespace FenbeTec
             if (patch.Files.Count > 0 && applied == 0)
                 throw new IOException("Gateway yama dosyalari alinamadi (status/icerik bos).");
 
-            // Tüm dosyalar işlendi — sunucu aynı sürümü tekrar göndermesin diye Media.pk2'ye SV.T yaz
-            if (patch.LatestVersion > patch.CurrentVersion && applied > 0)
+            // Tüm dosyalar uygulandıysa sunucu aynı sürümü tekrar göndermesin diye Media.pk2'ye SV.T yaz
+            if (patch.LatestVersion > patch.CurrentVersion && applied == patch.Files.Count)
                 WriteMediaVersion(clientDir, patch.LatestVersion);
 
             if (onProgress != null) onProgress(100, "Guncelleme tamamlandi");

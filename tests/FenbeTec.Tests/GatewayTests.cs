@@ -80,6 +80,17 @@ namespace FenbeTec.Tests
         }
 
         [Fact]
+        public void AFileThatFailsKeepsTheOldMediaVersion()
+        {
+            EmptyArchive(Path.Combine(_client, "Media.pk2"), Key);
+            Directory.CreateDirectory(Path.Combine(_served, "Data"));
+            File.WriteAllText(Path.Combine(_served, "Data", "b.txt"), "no Data.pk2 for it");
+            PatchCheckResult res = ZenvevexPatcher.CheckGatewayPatch("127.0.0.1", _stub.Port, 469);
+            Assert.Equal(1, ZenvevexPatcher.DownloadAndApplyPatch(_client, res, null));
+            Assert.Equal(469u, ZenvevexPatcher.ReadMediaVersion(_client));
+        }
+
+        [Fact]
         public void CheckWhenTheGatewayDoesNotAnswer()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
