@@ -129,6 +129,8 @@ namespace FenbeTec {
             if (_serverListPopup != null) _serverListPopup.Visibility = Visibility.Collapsed;
 
             if (idx != 2) StopMicTest();
+            // A key capture left running on the voice page would take the next key typed anywhere.
+            if (idx != 2 && _isCapturingKey) { _isCapturingKey = false; RefreshVoiceControls(); }
 
             for (int i = 0; i < 6; i++) {
                 if (_centerPages[i] != null) _centerPages[i].Visibility = (i == idx ? Visibility.Visible : Visibility.Collapsed);
