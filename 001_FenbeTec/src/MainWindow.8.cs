@@ -517,7 +517,7 @@ namespace FenbeTec
                     {
                         _isPatchBusy = false;
                         if (job != null) { _cachedPatch = null; }
-                        if (httpJob != null) { _cachedHttpPatch = null; _localVersion = Math.Max(HttpPatcher.ReadLocalVersion(_clientDir), _localVersion); }
+                        if (httpJob != null && httpOk) { _cachedHttpPatch = null; _localVersion = Math.Max(HttpPatcher.ReadLocalVersion(_clientDir), _localVersion); }
 
                         // Refresh the server chip from the Git probe result because
                         // it is authoritative for whether the client is current and
@@ -528,9 +528,9 @@ namespace FenbeTec
                         _serverOnline = res2 == null ? _gatewayReachable : res2.ServerOnline;
                         if (_serverOnline) _startupPatchVerified = true;
 
-                        // Pending state after applying is judged from the gateway probe alone; a
-                        // null probe means nothing is pending.
-                        _hasPendingUpdate = res2 != null && res2.ServerOnline && !res2.UpToDate && res2.Files.Count > 0;
+                        // Pending state after applying is judged from the gateway probe and a failed
+                        // HTTP job, which stays cached; a null probe means no gateway work is pending.
+                        _hasPendingUpdate = (res2 != null && res2.ServerOnline && !res2.UpToDate && res2.Files.Count > 0) || _cachedHttpPatch != null;
 
                         // Re-enable play only when NOT relaunching and (no pending OR offline).
                         bool shouldReenable = !launchAfter || !_hasPendingUpdate || !_gatewayReachable;
