@@ -896,12 +896,12 @@ namespace FenbeTec
                     {
                         if (cur.Length >= 8)
                         {
-                            string t = cur.ToString();
+                            string t = cur.ToString().Trim();
                             if (t.IndexOf("LINE:", StringComparison.Ordinal) >= 0
                                 || t.IndexOf("CDDJMem", StringComparison.Ordinal) >= 0
                                 || (t.IndexOf('<') >= 0 && t.IndexOf('>') > t.IndexOf('<') && (t.Contains("==") || t.Contains("!=") || t.Contains("->"))))
                             {
-                                if (!found.Contains(t.Trim())) found.Add(t.Trim());
+                                if (!found.Contains(t)) found.Add(t);
                             }
                         }
                         cur.Length = 0;
