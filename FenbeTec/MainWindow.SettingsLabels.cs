@@ -4,9 +4,9 @@ namespace FenbeTec
 {
     public sealed partial class MainWindow
     {
-        // Settings page labels refreshed after a patch (MainWindow.8.cs); null until a page builds them.
+        // Settings page labels refreshed after a patch (MainWindow.Patching.cs); null until a page builds them.
         private TextBlock _iniLblPath;
-        // Set where the gateway is probed (MainWindow.5.cs); read after a patch.
+        // Set where the gateway is probed (MainWindow.GameLaunch.cs); read after a patch.
         private bool _gatewayReachable;
 
         private void RefreshIniLabels() { _iniLblPath.Text = _iniPath; }
