@@ -128,8 +128,8 @@ namespace FenbeTec
         {
             while (_out.Count > 0)
             {
-                byte[] p = _out.Dequeue();
-                ns.Write(p, 0, p.Length);
+                byte[] frame = _out.Dequeue();
+                ns.Write(frame, 0, frame.Length);
             }
         }
 
@@ -152,10 +152,10 @@ namespace FenbeTec
                     // Rebuilds the value the server should have sent: B in the high half and A in
                     // the low half, transformed with K and A's low 3 bits, then encoded with the
                     // current Blowfish key.
-                    ulong t = KeyTransformValue(((ulong)_B << 32) | _A, _K, (byte)(_A & 7));
-                    byte[] tb = BitConverter.GetBytes(t);
-                    _bf.EncodeInPlace(tb, 0, 8);
-                    ulong expected = BitConverter.ToUInt64(tb, 0);
+                    ulong proof = KeyTransformValue(((ulong)_B << 32) | _A, _K, (byte)(_A & 7));
+                    byte[] proofBytes = BitConverter.GetBytes(proof);
+                    _bf.EncodeInPlace(proofBytes, 0, 8);
+                    ulong expected = BitConverter.ToUInt64(proofBytes, 0);
                     if (serverVal != expected) throw new InvalidOperationException("Handshake mismatch");
                     // Once the check passes, the connection key switches to one derived from the
                     // seed kept by the first step, with a fixed 3 as the key byte.
@@ -176,17 +176,17 @@ namespace FenbeTec
                     return;
                 }
                 // Fields sit at fixed offsets: count seed at 9, check seed at 13, Blowfish seed at
-                // 17, p at 25, g at 29 and the server value A at 33, so 37 bytes is the minimum.
-                // Despite their names, p is the base and g the modulus (see the calls below).
+                // 17, the base at 25, the modulus at 29 and the server value A at 33, so 37 bytes is the
+                // minimum.
                 if ((mode & 0x0E) == 0x0E && body.Length >= 37)
                 {
-                    uint s = BitConverter.ToUInt32(body, 9);
+                    uint countSeed = BitConverter.ToUInt32(body, 9);
                     uint crcSeed = BitConverter.ToUInt32(body, 13);
                     _seedBf2 = BitConverter.ToUInt64(body, 17);
-                    uint p = BitConverter.ToUInt32(body, 25);
-                    uint g = BitConverter.ToUInt32(body, 29);
+                    uint powBase = BitConverter.ToUInt32(body, 25);
+                    uint modulus = BitConverter.ToUInt32(body, 29);
                     _A = BitConverter.ToUInt32(body, 33);
-                    SetupCnt(s);
+                    SetupCnt(countSeed);
                     // Only the low byte picks the CRC slice; 0 is moved to 1, so the index stays
                     // in 1..255.
                     _crcIndex = crcSeed & 0xFF;
@@ -196,23 +196,23 @@ namespace FenbeTec
                     using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(rnd);
                     // The private exponent is a random 31-bit value; values below 100 are raised
                     // by 79225, so the result is at least 100.
-                    uint seedPkt = BitConverter.ToUInt32(rnd, 0) & 0x7FFFFFFF;
-                    if (seedPkt < 100) seedPkt += 79225;
+                    uint privateExp = BitConverter.ToUInt32(rnd, 0) & 0x7FFFFFFF;
+                    if (privateExp < 100) privateExp += 79225;
                     // GPowXModP takes the modulus first and the base last, so these two calls give
-                    // B = p^x mod g, the value sent back, and K = A^x mod g, the shared value.
-                    _B = GPowXModP(g, seedPkt, p);
-                    _K = GPowXModP(g, seedPkt, _A);
+                    // B = powBase^x mod modulus, the value sent back, and K = A^x mod modulus, the shared value.
+                    _B = GPowXModP(modulus, privateExp, powBase);
+                    _K = GPowXModP(modulus, privateExp, _A);
                     // The first Blowfish key mixes B and A with K and K's low 2 bits; the
                     // challenge that follows swaps the halves and uses B's low 3 bits.
                     ulong bfKey = KeyTransformValue(((ulong)_B << 32) | _A, _K, (byte)(_K & 3));
                     _bf.InitRaw(BitConverter.GetBytes(bfKey));
-                    ulong t2 = KeyTransformValue(((ulong)_A << 32) | _B, _K, (byte)(_B & 7));
-                    byte[] tb = BitConverter.GetBytes(t2);
-                    _bf.EncodeInPlace(tb, 0, 8);
+                    ulong challenge = KeyTransformValue(((ulong)_A << 32) | _B, _K, (byte)(_B & 7));
+                    byte[] challengeBytes = BitConverter.GetBytes(challenge);
+                    _bf.EncodeInPlace(challengeBytes, 0, 8);
                     // Reply body: B as 4 bytes, then the 8-byte encoded challenge.
                     byte[] resp = new byte[4 + 8];
                     BitConverter.GetBytes(_B).CopyTo(resp, 0);
-                    Buffer.BlockCopy(tb, 0, resp, 4, 8);
+                    Buffer.BlockCopy(challengeBytes, 0, resp, 4, 8);
                     Send(0x5000, resp, false);
                     return;
                 }
@@ -228,16 +228,16 @@ namespace FenbeTec
         public void Send(ushort op, byte[] body, bool encrypt)
         {
             int blen = body != null ? body.Length : 0;
-            byte[] p = new byte[6 + blen];
-            BitConverter.GetBytes((ushort)blen).CopyTo(p, 0);
-            BitConverter.GetBytes(op).CopyTo(p, 2);
-            if (blen > 0) Buffer.BlockCopy(body, 0, p, 6, blen);
+            byte[] packet = new byte[6 + blen];
+            BitConverter.GetBytes((ushort)blen).CopyTo(packet, 0);
+            BitConverter.GetBytes(op).CopyTo(packet, 2);
+            if (blen > 0) Buffer.BlockCopy(body, 0, packet, 6, blen);
             if (_hasCntCrc)
             {
-                p[4] = NextCountByte();
+                packet[4] = NextCountByte();
                 // The check byte covers the whole packet, with byte 5 still zero and the new count
                 // byte already in place.
-                p[5] = GenCheckByte(p, 0, p.Length);
+                packet[5] = GenCheckByte(packet, 0, packet.Length);
             }
             if (encrypt && _hasBf)
             {
@@ -245,7 +245,7 @@ namespace FenbeTec
                 // multiple of 8; the length header stays plain.
                 int wire = ((4 + blen + 7) / 8) * 8;
                 byte[] pad = new byte[wire];
-                Buffer.BlockCopy(p, 2, pad, 0, 4 + blen);
+                Buffer.BlockCopy(packet, 2, pad, 0, 4 + blen);
                 _bf.EncodeInPlace(pad, 0, wire);
                 byte[] frame = new byte[2 + wire];
                 // The header keeps the unpadded body length with the top bit set, which is what
@@ -254,7 +254,7 @@ namespace FenbeTec
                 Buffer.BlockCopy(pad, 0, frame, 2, wire);
                 _out.Enqueue(frame);
             }
-            else _out.Enqueue(p);
+            else _out.Enqueue(packet);
         }
 
         /// <summary>
@@ -266,9 +266,9 @@ namespace FenbeTec
             // All of this arithmetic wraps at 8 bits.
             byte a = (byte)(~_cnt[0] + _cnt[1]);
             a *= _cnt[2];
-            byte tmp = (byte)((a >> 4) ^ a);
-            _cnt[0] = tmp;
-            return tmp;
+            byte next = (byte)((a >> 4) ^ a);
+            _cnt[0] = next;
+            return next;
         }
 
         /// <summary>
@@ -295,17 +295,17 @@ namespace FenbeTec
         /// replaced by a fixed non-zero constant. Zero mixers are forced to 1 because _cnt[2]
         /// multiplies in NextCountByte, and a zero there would make every count byte zero.
         /// </summary>
-        void SetupCnt(uint s)
+        void SetupCnt(uint seed)
         {
-            if (s == 0) s = 2596254646;
-            uint t1 = GenVal(ref s), t2 = GenVal(ref s), t3 = GenVal(ref s), t4 = GenVal(ref s);
-            byte a51 = (byte)((t1 & 0xFF) ^ (t2 & 0xFF));
-            byte a52 = (byte)((t4 & 0xFF) ^ (t3 & 0xFF));
-            if (a51 == 0) a51 = 1;
-            if (a52 == 0) a52 = 1;
-            _cnt[0] = (byte)(a51 ^ a52);
-            _cnt[1] = a51;
-            _cnt[2] = a52;
+            if (seed == 0) seed = 2596254646;
+            uint t1 = GenVal(ref seed), t2 = GenVal(ref seed), t3 = GenVal(ref seed), t4 = GenVal(ref seed);
+            byte mix1 = (byte)((t1 & 0xFF) ^ (t2 & 0xFF));
+            byte mix2 = (byte)((t4 & 0xFF) ^ (t3 & 0xFF));
+            if (mix1 == 0) mix1 = 1;
+            if (mix2 == 0) mix2 = 1;
+            _cnt[0] = (byte)(mix1 ^ mix2);
+            _cnt[1] = mix1;
+            _cnt[2] = mix2;
         }
 
         /// <summary>
@@ -316,12 +316,12 @@ namespace FenbeTec
         {
             for (int j = 0; j < 32; j++)
             {
-                uint temp = val;
+                uint feedback = val;
                 // Combines several low bits of val into one feedback bit at bit 0.
-                temp = (((((((temp >> 2) ^ val) >> 2) ^ val) >> 1 ^ val) >> 1 ^ val) >> 1 ^ val) & 1u;
+                feedback = (((((((feedback >> 2) ^ val) >> 2) ^ val) >> 1 ^ val) >> 1 ^ val) >> 1 ^ val) & 1u;
                 // Rotates val right by one and clears bit 0 to make room for the feedback bit.
-                uint temp2 = ((val & 1u) << 31 | val >> 1) & 0xFFFFFFFEu;
-                val = temp | temp2;
+                uint rotated = ((val & 1u) << 31 | val >> 1) & 0xFFFFFFFEu;
+                val = feedback | rotated;
             }
             return val;
         }
@@ -404,19 +404,19 @@ namespace FenbeTec
         /// </summary>
         static uint[] BuildCrcTable()
         {
-            uint[] t = new uint[65536];
+            uint[] table = new uint[65536];
             for (int i = 0; i < 256; i++)
             {
                 uint poly = Polys[i];
                 for (int j = 0; j < 256; j++)
                 {
-                    uint k = (uint)j;
-                    for (int ki = 0; ki < 8; ki++)
-                        k = ((k & 1) != 0) ? ((k >> 1) ^ poly) : (k >> 1);
-                    t[(i << 8) + j] = k;
+                    uint crc = (uint)j;
+                    for (int bit = 0; bit < 8; bit++)
+                        crc = ((crc & 1) != 0) ? ((crc >> 1) ^ poly) : (crc >> 1);
+                    table[(i << 8) + j] = crc;
                 }
             }
-            return t;
+            return table;
         }
     }
 }
