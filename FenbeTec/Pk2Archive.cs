@@ -111,9 +111,9 @@ namespace FenbeTec
         {
             int entryOff = idx * EntrySize;
             Array.Clear(block, entryOff + 1, 89);
-            byte[] nb = Encoding.ASCII.GetBytes(name ?? "");
-            int n = Math.Min(nb.Length, 88);
-            Buffer.BlockCopy(nb, 0, block, entryOff + 1, n);
+            byte[] nameBytes = Encoding.ASCII.GetBytes(name ?? "");
+            int n = Math.Min(nameBytes.Length, 88);
+            Buffer.BlockCopy(nameBytes, 0, block, entryOff + 1, n);
         }
 
         /// <summary>
@@ -234,16 +234,16 @@ namespace FenbeTec
             // Free slot in the parent's existing page?
             for (int i = 0; i < BlockEntries; i++)
             {
-                int eo = i * EntrySize;
+                int entryOff = i * EntrySize;
                 // A type byte of 0 marks a free slot.
-                if (lastBlkBuf[eo] != 0) continue;
-                lastBlkBuf[eo] = 1;
+                if (lastBlkBuf[entryOff] != 0) continue;
+                lastBlkBuf[entryOff] = 1;
                 WriteEntryName(lastBlkBuf, i, seg);
-                BitConverter.GetBytes(now).CopyTo(lastBlkBuf, eo + 90);
-                BitConverter.GetBytes(now).CopyTo(lastBlkBuf, eo + 98);
-                BitConverter.GetBytes(newOff).CopyTo(lastBlkBuf, eo + 106);
+                BitConverter.GetBytes(now).CopyTo(lastBlkBuf, entryOff + 90);
+                BitConverter.GetBytes(now).CopyTo(lastBlkBuf, entryOff + 98);
+                BitConverter.GetBytes(newOff).CopyTo(lastBlkBuf, entryOff + 106);
                 // Folder entries carry a size of 0.
-                BitConverter.GetBytes((uint)0).CopyTo(lastBlkBuf, eo + 114);
+                BitConverter.GetBytes((uint)0).CopyTo(lastBlkBuf, entryOff + 114);
                 WriteBlock(lastBlk, lastBlkBuf);
                 return newOff;
             }
@@ -392,9 +392,9 @@ namespace FenbeTec
             long fileOff = _fs.Length;
             _fs.Seek(fileOff, SeekOrigin.Begin);
             if (data.Length > 0) _fs.Write(data, 0, data.Length);
-            string[] p2 = relPath.Replace('/', '\\').Split(new[] { '\\' });
+            string[] nameParts = relPath.Replace('/', '\\').Split(new[] { '\\' });
             newBlock[0] = 2;
-            WriteEntryName(newBlock, 0, p2[p2.Length - 1]);
+            WriteEntryName(newBlock, 0, nameParts[nameParts.Length - 1]);
             BitConverter.GetBytes(now).CopyTo(newBlock, 90);
             BitConverter.GetBytes(now).CopyTo(newBlock, 98);
             BitConverter.GetBytes(fileOff).CopyTo(newBlock, 106);
