@@ -127,11 +127,11 @@ namespace FenbeTec
                 {
                     string line = raw.Trim();
                     if (line.Length == 0 || line.StartsWith("#")) continue;
-                    string[] p = line.Split('|');
-                    if (p[0] == "latest" && p.Length > 1) uint.TryParse(p[1], out res.LatestVersion);
-                    else if (p[0] == "notes" && p.Length > 1) res.Notes = line.Substring(6);
-                    else if (p.Length == 5)
-                        res.Files.Add(new HttpPatchFile { Version = uint.Parse(p[0]), Pk2 = p[1], Path = p[2], Size = long.Parse(p[3]), Sha1 = p[4] });
+                    string[] fields = line.Split('|');
+                    if (fields[0] == "latest" && fields.Length > 1) uint.TryParse(fields[1], out res.LatestVersion);
+                    else if (fields[0] == "notes" && fields.Length > 1) res.Notes = line.Substring(6);
+                    else if (fields.Length == 5)
+                        res.Files.Add(new HttpPatchFile { Version = uint.Parse(fields[0]), Pk2 = fields[1], Path = fields[2], Size = long.Parse(fields[3]), Sha1 = fields[4] });
                 }
                 return res;
             }
