@@ -56,16 +56,16 @@ namespace FenbeTec
                 using (BinaryWriter writer = new BinaryWriter(output))
                 {
                     writer.Write(reader.ReadByte());
-                    byte division = reader.ReadByte();
-                    writer.Write(division);
+                    byte divisionCount = reader.ReadByte();
+                    writer.Write(divisionCount);
                     bool changed = false;
 
-                    for (int d = 0; d < division; d++)
+                    for (int d = 0; d < divisionCount; d++)
                     {
                         WriteDivisionValue(writer, ReadDivisionValue(reader));
-                        byte addresses = reader.ReadByte();
-                        writer.Write(addresses);
-                        for (int a = 0; a < addresses; a++)
+                        byte addressCount = reader.ReadByte();
+                        writer.Write(addressCount);
+                        for (int a = 0; a < addressCount; a++)
                         {
                             byte[] value = ReadDivisionValue(reader);
                             string text = Encoding.ASCII.GetString(value);
@@ -278,12 +278,12 @@ namespace FenbeTec
                                     {
                                         patchSent = true;
                                         byte[] modBytes = Encoding.ASCII.GetBytes("SR_Client");
-                                        byte[] pp = new byte[3 + modBytes.Length + 4];
-                                        pp[0] = 0x16;
-                                        BitConverter.GetBytes((ushort)modBytes.Length).CopyTo(pp, 1);
-                                        Buffer.BlockCopy(modBytes, 0, pp, 3, modBytes.Length);
-                                        BitConverter.GetBytes(curVer).CopyTo(pp, 3 + modBytes.Length);
-                                        client.Send(0x6100, pp, false);
+                                        byte[] request = new byte[3 + modBytes.Length + 4];
+                                        request[0] = 0x16;
+                                        BitConverter.GetBytes((ushort)modBytes.Length).CopyTo(request, 1);
+                                        Buffer.BlockCopy(modBytes, 0, request, 3, modBytes.Length);
+                                        BitConverter.GetBytes(curVer).CopyTo(request, 3 + modBytes.Length);
+                                        client.Send(0x6100, request, false);
                                         client.FlushOut(stream);
                                     }
                                     else if (nmpOp == 0xA100 && assembled.Length > 0) // PatchInfo yaniti
@@ -297,18 +297,18 @@ namespace FenbeTec
                                         if (assembled[0] == 0x02 && assembled.Length > 8 && assembled[1] == 0x02)
                                         {
                                             int pos = 2;
-                                            ushort sLen = BitConverter.ToUInt16(assembled, pos); pos += 2;
-                                            result.DlHost = Encoding.ASCII.GetString(assembled, pos, sLen); pos += sLen;
+                                            ushort hostLen = BitConverter.ToUInt16(assembled, pos); pos += 2;
+                                            result.DlHost = Encoding.ASCII.GetString(assembled, pos, hostLen); pos += hostLen;
                                             result.DlPort = BitConverter.ToUInt16(assembled, pos); pos += 2;
                                             result.LatestVersion = BitConverter.ToUInt32(assembled, pos); pos += 4;
                                             while (pos < assembled.Length && assembled[pos] == 0x01)
                                             {
                                                 pos++;
                                                 uint id = BitConverter.ToUInt32(assembled, pos); pos += 4;
-                                                ushort nl = BitConverter.ToUInt16(assembled, pos); pos += 2;
-                                                string name = Encoding.ASCII.GetString(assembled, pos, nl); pos += nl;
-                                                ushort dl = BitConverter.ToUInt16(assembled, pos); pos += 2;
-                                                string dir = Encoding.ASCII.GetString(assembled, pos, dl); pos += dl;
+                                                ushort nameLen = BitConverter.ToUInt16(assembled, pos); pos += 2;
+                                                string name = Encoding.ASCII.GetString(assembled, pos, nameLen); pos += nameLen;
+                                                ushort dirLen = BitConverter.ToUInt16(assembled, pos); pos += 2;
+                                                string dir = Encoding.ASCII.GetString(assembled, pos, dirLen); pos += dirLen;
                                                 uint size = BitConverter.ToUInt32(assembled, pos); pos += 4;
                                                 byte toPack = assembled[pos++];
                                                 result.Files.Add(new PatchFileItem { Id = id, Name = name, RelDir = dir, Size = size, ToBePacked = toPack });
@@ -429,10 +429,9 @@ namespace FenbeTec
                             string pk2Full = Path.Combine(clientDir, pk2);
                             if (File.Exists(pk2Full))
                             {
-                                string captured = pk2Full;
-                                WithWritableFile(captured, delegate
+                                WithWritableFile(pk2Full, delegate
                                 {
-                                    using (Pk2Archive archive = new Pk2Archive(captured, ZenvevexSecurity.GetPk2Key(), false))
+                                    using (Pk2Archive archive = new Pk2Archive(pk2Full, ZenvevexSecurity.GetPk2Key(), false))
                                     {
                                         if (!archive.WriteFile(innerPath, content))
                                             throw new IOException("PK2 dosyasina yazilamadi: " + innerPath);
