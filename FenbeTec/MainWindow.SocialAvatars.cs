@@ -92,11 +92,11 @@ namespace FenbeTec
             {
                 // A null box text is treated as empty, and input that is only whitespace is
                 // ignored without a message.
-                string c = (_addFriendBox.Text ?? "").Trim();
-                if (c.Length == 0) return;
+                string friendName = (_addFriendBox.Text ?? "").Trim();
+                if (friendName.Length == 0) return;
                 // The self check ignores case, so entering "ABC" while signed in as "abc" is
                 // refused.
-                if (string.Equals(c, _activeId, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(friendName, _activeId, StringComparison.OrdinalIgnoreCase))
                 {
                     ShowToast(L.T("Kendinizi ekleyemezsiniz.", "You cannot add yourself."));
                     return;
@@ -105,7 +105,7 @@ namespace FenbeTec
                 // The box is cleared before the request is sent, and the view then switches to
                 // social tab index 0.
                 _addFriendBox.Text = "";
-                SendFriendRequest(c);
+                SendFriendRequest(friendName);
                 SwitchSocialTab(0);
             };
             addBtn.Click += delegate { doAdd(); };
@@ -123,10 +123,10 @@ namespace FenbeTec
             {
                 // A local copy, so each unblock handler holds its own name.
                 string who = b;
-                DockPanel rowBlk = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+                DockPanel blockedRow = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
                 // Unblocking removes the name, saves the list, and redraws both the social list
                 // and the chat so messages from that player are re-evaluated.
-                Button unB = MakeMiniIconBtn("🔊", L.T("Engeli kaldır", "Unblock"), new RoutedEventHandler(delegate
+                Button unblockBtn = MakeMiniIconBtn("🔊", L.T("Engeli kaldır", "Unblock"), new RoutedEventHandler(delegate
                 {
                     _chatBlocked.Remove(who);
                     SaveBlockedList();
@@ -136,10 +136,10 @@ namespace FenbeTec
                 }));
                 // The button is docked right and added before the text block, so the name, as the
                 // last child, fills the remaining width.
-                DockPanel.SetDock(unB, Dock.Right);
-                rowBlk.Children.Add(unB);
-                rowBlk.Children.Add(new TextBlock { Text = who, Foreground = BrushHex("#D4D4D8"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
-                sp.Children.Add(rowBlk);
+                DockPanel.SetDock(unblockBtn, Dock.Right);
+                blockedRow.Children.Add(unblockBtn);
+                blockedRow.Children.Add(new TextBlock { Text = who, Foreground = BrushHex("#D4D4D8"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
+                sp.Children.Add(blockedRow);
             }
 
             return sp;
@@ -270,8 +270,8 @@ namespace FenbeTec
             if (_myProfile != null && _myProfile.CustomBitmap != null) return _myProfile.CustomBitmap;
             if (_preferredCharRefObjId > 0)
             {
-                ImageSource good = GetCharacterPortrait(_preferredCharRefObjId);
-                if (good != null) return good;
+                ImageSource preferredPortrait = GetCharacterPortrait(_preferredCharRefObjId);
+                if (preferredPortrait != null) return preferredPortrait;
             }
 
             // Tried when the preferred id is unset or does not map to a portrait cell.
@@ -485,17 +485,17 @@ namespace FenbeTec
             DateTime stale = DateTime.UtcNow.AddMinutes(-3);
             lock (_avatarLock)
             {
-                foreach (string n0 in names)
+                foreach (string rawName in names)
                 {
-                    string n = (n0 ?? "").Trim();
+                    string n = (rawName ?? "").Trim();
                     // Names that are blank or longer than 64 characters after trimming are
                     // skipped.
                     if (n.Length == 0 || n.Length > 64) continue;
                     // Names already being fetched by an earlier call are skipped, so overlapping
                     // calls never request the same name twice.
                     if (_rosterAvatarInFlight.Contains(n)) continue;
-                    RosterAvatarInfo ex;
-                    if (_rosterAvatarCache.TryGetValue(n, out ex) && ex != null && ex.FetchedUtc > stale) continue;
+                    RosterAvatarInfo existing;
+                    if (_rosterAvatarCache.TryGetValue(n, out existing) && existing != null && existing.FetchedUtc > stale) continue;
                     _rosterAvatarInFlight.Add(n);
                     toFetch.Add(n);
                     // At most 55 names are sent per call. Names after the cut-off are not marked,
@@ -510,10 +510,10 @@ namespace FenbeTec
                 bool anyUi = false;
                 try
                 {
-                    System.Collections.Specialized.NameValueCollection f = new System.Collections.Specialized.NameValueCollection();
-                    f["action"] = "roster_avatars";
-                    f["names"] = string.Join(",", toFetch.ToArray());
-                    string json = PostProfileApi(f);
+                    System.Collections.Specialized.NameValueCollection form = new System.Collections.Specialized.NameValueCollection();
+                    form["action"] = "roster_avatars";
+                    form["names"] = string.Join(",", toFetch.ToArray());
+                    string json = PostProfileApi(form);
                     System.Web.Script.Serialization.JavaScriptSerializer ser = new System.Web.Script.Serialization.JavaScriptSerializer();
                     var raw = ser.DeserializeObject(json) as System.Collections.Generic.Dictionary<string, object>;
                     // The reply must be a JSON object with ok true. Its items object is keyed by
@@ -525,16 +525,16 @@ namespace FenbeTec
                         {
                             foreach (var kv in items)
                             {
-                                var it = kv.Value as System.Collections.Generic.Dictionary<string, object>;
-                                if (it == null) continue;
+                                var item = kv.Value as System.Collections.Generic.Dictionary<string, object>;
+                                if (item == null) continue;
                                 RosterAvatarInfo inf = new RosterAvatarInfo
                                 {
-                                    Jid = it.ContainsKey("jid") ? Convert.ToInt32(it["jid"]) : 0,
-                                    CharName = it.ContainsKey("charName") ? Convert.ToString(it["charName"]) : "",
-                                    RefObjId = it.ContainsKey("refObjId") ? Convert.ToInt32(it["refObjId"]) : 0,
-                                    Level = it.ContainsKey("level") ? Convert.ToInt32(it["level"]) : 0,
-                                    Guild = it.ContainsKey("guild") ? Convert.ToString(it["guild"]) : "",
-                                    AvatarUrl = it.ContainsKey("avatarUrl") ? Convert.ToString(it["avatarUrl"]) : "",
+                                    Jid = item.ContainsKey("jid") ? Convert.ToInt32(item["jid"]) : 0,
+                                    CharName = item.ContainsKey("charName") ? Convert.ToString(item["charName"]) : "",
+                                    RefObjId = item.ContainsKey("refObjId") ? Convert.ToInt32(item["refObjId"]) : 0,
+                                    Level = item.ContainsKey("level") ? Convert.ToInt32(item["level"]) : 0,
+                                    Guild = item.ContainsKey("guild") ? Convert.ToString(item["guild"]) : "",
+                                    AvatarUrl = item.ContainsKey("avatarUrl") ? Convert.ToString(item["avatarUrl"]) : "",
                                     FetchedUtc = DateTime.UtcNow
                                 };
                                 // Each custom avatar is downloaded on this same worker, one item
@@ -627,17 +627,17 @@ namespace FenbeTec
                     object[] arr = charsObj as object[];
                     if (arr != null)
                     {
-                        foreach (object co in arr)
+                        foreach (object charEntry in arr)
                         {
-                            System.Collections.Generic.Dictionary<string, object> cd = co as System.Collections.Generic.Dictionary<string, object>;
-                            if (cd == null) continue;
+                            System.Collections.Generic.Dictionary<string, object> charData = charEntry as System.Collections.Generic.Dictionary<string, object>;
+                            if (charData == null) continue;
                             p.Chars.Add(new ProfileCharInfo
                             {
-                                CharName = cd.ContainsKey("charName") ? Convert.ToString(cd["charName"]) : "",
-                                RefObjId = cd.ContainsKey("refObjId") ? Convert.ToInt32(cd["refObjId"]) : 0,
-                                Level = cd.ContainsKey("level") ? Convert.ToInt32(cd["level"]) : 0,
-                                Guild = cd.ContainsKey("guild") ? Convert.ToString(cd["guild"]) : "",
-                                Gold = cd.ContainsKey("gold") ? Convert.ToInt64(cd["gold"]) : 0
+                                CharName = charData.ContainsKey("charName") ? Convert.ToString(charData["charName"]) : "",
+                                RefObjId = charData.ContainsKey("refObjId") ? Convert.ToInt32(charData["refObjId"]) : 0,
+                                Level = charData.ContainsKey("level") ? Convert.ToInt32(charData["level"]) : 0,
+                                Guild = charData.ContainsKey("guild") ? Convert.ToString(charData["guild"]) : "",
+                                Gold = charData.ContainsKey("gold") ? Convert.ToInt64(charData["gold"]) : 0
                             });
                         }
                     }
@@ -649,12 +649,12 @@ namespace FenbeTec
                     {
                         // A preferred id read from the ini file wins over the first character's
                         // id. Both give 0 when neither exists.
-                        int perferred = _preferredCharRefObjId > 0 ? _preferredCharRefObjId : (p.Chars.Count > 0 ? p.Chars[0].RefObjId : 0);
+                        int preferred = _preferredCharRefObjId > 0 ? _preferredCharRefObjId : (p.Chars.Count > 0 ? p.Chars[0].RefObjId : 0);
                         RosterAvatarInfo self = new RosterAvatarInfo
                         {
                             Jid = p.Jid,
                             CharName = p.Chars.Count > 0 ? p.Chars[0].CharName : "",
-                            RefObjId = perferred,
+                            RefObjId = preferred,
                             Level = p.Chars.Count > 0 ? p.Chars[0].Level : 0,
                             Guild = p.Chars.Count > 0 ? p.Chars[0].Guild : "",
                             AvatarUrl = p.AvatarUrl,
