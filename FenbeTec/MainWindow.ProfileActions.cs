@@ -263,27 +263,27 @@ namespace FenbeTec
                 string url = "";
                 try
                 {
-                    NameValueCollection p = new NameValueCollection();
-                    p["action"] = "upload_avatar";
+                    NameValueCollection form = new NameValueCollection();
+                    form["action"] = "upload_avatar";
                     // The credentials are read from the fields when the worker runs, not when the
                     // button was clicked.
-                    p["username"] = _activeId;
-                    p["password"] = _activePw;
-                    p["image_b64"] = b64;
-                    string resp = PostProfileApi(p);
+                    form["username"] = _activeId;
+                    form["password"] = _activePw;
+                    form["image_b64"] = b64;
+                    string resp = PostProfileApi(form);
                     JavaScriptSerializer ser = new JavaScriptSerializer();
-                    Dictionary<string, object> j = ser.DeserializeObject(resp) as Dictionary<string, object>;
+                    Dictionary<string, object> reply = ser.DeserializeObject(resp) as Dictionary<string, object>;
                     // Only a reply that is a JSON object with a true "ok" counts as success. Any
                     // other reply uses the server's "error" text or a generic message.
-                    if (j != null && j.ContainsKey("ok") && Convert.ToBoolean(j["ok"]))
+                    if (reply != null && reply.ContainsKey("ok") && Convert.ToBoolean(reply["ok"]))
                     {
                         // A reply that succeeds but has no avatarUrl leaves url empty. The bitmap
                         // is still applied below but is not stored in the URL cache.
-                        url = j.ContainsKey("avatarUrl") ? Convert.ToString(j["avatarUrl"]) : "";
+                        url = reply.ContainsKey("avatarUrl") ? Convert.ToString(reply["avatarUrl"]) : "";
                     }
                     else
                     {
-                        err = j != null && j.ContainsKey("error") ? Convert.ToString(j["error"]) : L.T("Avatar yüklenemedi.", "Avatar upload failed.");
+                        err = reply != null && reply.ContainsKey("error") ? Convert.ToString(reply["error"]) : L.T("Avatar yüklenemedi.", "Avatar upload failed.");
                     }
                 }
                 catch (WebException ex)
@@ -291,8 +291,8 @@ namespace FenbeTec
                     // A WebException that carries an HTTP response is shown with its numeric
                     // status code, for example 500. Without a response it is treated as a
                     // connection failure.
-                    HttpWebResponse resp2 = ex.Response as HttpWebResponse;
-                    err = resp2 != null ? L.T("Sunucu hatası (" + (int)resp2.StatusCode + ").", "Server error (" + (int)resp2.StatusCode + ").") : L.T("Sunucuya bağlanılamadı.", "Could not reach server.");
+                    HttpWebResponse httpResp = ex.Response as HttpWebResponse;
+                    err = httpResp != null ? L.T("Sunucu hatası (" + (int)httpResp.StatusCode + ").", "Server error (" + (int)httpResp.StatusCode + ").") : L.T("Sunucuya bağlanılamadı.", "Could not reach server.");
                 }
                 catch (Exception ex)
                 {
@@ -396,16 +396,16 @@ namespace FenbeTec
                 bool ok = false;
                 try
                 {
-                    NameValueCollection p = new NameValueCollection();
-                    p["action"] = "reset_avatar";
-                    p["username"] = _activeId;
-                    p["password"] = _activePw;
-                    string resp = PostProfileApi(p);
+                    NameValueCollection form = new NameValueCollection();
+                    form["action"] = "reset_avatar";
+                    form["username"] = _activeId;
+                    form["password"] = _activePw;
+                    string resp = PostProfileApi(form);
                     JavaScriptSerializer ser = new JavaScriptSerializer();
-                    Dictionary<string, object> j = ser.DeserializeObject(resp) as Dictionary<string, object>;
+                    Dictionary<string, object> reply = ser.DeserializeObject(resp) as Dictionary<string, object>;
                     // Any exception, bad JSON or false "ok" leaves ok false, and the player only
                     // sees a generic failure toast.
-                    ok = j != null && j.ContainsKey("ok") && Convert.ToBoolean(j["ok"]);
+                    ok = reply != null && reply.ContainsKey("ok") && Convert.ToBoolean(reply["ok"]);
                 }
                 catch { }
 
@@ -493,23 +493,23 @@ namespace FenbeTec
                 string msg = L.T("Sunucu yanıt vermedi.", "Server did not respond.");
                 try
                 {
-                    NameValueCollection p = new NameValueCollection();
-                    p["action"] = "change_password";
-                    p["username"] = _activeId;
+                    NameValueCollection form = new NameValueCollection();
+                    form["action"] = "change_password";
+                    form["username"] = _activeId;
                     // Unlike the avatar calls, this request sends the typed current password as
                     // old_password, not the stored _activePw.
-                    p["old_password"] = oldPw;
-                    p["new_password"] = newPw;
-                    string resp = PostProfileApi(p);
+                    form["old_password"] = oldPw;
+                    form["new_password"] = newPw;
+                    string resp = PostProfileApi(form);
                     JavaScriptSerializer ser = new JavaScriptSerializer();
-                    Dictionary<string, object> j = ser.DeserializeObject(resp) as Dictionary<string, object>;
-                    if (j != null)
+                    Dictionary<string, object> reply = ser.DeserializeObject(resp) as Dictionary<string, object>;
+                    if (reply != null)
                     {
-                        ok = j.ContainsKey("ok") && Convert.ToBoolean(j["ok"]);
+                        ok = reply.ContainsKey("ok") && Convert.ToBoolean(reply["ok"]);
                         if (ok)
-                            msg = j.ContainsKey("message") ? Convert.ToString(j["message"]) : L.T("Şifreniz başarıyla güncellendi.", "Your password has been updated.");
+                            msg = reply.ContainsKey("message") ? Convert.ToString(reply["message"]) : L.T("Şifreniz başarıyla güncellendi.", "Your password has been updated.");
                         else
-                            msg = j.ContainsKey("error") ? Convert.ToString(j["error"]) : L.T("Şifre değiştirilemedi.", "Could not update password.");
+                            msg = reply.ContainsKey("error") ? Convert.ToString(reply["error"]) : L.T("Şifre değiştirilemedi.", "Could not update password.");
                     }
                 }
                 catch { }
