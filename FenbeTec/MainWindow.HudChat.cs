@@ -31,27 +31,27 @@ namespace FenbeTec
         System.Windows.UIElement BuildSettingsChatTab()
         {
             var root = new StackPanel();
-            var qc = MakeSettingsSection(root, L.T("HIZLI CHAT & OTO DUYURU", "QUICK CHAT & AUTO SHOUT"),
+            var quickChatSection = MakeSettingsSection(root, L.T("HIZLI CHAT & OTO DUYURU", "QUICK CHAT & AUTO SHOUT"),
                 L.T("Oyun içi 'Alarm' sekmesindeki hızlı mesajlar.", "The quick messages from the in-game 'Alert' tab."));
-            var iqc = SectionBody(qc);
+            var quickChatBody = SectionBody(quickChatSection);
             // The stored channel is forced into 0..2 before it selects an option: a stored 5 shows
             // as 2 (Guild), and -1 shows as 0 (All).
-            AddChoiceRow(iqc, L.T("KANAL", "CHANNEL"), new[] { L.T("Genel (All)", "All"), L.T("Parti", "Party"), L.T("Lonca", "Guild") },
+            AddChoiceRow(quickChatBody, L.T("KANAL", "CHANNEL"), new[] { L.T("Genel (All)", "All"), L.T("Parti", "Party"), L.T("Lonca", "Guild") },
                 new[] { 0, 1, 2 }, Math.Max(0, Math.Min(2, HudInt("ChatChannel", 0))),
                 v => HudSet("ChatChannel", v));
-            AddChoiceRow(iqc, L.T("VARSAYILAN MESAJ", "DEFAULT MESSAGE"), new[] { "1", "2", "3" }, new[] { 0, 1, 2 },
+            AddChoiceRow(quickChatBody, L.T("VARSAYILAN MESAJ", "DEFAULT MESSAGE"), new[] { "1", "2", "3" }, new[] { 0, 1, 2 },
                 Math.Max(0, Math.Min(2, HudInt("ChatSlot", 0))), v => HudSet("ChatSlot", v));
             // Fallback texts for the three message slots, passed to HudStrW when a slot has no
             // stored text.
-            string[] defs = { "PT pls / Party ariyorum", "WTS / WTB PM pls", "Job / Guild PT acik!" };
+            string[] defaultMsgs = { "PT pls / Party ariyorum", "WTS / WTB PM pls", "Job / Guild PT acik!" };
             for (int i = 0; i < 3; i++)
             {
                 // The key is captured per iteration, so each LostFocus handler writes its own
                 // slot: ChatMsg1, ChatMsg2, ChatMsg3.
                 string key = "ChatMsg" + (i + 1);
-                iqc.Children.Add(MakeFieldLabel(L.T("MESAJ ", "MESSAGE ") + (i + 1)));
+                quickChatBody.Children.Add(MakeFieldLabel(L.T("MESAJ ", "MESSAGE ") + (i + 1)));
                 var tb = MakeTextBox(); tb.Height = 32; tb.FontSize = 12.5; tb.MaxLength = 120;
-                tb.Text = HudStrW(key, defs[i]);
+                tb.Text = HudStrW(key, defaultMsgs[i]);
                 // Saves only when the box loses focus, not on each keystroke, so one edit makes
                 // one write.
                 tb.LostFocus += (s, e) =>
@@ -62,30 +62,30 @@ namespace FenbeTec
                     WritePrivateProfileStringW("PeldaVanHud", key, val.Length == 0 ? null : val, _iniPath);
                     MarkSettingsSaved();
                 };
-                iqc.Children.Add(tb);
+                quickChatBody.Children.Add(tb);
             }
-            int parseInterval = HudInt("AutoChatIntervalSec", 20);
+            int intervalSec = HudInt("AutoChatIntervalSec", 20);
             // An out-of-range stored value is replaced, not clamped. For example, 3 or 400 both
             // become 20, while 45 is kept.
-            if (parseInterval < 5 || parseInterval > 300) parseInterval = 20;
-            var intLbl = MakeFieldLabel(L.T("OTO TEKRAR ARALIĞI: ", "AUTO REPEAT INTERVAL: ") + parseInterval + L.T(" sn", " s"));
-            iqc.Children.Add(intLbl);
-            var sl = new Slider { Minimum = 5, Maximum = 300, Value = parseInterval, TickFrequency = 5, IsSnapToTickEnabled = true, Margin = new Thickness(0, 2, 0, 8) };
+            if (intervalSec < 5 || intervalSec > 300) intervalSec = 20;
+            var intLbl = MakeFieldLabel(L.T("OTO TEKRAR ARALIĞI: ", "AUTO REPEAT INTERVAL: ") + intervalSec + L.T(" sn", " s"));
+            quickChatBody.Children.Add(intLbl);
+            var intervalSlider = new Slider { Minimum = 5, Maximum = 300, Value = intervalSec, TickFrequency = 5, IsSnapToTickEnabled = true, Margin = new Thickness(0, 2, 0, 8) };
             // Subscribed after Value is set in the initializer, so building the tab does not write
             // the interval. The label always updates, but the value is stored only outside
             // _settingsLoading.
-            sl.ValueChanged += (s, e) =>
+            intervalSlider.ValueChanged += (s, e) =>
             {
-                int vv = (int)sl.Value;
-                intLbl.Text = L.T("OTO TEKRAR ARALIĞI: ", "AUTO REPEAT INTERVAL: ") + vv + L.T(" sn", " s");
-                if (!_settingsLoading) HudSet("AutoChatIntervalSec", vv);
+                int newInterval = (int)intervalSlider.Value;
+                intLbl.Text = L.T("OTO TEKRAR ARALIĞI: ", "AUTO REPEAT INTERVAL: ") + newInterval + L.T(" sn", " s");
+                if (!_settingsLoading) HudSet("AutoChatIntervalSec", newInterval);
             };
-            iqc.Children.Add(sl);
-            var em = MakeSettingsSection(root, L.T("ACİL DURUM", "EMERGENCY"),
+            quickChatBody.Children.Add(intervalSlider);
+            var emergencySection = MakeSettingsSection(root, L.T("ACİL DURUM", "EMERGENCY"),
                 null);
             // The emergency section has one toggle, bound to the AlertEnabled key with 1 passed as
             // its last argument.
-            AddHudToggle(SectionBody(em), L.T("Ölüm & dayanıklılık sesli uyarısı", "Death & durability sound alert"), "AlertEnabled", 1);
+            AddHudToggle(SectionBody(emergencySection), L.T("Ölüm & dayanıklılık sesli uyarısı", "Death & durability sound alert"), "AlertEnabled", 1);
             return root;
         }
 
@@ -96,14 +96,14 @@ namespace FenbeTec
         System.Windows.UIElement BuildSettingsVoiceTab()
         {
             var root = new StackPanel();
-            var vs = MakeSettingsSection(root, L.T("PARTİ SESLİ SOHBET", "PARTY VOICE CHAT"),
+            var voiceSection = MakeSettingsSection(root, L.T("PARTİ SESLİ SOHBET", "PARTY VOICE CHAT"),
                 L.T("Mikrofon testi ve cihaz seçimi Sesli Telsiz sayfasında.", "Mic test and device selection are on the Voice page."));
-            var ivs = SectionBody(vs);
+            var voiceBody = SectionBody(voiceSection);
             var venCb = MakeCheckBox(L.T("Parti sesli sohbeti aktif", "Party voice chat enabled"), _voiceEnabled);
             // Returns early during _settingsLoading, so setting the box programmatically does not
             // save or refresh. The same handler serves both Checked and Unchecked and reads
             // IsChecked == true, so a null state counts as off.
-            RoutedEventHandler vChg = (s, e) =>
+            RoutedEventHandler voiceEnabledChanged = (s, e) =>
             {
                 if (_settingsLoading) return;
                 _voiceEnabled = venCb.IsChecked == true;
@@ -111,9 +111,9 @@ namespace FenbeTec
                 RefreshVoiceControls();
                 MarkSettingsSaved();
             };
-            venCb.Checked += vChg; venCb.Unchecked += vChg; ivs.Children.Add(venCb);
+            venCb.Checked += voiceEnabledChanged; venCb.Unchecked += voiceEnabledChanged; voiceBody.Children.Add(venCb);
             var muCb = MakeCheckBox(L.T("Mikrofonumu sustur", "Mute my microphone"), _voiceSelfMute);
-            RoutedEventHandler muChg = (s, e) =>
+            RoutedEventHandler muteChanged = (s, e) =>
             {
                 if (_settingsLoading) return;
                 _voiceSelfMute = muCb.IsChecked == true;
@@ -121,14 +121,14 @@ namespace FenbeTec
                 RefreshVoiceControls();
                 MarkSettingsSaved();
             };
-            muCb.Checked += muChg; muCb.Unchecked += muChg; ivs.Children.Add(muCb);
+            muCb.Checked += muteChanged; muCb.Unchecked += muteChanged; voiceBody.Children.Add(muCb);
             // The option values are {1, 0}: Push-to-Talk stores 1 and Auto stores 0, matching
             // _voicePtt ? 1 : 0. The key name in the Push-to-Talk label is read once from
             // _voicePttVk when the tab is built.
-            AddChoiceRow(ivs, L.T("KONUŞMA MODU", "TALK MODE"), new[] { L.T("Bas-Konuş (", "Push-to-Talk (") + FormatVkName(_voicePttVk) + ")", L.T("Oto (ses algılama)", "Auto (voice detect)") }, new[] { 1, 0 },
+            AddChoiceRow(voiceBody, L.T("KONUŞMA MODU", "TALK MODE"), new[] { L.T("Bas-Konuş (", "Push-to-Talk (") + FormatVkName(_voicePttVk) + ")", L.T("Oto (ses algılama)", "Auto (voice detect)") }, new[] { 1, 0 },
                 _voicePtt ? 1 : 0, v => { _voicePtt = v == 1; SaveVoiceSettings(); RefreshVoiceControls(); MarkSettingsSaved(); });
             var vsLbl = MakeFieldLabel(L.T("PARTİ ÇIKIŞ SESİ: %", "PARTY OUTPUT VOLUME: %") + _voiceMasterVol);
-            ivs.Children.Add(vsLbl);
+            voiceBody.Children.Add(vsLbl);
             var volSl = new Slider { Minimum = 0, Maximum = 100, Value = _voiceMasterVol, TickFrequency = 5, IsSnapToTickEnabled = true, Margin = new Thickness(0, 2, 0, 10) };
             // Unlike the interval slider, this returns before the label update during
             // _settingsLoading. So while loading, neither the field nor the label follows the
@@ -140,19 +140,19 @@ namespace FenbeTec
                 vsLbl.Text = L.T("PARTİ ÇIKIŞ SESİ: %", "PARTY OUTPUT VOLUME: %") + _voiceMasterVol;
                 SaveVoiceSettings(); RefreshVoiceControls(); MarkSettingsSaved();
             };
-            ivs.Children.Add(volSl);
+            voiceBody.Children.Add(volSl);
             var openBtn = MakePrimaryButton(L.T("Sesli Telsiz Merkezi & Mikrofon Testi", "Voice Center & Mic Test"), "#C8923E", "#E2B76B");
             openBtn.Foreground = BrushHex("#0B0A08"); openBtn.Height = 36;
             // Switches the centre area to page index 2.
             openBtn.Click += (s, e) => SwitchCenterPage(2);
-            ivs.Children.Add(openBtn);
+            voiceBody.Children.Add(openBtn);
             return root;
         }
         /// <summary>
         /// Treats null or empty, "*" and any "#" prefix as channel keys, which is the same split
         /// ConvKeyFor uses. Any other key is a player name.
         /// </summary>
-        static bool IsChannelKey(string k) { return string.IsNullOrEmpty(k) || k == "*" || k.StartsWith("#"); }
+        static bool IsChannelKey(string key) { return string.IsNullOrEmpty(key) || key == "*" || key.StartsWith("#"); }
 
         #region HudChat / HICHAT
 
@@ -183,7 +183,7 @@ namespace FenbeTec
             _chatBlocked.Clear();
             // Names are trimmed and blank lines are skipped. Any read error is swallowed, which
             // leaves whatever was added before the failure.
-            try { if (File.Exists(ChatBlockPath)) foreach (var l in File.ReadAllLines(ChatBlockPath, Encoding.UTF8)) if (l.Trim().Length > 0) _chatBlocked.Add(l.Trim()); }
+            try { if (File.Exists(ChatBlockPath)) foreach (var line in File.ReadAllLines(ChatBlockPath, Encoding.UTF8)) if (line.Trim().Length > 0) _chatBlocked.Add(line.Trim()); }
             catch { }
         }
         /// <summary>
@@ -209,17 +209,17 @@ namespace FenbeTec
             catch { }
         }
         // Konuşma anahtarı: kanal satırı -> kanal adı; özel mesaj -> diğer kişi.
-        static string ConvKeyFor(ChatLine c, string me)
+        static string ConvKeyFor(ChatLine line, string me)
         {
             // Null, empty and "*" targets all go to the one general conversation "*".
-            if (string.IsNullOrEmpty(c.To) || c.To == "*") return "*";
+            if (string.IsNullOrEmpty(line.To) || line.To == "*") return "*";
             // Channel names are lowercased, so "#Ticaret" and "#ticaret" share one conversation
             // and match the lowercase keys in ConvTitle.
-            if (c.To.StartsWith("#")) return c.To.ToLowerInvariant();
+            if (line.To.StartsWith("#")) return line.To.ToLowerInvariant();
             // A whisper is filed under the other person. With me = "X", a line from X to Y and a
             // line from Y to X both give the key "Y". The comparison ignores case, but the name is
             // returned as stored.
-            return string.Equals(c.From, me, StringComparison.OrdinalIgnoreCase) ? c.To : c.From;
+            return string.Equals(line.From, me, StringComparison.OrdinalIgnoreCase) ? line.To : line.From;
         }
         /// <summary>
         /// Turns a ConvKeyFor key into a display title: fixed titles for "*", "#ticaret" and
@@ -272,7 +272,7 @@ namespace FenbeTec
                 Padding = new Thickness(12, 0, 8, 0), Cursor = Cursors.SizeAll
             };
             DockPanel.SetDock(header, Dock.Top);
-            var hdr = new DockPanel();
+            var headerDock = new DockPanel();
             var btnStack = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             DockPanel.SetDock(btnStack, Dock.Right);
             btnStack.Children.Add(new TextBlock { Text = "◐", Foreground = BrushHex("#D4D4D8"), FontSize = 12, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0), ToolTip = L.T("Şeffaflık", "Transparency") });
@@ -288,13 +288,13 @@ namespace FenbeTec
             closeBtn.Width = 28; closeBtn.Height = 28; closeBtn.Margin = new Thickness(4, 0, 0, 0); closeBtn.Cursor = Cursors.Hand;
             closeBtn.MouseEnter += (s, e) => closeBtn.Background = BrushHex("#B91C1C");
             btnStack.Children.Add(minBtn); btnStack.Children.Add(closeBtn);
-            hdr.Children.Add(btnStack);
+            headerDock.Children.Add(btnStack);
             var title = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             title.Children.Add(new TextBlock { Text = L.T("💬 SAVAŞ SOHBETİ", "💬 WAR CHAT"), Foreground = BrushHex("#F1CC7E"), FontSize = 13, FontWeight = FontWeights.Black, VerticalAlignment = VerticalAlignment.Center });
             _chatTitleLbl = new TextBlock { Text = "", Foreground = BrushHex("#E4E4E7"), FontSize = 11.5, FontWeight = FontWeights.SemiBold, Margin = new Thickness(10, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
             title.Children.Add(_chatTitleLbl);
-            hdr.Children.Add(title);
-            header.Child = hdr;
+            headerDock.Children.Add(title);
+            header.Child = headerDock;
             // The down, move and up handlers form one drag. Down records the start point, move
             // repositions, and up saves.
             header.MouseLeftButtonDown += OnChatHeaderDown;
@@ -356,15 +356,15 @@ namespace FenbeTec
             var resizeGrip = new Thumb { Width = 16, Height = 16, Cursor = Cursors.SizeNWSE, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Opacity = 0.8, Margin = new Thickness(0, 0, 3, 2), ToolTip = L.T("Boyutlandır", "Resize") };
             // A custom template replaces the Thumb's look with three short diagonal strokes drawn
             // in a 16 px square.
-            var tpl = new ControlTemplate(typeof(Thumb));
+            var gripTemplate = new ControlTemplate(typeof(Thumb));
             var gripPath = new FrameworkElementFactory(typeof(System.Windows.Shapes.Path));
             gripPath.SetValue(System.Windows.Shapes.Path.DataProperty, Geometry.Parse("M 14,4 L 4,14 M 14,9 L 9,14 M 14,13 L 13,14"));
             gripPath.SetValue(System.Windows.Shapes.Shape.StrokeProperty, BrushHex("#E2B76B"));
             gripPath.SetValue(System.Windows.Shapes.Shape.StrokeThicknessProperty, 1.5);
             gripPath.SetValue(FrameworkElement.WidthProperty, 16.0);
             gripPath.SetValue(FrameworkElement.HeightProperty, 16.0);
-            tpl.VisualTree = gripPath;
-            resizeGrip.Template = tpl;
+            gripTemplate.VisualTree = gripPath;
+            resizeGrip.Template = gripTemplate;
             // The new size is clamped between the minimum and the canvas size minus 10 px. On a
             // 1000 px wide canvas, 600 + 500 gives min(990, 1100) = 990. If the canvas is narrower
             // than 430 px, Max wins and the width stays 420.
@@ -417,11 +417,11 @@ namespace FenbeTec
             if (!_chatMinimized) _chatWin.Height = _chatH;
             // Clamping uses the real visible height, 44 when minimized, so a minimized bar can sit
             // lower than a full window could.
-            double hh = _chatMinimized ? 44 : _chatH;
+            double visibleH = _chatMinimized ? 44 : _chatH;
             // For example, with W = 1200, _chatW = 620 and _chatX = 700, X becomes min(580, 700) =
             // 580.
             _chatX = Math.Max(0, Math.Min(W - _chatW, _chatX));
-            _chatY = Math.Max(0, Math.Min(H - hh, _chatY));
+            _chatY = Math.Max(0, Math.Min(H - visibleH, _chatY));
             Canvas.SetLeft(_chatWin, _chatX);
             Canvas.SetTop(_chatWin, _chatY);
         }
