@@ -42,11 +42,11 @@ namespace FenbeTec
             bool fresh = !double.IsNaN(_geoLat) && geoTime > 0 && now - geoTime < GeoCacheHours * 3600L;
             ThreadPool.QueueUserWorkItem(delegate
             {
-                int gw = -1;
+                int gatewayMs = -1;
                 var pings = new int[nodes.Count];
                 try
                 {
-                    gw = TcpRttMs(GetServerEndpoint(), GatewayPort, 1500);
+                    gatewayMs = TcpRttMs(GetServerEndpoint(), GatewayPort, 1500);
                     Parallel.For(0, nodes.Count, new ParallelOptions { MaxDegreeOfParallelism = 8 },
                         i => pings[i] = MeasureNodeMs(nodes[i].Host, nodes[i].Port));
                 }
@@ -55,7 +55,7 @@ namespace FenbeTec
                 {
                     try
                     {
-                        _gatewayRttMs = gw;
+                        _gatewayRttMs = gatewayMs;
                         GameServerNode best = null;
                         for (int i = 0; i < nodes.Count; i++)
                         {
@@ -115,10 +115,10 @@ namespace FenbeTec
             if (ms >= 0) return ms;
             try
             {
-                using (var p = new Ping())
+                using (var pinger = new Ping())
                 {
-                    PingReply r = p.Send(host, 1200);
-                    if (r != null && r.Status == IPStatus.Success) return (int)Math.Max(1, r.RoundtripTime);
+                    PingReply reply = pinger.Send(host, 1200);
+                    if (reply != null && reply.Status == IPStatus.Success) return (int)Math.Max(1, reply.RoundtripTime);
                 }
             }
             catch { }
