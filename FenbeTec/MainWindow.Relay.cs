@@ -30,8 +30,8 @@ namespace FenbeTec
         /// <summary>The relay stores the Turkish status words the launcher sends with PRESENCE.</summary>
         private static string LocalizedPresence(string status, string activity)
         {
-            string st = status == "Oyunda" ? L.T("Oyunda", "In game") : status == "Çevrimiçi" ? L.T("Çevrimiçi", "Online") : status;
-            return string.IsNullOrEmpty(activity) ? st : st + " • " + activity;
+            string statusText = status == "Oyunda" ? L.T("Oyunda", "In game") : status == "Çevrimiçi" ? L.T("Çevrimiçi", "Online") : status;
+            return string.IsNullOrEmpty(activity) ? statusText : statusText + " • " + activity;
         }
 
         /// <summary>
@@ -41,19 +41,19 @@ namespace FenbeTec
         private void RefreshFriendStateBackground(string me)
         {
             if (string.IsNullOrEmpty(me)) return;
-            var friends = new List<PresenceRow>(); var rin = new List<string>(); var rout = new List<string>();
+            var friends = new List<PresenceRow>(); var incoming = new List<string>(); var outgoing = new List<string>();
             foreach (string line in ReadRelayList("FRIENDS|" + San(me)))
             {
-                string[] p = line.Split('|');
-                if (p[0] == "USER" && p.Length >= 4) friends.Add(new PresenceRow { UserId = p[1], Status = p[2], Activity = p[3] });
-                else if (p[0] == "REQ_IN" && p.Length >= 2) rin.Add(p[1]);
-                else if (p[0] == "REQ_OUT" && p.Length >= 2) rout.Add(p[1]);
+                string[] parts = line.Split('|');
+                if (parts[0] == "USER" && parts.Length >= 4) friends.Add(new PresenceRow { UserId = parts[1], Status = parts[2], Activity = parts[3] });
+                else if (parts[0] == "REQ_IN" && parts.Length >= 2) incoming.Add(parts[1]);
+                else if (parts[0] == "REQ_OUT" && parts.Length >= 2) outgoing.Add(parts[1]);
             }
             lock (_friendLock)
             {
                 _srvFriends.Clear(); _srvFriends.AddRange(friends);
-                _reqIn.Clear(); _reqIn.AddRange(rin);
-                _reqOut.Clear(); _reqOut.AddRange(rout);
+                _reqIn.Clear(); _reqIn.AddRange(incoming);
+                _reqOut.Clear(); _reqOut.AddRange(outgoing);
             }
         }
 
@@ -61,7 +61,7 @@ namespace FenbeTec
         private void RefreshChatBadges()
         {
             int total = 0;
-            foreach (int n in _chatUnread.Values) total += n;
+            foreach (int count in _chatUnread.Values) total += count;
             string txt = total > 99 ? "99+" : total.ToString();
             if (_chatRailBadge != null) _chatRailBadge.Visibility = total > 0 ? Visibility.Visible : Visibility.Collapsed;
             if (_chatRailBadgeLbl != null) _chatRailBadgeLbl.Text = txt;
@@ -106,10 +106,10 @@ namespace FenbeTec
                 {
                     foreach (string line in ReadRelayList("CHAT_POLL|" + San(me) + "|" + after))
                     {
-                        string[] p = line.Split(new[] { '|' }, 6);
+                        string[] parts = line.Split(new[] { '|' }, 6);
                         int id;
-                        if (p.Length == 6 && p[0] == "MSG" && int.TryParse(p[1], out id))
-                            got.Add(new ChatLine { Id = id, From = p[2], To = p[3], Time = p[4], Text = p[5] });
+                        if (parts.Length == 6 && parts[0] == "MSG" && int.TryParse(parts[1], out id))
+                            got.Add(new ChatLine { Id = id, From = parts[2], To = parts[3], Time = parts[4], Text = parts[5] });
                     }
                 }
                 catch { }
@@ -117,17 +117,17 @@ namespace FenbeTec
                 {
                     _chatPollBusy = false;
                     if (!string.Equals(me, _chatOwner, StringComparison.OrdinalIgnoreCase)) return;
-                    foreach (var c in got)
+                    foreach (var chatLine in got)
                     {
-                        if (c.Id <= _chatLastId) continue;
-                        _chatLastId = c.Id;
-                        _chatLines.Add(c);
-                        string key = ConvKeyFor(c, me);
+                        if (chatLine.Id <= _chatLastId) continue;
+                        _chatLastId = chatLine.Id;
+                        _chatLines.Add(chatLine);
+                        string key = ConvKeyFor(chatLine, me);
                         if (!IsChannelKey(key) && !_chatDmConvs.Exists(x => string.Equals(x, key, StringComparison.OrdinalIgnoreCase))) _chatDmConvs.Add(key);
                         bool seen = _chatOpen && string.Equals(key, _chatActiveConv, StringComparison.OrdinalIgnoreCase);
-                        if (_chatPrimed && !seen && !_chatBlocked.Contains(c.From) && !string.Equals(c.From, me, StringComparison.OrdinalIgnoreCase))
+                        if (_chatPrimed && !seen && !_chatBlocked.Contains(chatLine.From) && !string.Equals(chatLine.From, me, StringComparison.OrdinalIgnoreCase))
                         {
-                            int n; _chatUnread.TryGetValue(key, out n); _chatUnread[key] = n + 1;
+                            int unread; _chatUnread.TryGetValue(key, out unread); _chatUnread[key] = unread + 1;
                         }
                     }
                     _chatPrimed = true;
@@ -176,21 +176,21 @@ namespace FenbeTec
             foreach (string k in keys)
             {
                 string key = k;
-                int n; _chatUnread.TryGetValue(key, out n);
-                var b = MakeMiniIconBtn(ConvTitle(key) + (n > 0 ? "  (" + n + ")" : ""), ConvTitle(key), (s, e) => OpenChatWindow(key));
-                b.Width = double.NaN; b.Height = 28; b.Margin = new Thickness(0, 0, 0, 4); b.HorizontalContentAlignment = HorizontalAlignment.Left; b.Padding = new Thickness(8, 0, 4, 0);
-                if (string.Equals(key, _chatActiveConv, StringComparison.OrdinalIgnoreCase)) b.Background = BrushHex("#5A0D12");
-                _chatConvStack.Children.Add(b);
+                int unread; _chatUnread.TryGetValue(key, out unread);
+                var convBtn = MakeMiniIconBtn(ConvTitle(key) + (unread > 0 ? "  (" + unread + ")" : ""), ConvTitle(key), (s, e) => OpenChatWindow(key));
+                convBtn.Width = double.NaN; convBtn.Height = 28; convBtn.Margin = new Thickness(0, 0, 0, 4); convBtn.HorizontalContentAlignment = HorizontalAlignment.Left; convBtn.Padding = new Thickness(8, 0, 4, 0);
+                if (string.Equals(key, _chatActiveConv, StringComparison.OrdinalIgnoreCase)) convBtn.Background = BrushHex("#5A0D12");
+                _chatConvStack.Children.Add(convBtn);
             }
             if (_chatTitleLbl != null) _chatTitleLbl.Text = ConvTitle(_chatActiveConv);
             _chatMsgsStack.Children.Clear();
-            foreach (var c in _chatLines)
+            foreach (var chatLine in _chatLines)
             {
-                if (!string.Equals(ConvKeyFor(c, me), _chatActiveConv, StringComparison.OrdinalIgnoreCase) || _chatBlocked.Contains(c.From)) continue;
+                if (!string.Equals(ConvKeyFor(chatLine, me), _chatActiveConv, StringComparison.OrdinalIgnoreCase) || _chatBlocked.Contains(chatLine.From)) continue;
                 var tb = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 12.5, Margin = new Thickness(0, 1, 0, 1), Foreground = BrushHex("#E4E4E7") };
-                tb.Inlines.Add(new Run("[" + c.Time + "] ") { Foreground = BrushHex("#71717A") });
-                tb.Inlines.Add(new Run(c.From + ": ") { Foreground = BrushHex(string.Equals(c.From, me, StringComparison.OrdinalIgnoreCase) ? "#38BDF8" : "#F1CC7E"), FontWeight = FontWeights.SemiBold });
-                tb.Inlines.Add(new Run(c.Text));
+                tb.Inlines.Add(new Run("[" + chatLine.Time + "] ") { Foreground = BrushHex("#71717A") });
+                tb.Inlines.Add(new Run(chatLine.From + ": ") { Foreground = BrushHex(string.Equals(chatLine.From, me, StringComparison.OrdinalIgnoreCase) ? "#38BDF8" : "#F1CC7E"), FontWeight = FontWeights.SemiBold });
+                tb.Inlines.Add(new Run(chatLine.Text));
                 _chatMsgsStack.Children.Add(tb);
             }
             if (_chatScroll != null) _chatScroll.ScrollToEnd();
@@ -208,9 +208,9 @@ namespace FenbeTec
             string to = string.IsNullOrEmpty(_chatActiveConv) ? "*" : _chatActiveConv;
             if (text.StartsWith("/w ", StringComparison.OrdinalIgnoreCase))
             {
-                string[] p = text.Substring(3).Trim().Split(new[] { ' ' }, 2);
-                if (p.Length < 2 || p[1].Trim().Length == 0) return;
-                to = p[0]; text = p[1].Trim();
+                string[] parts = text.Substring(3).Trim().Split(new[] { ' ' }, 2);
+                if (parts.Length < 2 || parts[1].Trim().Length == 0) return;
+                to = parts[0]; text = parts[1].Trim();
                 OpenChatWindow(to);
             }
             _chatInput.Text = "";
