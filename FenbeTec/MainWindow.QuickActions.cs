@@ -535,27 +535,27 @@ public sealed partial class MainWindow : Window {
             if (!File.Exists(path)) return false;
             int count = 0;
             foreach (string raw in File.ReadAllLines(path, Encoding.UTF8)) {
-                string ln = raw.Trim();
+                string line = raw.Trim();
                 // Blank lines, lines starting with #, lines with fewer than six fields and lines
                 // whose coordinates fail invariant-culture parsing are skipped without error.
-                if (ln.Length == 0 || ln.StartsWith("#")) continue;
-                string[] p = ln.Split('|');
-                if (p.Length < 6) continue;
+                if (line.Length == 0 || line.StartsWith("#")) continue;
+                string[] fields = line.Split('|');
+                if (fields.Length < 6) continue;
                 double lat, lon;
-                if (!double.TryParse(p[4], NumberStyles.Float, CultureInfo.InvariantCulture, out lat)) continue;
-                if (!double.TryParse(p[5], NumberStyles.Float, CultureInfo.InvariantCulture, out lon)) continue;
-                AddNode(p[0].Trim(), p[1].Trim(), p[2].Trim(), p[3].Trim().ToUpperInvariant(), lat, lon);
+                if (!double.TryParse(fields[4], NumberStyles.Float, CultureInfo.InvariantCulture, out lat)) continue;
+                if (!double.TryParse(fields[5], NumberStyles.Float, CultureInfo.InvariantCulture, out lon)) continue;
+                AddNode(fields[0].Trim(), fields[1].Trim(), fields[2].Trim(), fields[3].Trim().ToUpperInvariant(), lat, lon);
                 // Opsiyonel 7. alan "host:port"
-                if (p.Length >= 7) {
-                    string hp = p[6].Trim();
+                if (fields.Length >= 7) {
+                    string hostPort = fields[6].Trim();
                     // The last colon is used so that only the text after it is read as the port.
                     // colon > 0 requires a non-empty host, and a bad port leaves the node without
                     // Host and Port.
-                    int colon = hp.LastIndexOf(':');
-                    int hp_port;
-                    if (colon > 0 && int.TryParse(hp.Substring(colon + 1), out hp_port)) {
-                        _serverNodes[_serverNodes.Count - 1].Host = hp.Substring(0, colon);
-                        _serverNodes[_serverNodes.Count - 1].Port = hp_port;
+                    int colon = hostPort.LastIndexOf(':');
+                    int port;
+                    if (colon > 0 && int.TryParse(hostPort.Substring(colon + 1), out port)) {
+                        _serverNodes[_serverNodes.Count - 1].Host = hostPort.Substring(0, colon);
+                        _serverNodes[_serverNodes.Count - 1].Port = port;
                     }
                 }
                 count++;
