@@ -52,7 +52,7 @@ namespace FenbeTec
             {
                 // Separator entries in the node list get no row.
                 if (n.IsSeparator) continue;
-                bool sel = _selectedServer == n;
+                bool isSelected = _selectedServer == n;
                 // When a status probe exists and reports the server offline, every row is shown
                 // red whatever its ping. Otherwise the colour level comes from that node's own
                 // ping.
@@ -65,19 +65,19 @@ namespace FenbeTec
                     CornerRadius = new CornerRadius(7),
                     Padding = new Thickness(10, 7, 10, 7),
                     Margin = new Thickness(0, 2, 0, 2),
-                    Background = sel ? new SolidColorBrush(Color.FromArgb(240, 52, 34, 20)) : new SolidColorBrush(Color.FromArgb(150, 24, 22, 28)),
-                    BorderBrush = sel ? BrushHex("#F1CC7E") : (n.IsDefault ? BrushHex("#8A6B36") : Brushes.Transparent),
-                    BorderThickness = new Thickness(sel ? 2 : 1),
+                    Background = isSelected ? new SolidColorBrush(Color.FromArgb(240, 52, 34, 20)) : new SolidColorBrush(Color.FromArgb(150, 24, 22, 28)),
+                    BorderBrush = isSelected ? BrushHex("#F1CC7E") : (n.IsDefault ? BrushHex("#8A6B36") : Brushes.Transparent),
+                    BorderThickness = new Thickness(isSelected ? 2 : 1),
                     Cursor = Cursors.Hand,
                 };
-                var grid = new DockPanel();
+                var rowDock = new DockPanel();
 
                 var leftPanel = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
                 var dot = new Ellipse { Width = 9, Height = 9, Fill = BrushHex(GetServerStatusColorHex(pingLevel)), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 9, 0) };
                 leftPanel.Children.Add(dot);
                 leftPanel.Children.Add(MakeCountryFlagBadge(n.FlagCode));
                 var namePanel = new StackPanel { Margin = new Thickness(9, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
-                namePanel.Children.Add(new TextBlock { Text = ServerDisplayName(n), Foreground = sel ? BrushHex("#F8E2A6") : Brushes.White, FontSize = 12.5, FontWeight = sel ? FontWeights.ExtraBold : FontWeights.SemiBold });
+                namePanel.Children.Add(new TextBlock { Text = ServerDisplayName(n), Foreground = isSelected ? BrushHex("#F8E2A6") : Brushes.White, FontSize = 12.5, FontWeight = isSelected ? FontWeights.ExtraBold : FontWeights.SemiBold });
                 // A negative distance means none is known, so the distance line is left out. For
                 // example, 1234.6 km is rounded to 1235 and formatted with the current culture's
                 // group separator, such as "≈ 1,235 km".
@@ -86,7 +86,7 @@ namespace FenbeTec
                     namePanel.Children.Add(new TextBlock { Text = "≈ " + Math.Round(n.DistanceKm).ToString("N0", CultureInfo.CurrentCulture) + " km", Foreground = BrushHex("#71717A"), FontSize = 9.5 });
                 }
                 leftPanel.Children.Add(namePanel);
-                grid.Children.Add(leftPanel);
+                rowDock.Children.Add(leftPanel);
 
                 var rightPanel = new StackPanel
                 {
@@ -111,8 +111,8 @@ namespace FenbeTec
                     VerticalAlignment = VerticalAlignment.Center,
                     ToolTip = n.PingMeasured ? L.T("Gerçek ölçüm (TCP)", "Real measurement (TCP)") : L.T("Konumuna olan mesafeden tahmin edildi", "Estimated from the distance to your location"),
                 });
-                grid.Children.Add(rightPanel);
-                rowBtn.Child = grid;
+                rowDock.Children.Add(rightPanel);
+                rowBtn.Child = rowDock;
 
                 // The event lambdas below refer to this node, so it is kept in a local for the
                 // selection checks and the click handler.
@@ -243,9 +243,9 @@ namespace FenbeTec
             // as off.
             try
             {
-                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false))
+                using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false))
                 {
-                    _startWithWindows = rk != null && rk.GetValue("UXROAD") != null;
+                    _startWithWindows = runKey != null && runKey.GetValue("UXROAD") != null;
                 }
             }
             catch { _startWithWindows = false; }
@@ -260,8 +260,8 @@ namespace FenbeTec
             if (_settingsLoading || _settingsStatusLbl == null) return;
             // The message depends on whether any "uxroad_client" process is running at the moment
             // of the write.
-            bool live = Process.GetProcessesByName("uxroad_client").Length > 0;
-            _settingsStatusLbl.Text = live
+            bool gameRunning = Process.GetProcessesByName("uxroad_client").Length > 0;
+            _settingsStatusLbl.Text = gameRunning
                 ? L.T("✔ Kaydedildi • Oyun içi Oto/HUD ayarları birkaç saniye içinde otomatik uygulanır.", "✔ Saved • In-game Auto/HUD settings apply automatically within seconds.")
                 : L.T("✔ Kaydedildi • Oyunu başlattığında uygulanır.", "✔ Saved • Applied when you start the game.");
             _settingsStatusLbl.Foreground = BrushHex("#4ADE80");
@@ -299,7 +299,7 @@ namespace FenbeTec
                 // button's handler would see i == 6 and SwitchSettingsTab would clamp that to tab
                 // 0.
                 int idx = i;
-                var tb = new Button
+                var tabBtn = new Button
                 {
                     Content = tabNames[i],
                     Height = 32,
@@ -314,9 +314,9 @@ namespace FenbeTec
                     Cursor = Cursors.Hand,
                     Template = MakeRoundedTemplate(16, true),
                 };
-                tb.Click += (s, e) => SwitchSettingsTab(idx);
-                _settingsTabBtns[i] = tb;
-                tabBar.Children.Add(tb);
+                tabBtn.Click += (s, e) => SwitchSettingsTab(idx);
+                _settingsTabBtns[i] = tabBtn;
+                tabBar.Children.Add(tabBtn);
             }
             header.Children.Add(tabBar);
             // The warning starts hidden; SwitchSettingsTab shows it when the game process is
@@ -369,15 +369,15 @@ namespace FenbeTec
             // All six scroll-wrapped panels share one Grid cell and overlap, and only visibility
             // decides which one shows. The index order here matches the tab-name order and the
             // case numbers in ResetSettingsTab.
-            var stack = new Grid();
+            var panelHost = new Grid();
             _settingsPanels[0] = WrapScroll(BuildSettingsLauncherTab());
             _settingsPanels[1] = WrapScroll(BuildSettingsAutoTab());
             _settingsPanels[2] = WrapScroll(BuildSettingsWorldTab());
             _settingsPanels[3] = WrapScroll(BuildSettingsDisplayTab());
             _settingsPanels[4] = WrapScroll(BuildSettingsChatTab());
             _settingsPanels[5] = WrapScroll(BuildSettingsVoiceTab());
-            foreach (var p in _settingsPanels) stack.Children.Add(p);
-            root.Children.Add(stack);
+            foreach (var panel in _settingsPanels) panelHost.Children.Add(panel);
+            root.Children.Add(panelHost);
 
             // Cleared only after every tab is built, so the initial control values do not trigger
             // writes or status changes.
@@ -429,8 +429,8 @@ namespace FenbeTec
             {
                 // The game process is checked again on each switch, so the warning reflects the
                 // state at switch time and not later.
-                bool live = Process.GetProcessesByName("uxroad_client").Length > 0;
-                _settingsGameWarn.Visibility = live ? Visibility.Visible : Visibility.Collapsed;
+                bool gameRunning = Process.GetProcessesByName("uxroad_client").Length > 0;
+                _settingsGameWarn.Visibility = gameRunning ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 
@@ -529,7 +529,7 @@ namespace FenbeTec
         /// Adds a checkbox bound to an integer HUD key, where non-zero means checked. Toggling it
         /// writes 1 or 0 and then calls the optional after callback with the new state.
         /// </summary>
-        private CheckBox AddHudToggle(StackPanel p, string text, string key, int def = 0, Action<bool> after = null)
+        private CheckBox AddHudToggle(StackPanel parent, string text, string key, int def = 0, Action<bool> after = null)
         {
             // The starting state is read from the INI before the handlers are attached, so setting
             // it causes no write.
@@ -545,7 +545,7 @@ namespace FenbeTec
             };
             chk.Checked += fire;
             chk.Unchecked += fire;
-            p.Children.Add(chk);
+            parent.Children.Add(chk);
             return chk;
         }
 
@@ -554,9 +554,9 @@ namespace FenbeTec
         /// values needs at least options.Length entries. Clicking a button highlights it and passes
         /// its value to onPick; the caller's onPick does the saving.
         /// </summary>
-        private WrapPanel AddChoiceRow(StackPanel p, string label, string[] options, int[] values, int current, Action<int> onPick)
+        private WrapPanel AddChoiceRow(StackPanel parent, string label, string[] options, int[] values, int current, Action<int> onPick)
         {
-            if (!string.IsNullOrEmpty(label)) p.Children.Add(MakeFieldLabel(label));
+            if (!string.IsNullOrEmpty(label)) parent.Children.Add(MakeFieldLabel(label));
             var row = new WrapPanel { Margin = new Thickness(0, 2, 0, 8) };
             var btns = new List<Button>();
             for (int i = 0; i < options.Length; i++)
@@ -595,15 +595,15 @@ namespace FenbeTec
             };
             foreach (var b in btns)
             {
-                var bb = b;
+                var btn = b;
                 // The highlight is updated before onPick runs. onPick is called even when the user
                 // clicks the value that is already selected.
-                bb.Click += (s, e) => { int v = (int)bb.Tag; paint(v); onPick(v); };
+                btn.Click += (s, e) => { int v = (int)btn.Tag; paint(v); onPick(v); };
             }
             // Paints the starting selection without calling onPick, so building the row writes
             // nothing.
             paint(current);
-            p.Children.Add(row);
+            parent.Children.Add(row);
             return row;
         }
     }
