@@ -192,7 +192,7 @@ namespace FenbeTec
             StackPanel root = new StackPanel();
 
             // Sorumluluk reddi — kırmızı uyarı kartı (üstte)
-            Border disc = new Border
+            Border disclaimer = new Border
             {
                 Background = new SolidColorBrush(Color.FromArgb(225, 68, 18, 22)),
                 BorderBrush = BrushHex("#DC2626"),
@@ -201,11 +201,11 @@ namespace FenbeTec
                 Padding = new Thickness(14, 10, 14, 10),
                 Margin = new Thickness(0, 0, 0, 10)
             };
-            StackPanel discStk = new StackPanel();
-            discStk.Children.Add(new TextBlock { Text = L.T("⚠ SORUMLULUK BİLDİRİMİ", "⚠ USER RESPONSIBILITY NOTICE"), Foreground = BrushHex("#FCA5A5"), FontSize = 12, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(0, 0, 0, 3) });
-            discStk.Children.Add(new TextBlock { Text = L.T("Bu alandaki tüm işlemler tamamen kullanıcı sorumluluğundadır. Kullanıcı bu alanı yürütürken tüm yükümlülükleri kabul etmiş sayılmaktadır; bu durumdan dolayı oluşturulan raporların göz ardı edileceğini unutmayın.", "All actions in this area are strictly the user's responsibility. By using this section, the user is deemed to have accepted all liabilities; please note that any reports created as a result of this will be ignored."), Foreground = BrushHex("#FDE68A"), FontSize = 11.5, TextWrapping = TextWrapping.Wrap });
-            disc.Child = discStk;
-            root.Children.Add(disc);
+            StackPanel disclaimerStack = new StackPanel();
+            disclaimerStack.Children.Add(new TextBlock { Text = L.T("⚠ SORUMLULUK BİLDİRİMİ", "⚠ USER RESPONSIBILITY NOTICE"), Foreground = BrushHex("#FCA5A5"), FontSize = 12, FontWeight = FontWeights.ExtraBold, Margin = new Thickness(0, 0, 0, 3) });
+            disclaimerStack.Children.Add(new TextBlock { Text = L.T("Bu alandaki tüm işlemler tamamen kullanıcı sorumluluğundadır. Kullanıcı bu alanı yürütürken tüm yükümlülükleri kabul etmiş sayılmaktadır; bu durumdan dolayı oluşturulan raporların göz ardı edileceğini unutmayın.", "All actions in this area are strictly the user's responsibility. By using this section, the user is deemed to have accepted all liabilities; please note that any reports created as a result of this will be ignored."), Foreground = BrushHex("#FDE68A"), FontSize = 11.5, TextWrapping = TextWrapping.Wrap });
+            disclaimer.Child = disclaimerStack;
+            root.Children.Add(disclaimer);
 
             // ---- OTO STAT ----
             Border statSection = MakeSettingsSection(root, L.T("OTO STAT (MAKS. SEVİYE)", "AUTO STAT (MAX LEVEL)"), L.T("Yeni kazanılan stat puanları seçilen moda dağıtılır.", "Newly earned stat points go to the selected mode."));
@@ -264,24 +264,24 @@ namespace FenbeTec
             // below uses EuMasteryNames in both languages.
             for (int i = 0; i < ChMasteryIds.Length; i++)
             {
-                int mid = ChMasteryIds[i];
-                CheckBox chk = MakeCheckBox(L.IsEn ? ChMasteryNamesEn[i] : ChMasteryNames[i], selected.Contains(mid));
+                int masteryId = ChMasteryIds[i];
+                CheckBox chk = MakeCheckBox(L.IsEn ? ChMasteryNamesEn[i] : ChMasteryNames[i], selected.Contains(masteryId));
                 // Each box saves unless _settingsLoading is set. The preset buttons rely on this
                 // to change many boxes with a single save.
                 chk.Checked += (s, e) => { if (!_settingsLoading) saveMasteries(); };
                 chk.Unchecked += (s, e) => { if (!_settingsLoading) saveMasteries(); };
-                chkMap[mid] = chk;
+                chkMap[masteryId] = chk;
                 chCol.Children.Add(chk);
             }
             StackPanel euCol = new StackPanel();
             euCol.Children.Add(MakeFieldLabel(L.T("AVRUPA (EU) DALLARI", "EUROPEAN (EU) TREES")));
             for (int i = 0; i < EuMasteryIds.Length; i++)
             {
-                int mid = EuMasteryIds[i];
-                CheckBox chk = MakeCheckBox(EuMasteryNames[i], selected.Contains(mid));
+                int masteryId = EuMasteryIds[i];
+                CheckBox chk = MakeCheckBox(EuMasteryNames[i], selected.Contains(masteryId));
                 chk.Checked += (s, e) => { if (!_settingsLoading) saveMasteries(); };
                 chk.Unchecked += (s, e) => { if (!_settingsLoading) saveMasteries(); };
-                chkMap[mid] = chk;
+                chkMap[masteryId] = chk;
                 euCol.Children.Add(chk);
             }
             Grid.SetColumn(chCol, 0);
@@ -297,10 +297,10 @@ namespace FenbeTec
             // and id list.
             Action<string, int, int[]> preset = (name, statMode, ids) =>
             {
-                Button pb = MakeSecondaryButton(name);
-                pb.Padding = new Thickness(12, 0, 12, 0);
-                pb.Margin = new Thickness(0, 0, 6, 6);
-                pb.Click += (s, e) =>
+                Button presetBtn = MakeSecondaryButton(name);
+                presetBtn.Padding = new Thickness(12, 0, 12, 0);
+                presetBtn.Margin = new Thickness(0, 0, 6, 6);
+                presetBtn.Click += (s, e) =>
                 {
                     // Raising _settingsLoading around the bulk update stops each box from saving
                     // once per change; saveMasteries then writes the final set once. Example:
@@ -320,7 +320,7 @@ namespace FenbeTec
                     SwitchSettingsTab(tab);
                     ShowToast(L.T("Build uygulandı: ", "Build applied: ") + name);
                 };
-                presets.Children.Add(pb);
+                presets.Children.Add(presetBtn);
             };
             preset("Blade STR", 2, new[] { 257, 275, 274 });
             preset("Glaive STR", 2, new[] { 258, 275, 274 });
@@ -362,18 +362,18 @@ namespace FenbeTec
             StackPanel root = new StackPanel();
 
             // ---- HAVA DURUMU ----
-            Border wSection = MakeSettingsSection(root, L.T("HAVA DURUMU", "WEATHER"), L.T("Sadece senin ekranında görünür.", "Only visible on your screen."));
-            StackPanel weather = SectionBody(wSection);
-            string[] wVals = { L.T("Normal", "Normal"), L.T("☀ Güneşli", "☀ Clear"), L.T("🌧 Yağmur", "🌧 Rain"), L.T("❄ Kar", "❄ Snow") };
+            Border weatherSection = MakeSettingsSection(root, L.T("HAVA DURUMU", "WEATHER"), L.T("Sadece senin ekranında görünür.", "Only visible on your screen."));
+            StackPanel weather = SectionBody(weatherSection);
+            string[] weatherVals = { L.T("Normal", "Normal"), L.T("☀ Güneşli", "☀ Clear"), L.T("🌧 Yağmur", "🌧 Rain"), L.T("❄ Kar", "❄ Snow") };
             // The index and the stored value are the same number (0–3), so the order of the labels
             // fixes what each stored WeatherMode means. The time row below follows the same rule.
-            AddChoiceRow(weather, null, wVals, new[] { 0, 1, 2, 3 }, HudInt("WeatherMode", 0), v => HudSet("WeatherMode", v));
+            AddChoiceRow(weather, null, weatherVals, new[] { 0, 1, 2, 3 }, HudInt("WeatherMode", 0), v => HudSet("WeatherMode", v));
 
             // ---- ZAMAN & IŞIK ----
-            Border tSection = MakeSettingsSection(root, L.T("ZAMAN & IŞIK", "TIME & LIGHTING"), null);
-            StackPanel time = SectionBody(tSection);
-            string[] tVals = { L.T("Normal", "Normal"), L.T("Gündüz", "Day"), L.T("Akşam", "Dusk"), L.T("Gece", "Night") };
-            AddChoiceRow(time, null, tVals, new[] { 0, 1, 2, 3 }, HudInt("TimeMode", 0), v => HudSet("TimeMode", v));
+            Border timeSection = MakeSettingsSection(root, L.T("ZAMAN & IŞIK", "TIME & LIGHTING"), null);
+            StackPanel time = SectionBody(timeSection);
+            string[] timeVals = { L.T("Normal", "Normal"), L.T("Gündüz", "Day"), L.T("Akşam", "Dusk"), L.T("Gece", "Night") };
+            AddChoiceRow(time, null, timeVals, new[] { 0, 1, 2, 3 }, HudInt("TimeMode", 0), v => HudSet("TimeMode", v));
 
             // ---- GÖRÜŞ, KAMERA & SHADER ----
             Border viewSection = MakeSettingsSection(root, L.T("GÖRÜŞ, KAMERA & SHADER", "VIEW, CAMERA & SHADER"), null);
@@ -386,11 +386,11 @@ namespace FenbeTec
             _setUltraHdChk = AddHudToggle(view, L.T("UltraHD DX9 (AF 16x filtreleme + sinematik shader)", "UltraHD DX9 (16x AF + cinematic shader)"), "UltraHD", 1,
                 v => _ultraHd = v);
 
-            string[] sVals = { L.T("⚔ Savaş HDR", "⚔ War HDR"), L.T("Canlı Atmosfer", "Vivid Mood"), L.T("Klasik SRO", "Classic SRO") };
+            string[] shaderVals = { L.T("⚔ Savaş HDR", "⚔ War HDR"), L.T("Canlı Atmosfer", "Vivid Mood"), L.T("Klasik SRO", "Classic SRO") };
             // Clamps the stored ShaderPreset into 0–2 before selecting it: 5 shows as 2 (Classic
             // SRO) and -1 as 0 (War HDR). The clamp affects only the initial selection, not the
             // stored value.
-            AddChoiceRow(view, L.T("SHADER PROFİLİ", "SHADER PROFILE"), sVals, new[] { 0, 1, 2 }, Math.Max(0, Math.Min(2, HudInt("ShaderPreset", 0))), v => HudSet("ShaderPreset", v));
+            AddChoiceRow(view, L.T("SHADER PROFİLİ", "SHADER PROFILE"), shaderVals, new[] { 0, 1, 2 }, Math.Max(0, Math.Min(2, HudInt("ShaderPreset", 0))), v => HudSet("ShaderPreset", v));
 
             return root;
         }
@@ -455,15 +455,15 @@ namespace FenbeTec
             };
             // Makes the stored size selectable. A custom 1600×1200 that is not in the list is
             // inserted at index 0 and becomes the selected entry; a listed size keeps its place.
-            bool have = false;
+            bool isListed = false;
             foreach (int[] r in resolutions)
             {
                 if (r[0] == curW && r[1] == curH)
                 {
-                    have = true;
+                    isListed = true;
                 }
             }
-            if (!have)
+            if (!isListed)
             {
                 resolutions.Insert(0, new[] { curW, curH });
             }
@@ -517,20 +517,20 @@ namespace FenbeTec
                 // Reloads from the same path instead of reusing opt, so the write starts from the
                 // file's current contents. Width and height must both be set successfully, and the
                 // && stops at the first failure. Save is attempted only when wOk holds.
-                SrOptionFile o = SrOptionFile.Load(opt.Path);
-                bool wOk = o.Valid && o.Set(503, pick[0]) && o.Set(504, pick[1]);
+                SrOptionFile freshOpt = SrOptionFile.Load(opt.Path);
+                bool wOk = freshOpt.Valid && freshOpt.Set(503, pick[0]) && freshOpt.Set(504, pick[1]);
                 // Keys 603 and 604 receive the same pair only if they already exist, and their Set
                 // results are ignored. Example: picking 2560×1440 sets 503=2560 and 504=1440, plus
                 // 603=2560 and 604=1440 where those keys exist.
-                if (wOk && o.Has(603))
+                if (wOk && freshOpt.Has(603))
                 {
-                    o.Set(603, pick[0]);
+                    freshOpt.Set(603, pick[0]);
                 }
-                if (wOk && o.Has(604))
+                if (wOk && freshOpt.Has(604))
                 {
-                    o.Set(604, pick[1]);
+                    freshOpt.Set(604, pick[1]);
                 }
-                if (wOk && o.Save())
+                if (wOk && freshOpt.Save())
                 {
                     MarkSettingsSaved();
                     ShowToast(L.T("Çözünürlük: ", "Resolution: ") + pick[0] + "×" + pick[1]);
