@@ -26,10 +26,10 @@ namespace FenbeTec {
             // Case-insensitive substring test: the filter "ali" matches "Kalista", since "ali" is
             // found at index 1. An empty filter matches every name.
             System.Func<string, bool> match = n => string.IsNullOrEmpty(filter) || n.IndexOf(filter, System.StringComparison.OrdinalIgnoreCase) >= 0;
-            System.Collections.Generic.List<string> inReqs; System.Collections.Generic.List<string> outReqs; System.Collections.Generic.List<PresenceRow> srvF;
+            System.Collections.Generic.List<string> inReqs; System.Collections.Generic.List<string> outReqs; System.Collections.Generic.List<PresenceRow> serverFriends;
             // Copies the three shared lists while holding _friendLock, so the loops below read
             // stable snapshots even if another thread changes the originals during rendering.
-            lock (_friendLock) { inReqs = new System.Collections.Generic.List<string>(_reqIn); outReqs = new System.Collections.Generic.List<string>(_reqOut); srvF = new System.Collections.Generic.List<PresenceRow>(_srvFriends); }
+            lock (_friendLock) { inReqs = new System.Collections.Generic.List<string>(_reqIn); outReqs = new System.Collections.Generic.List<string>(_reqOut); serverFriends = new System.Collections.Generic.List<PresenceRow>(_srvFriends); }
 
             // gelen arkadaşlık istekleri
             if (inReqs.Count > 0) {
@@ -66,7 +66,7 @@ namespace FenbeTec {
             // Starts from the local friend list, then appends each server friend not already in it
             // ignoring case. Local ["Ada"] with server ["ada", "Bo"] gives ["Ada", "Bo"].
             var union = new System.Collections.Generic.List<string>(_friends);
-            foreach (var f in srvF) if (!union.Exists(x => string.Equals(x, f.UserId, System.StringComparison.OrdinalIgnoreCase))) union.Add(f.UserId);
+            foreach (var f in serverFriends) if (!union.Exists(x => string.Equals(x, f.UserId, System.StringComparison.OrdinalIgnoreCase))) union.Add(f.UserId);
             foreach (var f in union) {
                 // A friend found in the online list is not repeated here, so each friend appears
                 // in only one of the two sections.
@@ -128,19 +128,19 @@ namespace FenbeTec {
                 CornerRadius = new System.Windows.CornerRadius(7), Padding = new System.Windows.Thickness(8, 5, 6, 5),
                 Margin = new System.Windows.Thickness(0, 2, 0, 2)
             };
-            var grid = new System.Windows.Controls.DockPanel();
+            var dock = new System.Windows.Controls.DockPanel();
             var actions = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             // The actions panel is docked right and added before the name panel, so the name
             // panel, as the last child, takes the remaining width.
             System.Windows.Controls.DockPanel.SetDock(actions, System.Windows.Controls.Dock.Right);
             actions.Children.Add(MakeMiniIconBtn("✔", L.T("Kabul et", "Accept"), (s, e) => RespondFriend(name, true)));
             actions.Children.Add(MakeMiniIconBtn("✖", L.T("Reddet", "Decline"), (s, e) => RespondFriend(name, false)));
-            grid.Children.Add(actions);
-            var ptr = new System.Windows.Controls.StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            ptr.Children.Add(new System.Windows.Controls.TextBlock { Text = name, Foreground = System.Windows.Media.Brushes.White, FontSize = 12, FontWeight = System.Windows.FontWeights.Bold });
-            ptr.Children.Add(new System.Windows.Controls.TextBlock { Text = L.T("seni arkadaş olarak eklemek istiyor", "wants to be your friend"), Foreground = BrushHex("#FDE68A"), FontSize = 10 });
-            grid.Children.Add(ptr);
-            card.Child = grid;
+            dock.Children.Add(actions);
+            var namePanel = new System.Windows.Controls.StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            namePanel.Children.Add(new System.Windows.Controls.TextBlock { Text = name, Foreground = System.Windows.Media.Brushes.White, FontSize = 12, FontWeight = System.Windows.FontWeights.Bold });
+            namePanel.Children.Add(new System.Windows.Controls.TextBlock { Text = L.T("seni arkadaş olarak eklemek istiyor", "wants to be your friend"), Foreground = BrushHex("#FDE68A"), FontSize = 10 });
+            dock.Children.Add(namePanel);
+            card.Child = dock;
             _socialListStack.Children.Add(card);
         }
 
@@ -170,10 +170,10 @@ namespace FenbeTec {
                 BorderBrush = isFriend ? BrushHex(isOnline ? "#F1CC7E" : "#B8893B") : BrushHex("#343C50"), BorderThickness = new System.Windows.Thickness(isFriend ? 1.5 : 1),
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left
             };
-            var av = GetAvatarForPlayer(name);
+            var avatar = GetAvatarForPlayer(name);
             // The avatar content is 27 pixels wide, so it sits inside the 30-pixel ring without
             // covering its border.
-            ring.Child = BuildCircularAvatarContent(av, 27, name, 12, isOnline ? "#F4D078" : "#B4BCCB");
+            ring.Child = BuildCircularAvatarContent(avatar, 27, name, 12, isOnline ? "#F4D078" : "#B4BCCB");
             var dot = new System.Windows.Shapes.Ellipse {
                 Width = 9, Height = 9, Fill = BrushHex(dotHex), Stroke = BrushHex("#0D1017"), StrokeThickness = 1.6,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = System.Windows.VerticalAlignment.Bottom
@@ -184,14 +184,14 @@ namespace FenbeTec {
             avWrap.Children.Add(ring); avWrap.Children.Add(dot);
             System.Windows.Controls.Grid.SetColumn(avWrap, 0); grid.Children.Add(avWrap);
 
-            var txt = new System.Windows.Controls.StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            var textPanel = new System.Windows.Controls.StackPanel { VerticalAlignment = System.Windows.VerticalAlignment.Center };
             // The name gets a star prefix for friends and a "blocked" suffix when it is in
             // _chatBlocked at render time.
-            txt.Children.Add(new System.Windows.Controls.TextBlock { Text = (isFriend ? "★ " : "") + name + (_chatBlocked.Contains(name) ? L.T("  (engelli)", "  (blocked)") : ""), Foreground = isOnline ? System.Windows.Media.Brushes.White : BrushHex("#D4D8E2"), FontSize = 12.5, FontWeight = System.Windows.FontWeights.SemiBold, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
+            textPanel.Children.Add(new System.Windows.Controls.TextBlock { Text = (isFriend ? "★ " : "") + name + (_chatBlocked.Contains(name) ? L.T("  (engelli)", "  (blocked)") : ""), Foreground = isOnline ? System.Windows.Media.Brushes.White : BrushHex("#D4D8E2"), FontSize = 12.5, FontWeight = System.Windows.FontWeights.SemiBold, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
             // Online rows colour the status line with the dot colour, and offline rows use a fixed
             // grey-blue.
-            txt.Children.Add(new System.Windows.Controls.TextBlock { Text = sub, Foreground = BrushHex(isOnline ? dotHex : "#7C8599"), FontSize = 10.5, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
-            System.Windows.Controls.Grid.SetColumn(txt, 1); grid.Children.Add(txt);
+            textPanel.Children.Add(new System.Windows.Controls.TextBlock { Text = sub, Foreground = BrushHex(isOnline ? dotHex : "#7C8599"), FontSize = 10.5, TextTrimming = System.Windows.TextTrimming.CharacterEllipsis });
+            System.Windows.Controls.Grid.SetColumn(textPanel, 1); grid.Children.Add(textPanel);
 
             var actions = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
             actions.Children.Add(MakeMiniIconBtn("💬", L.T("Mesaj gönder", "Send message"), (s, e) => OpenChatWindow(name)));
