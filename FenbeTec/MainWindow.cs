@@ -90,8 +90,8 @@ namespace FenbeTec
         /// </summary>
         private static string[] HttpPatchBases()
         {
-            string b = UxInstallCipher.ReadSetting("HttpPatchBase.txt");
-            return new string[] { b.Length > 0 ? b : "https://gamehub.example/setup/patch/" };
+            string configuredBase = UxInstallCipher.ReadSetting("HttpPatchBase.txt");
+            return new string[] { configuredBase.Length > 0 ? configuredBase : "https://gamehub.example/setup/patch/" };
         }
         private const string CrashReportUrl = "https://gamehub.example/api/v1/launcher/crash.php";
         private const string ProfileApiUrl = "https://gamehub.example/api/v1/launcher/profile.php";
@@ -630,7 +630,7 @@ namespace FenbeTec
         /// Freezing makes the brush read-only, so it can be shared across threads and placed in
         /// application-wide resources such as the tooltip style.
         /// </summary>
-        private static SolidColorBrush BrushHex(string h) { var b = new SolidColorBrush(Hex(h)); b.Freeze(); return b; }
+        private static SolidColorBrush BrushHex(string h) { var brush = new SolidColorBrush(Hex(h)); brush.Freeze(); return brush; }
         /// <summary>
         /// OnSourceInitialized is the first point at which the window's HWND exists. From then on,
         /// AddHook sends every Win32 message for this window to WndProc. If no HwndSource is found,
@@ -639,8 +639,8 @@ namespace FenbeTec
         protected override void OnSourceInitialized(EventArgs e)
         {
             base.OnSourceInitialized(e);
-            var hs = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
-            hs?.AddHook(WndProc);
+            var hwndSource = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
+            hwndSource?.AddHook(WndProc);
         }
         /// <summary>
         /// The tray icon is made visible as the window leaves the taskbar, so the user still has a
