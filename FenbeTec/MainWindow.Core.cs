@@ -66,13 +66,13 @@ namespace FenbeTec {
             DockPanel listPanelMain = new DockPanel();
             listCard.Child = listPanelMain;
 
-            DockPanel listHeaderD = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
-            DockPanel.SetDock(listHeaderD, Dock.Top);
-            listHeaderD.Children.Add(new TextBlock { Text = L.T("SON RAPORLARIM", "MY RECENT REPORTS"), Foreground = BrushHex("#E2B76B"), FontSize = 12, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
+            DockPanel listHeader = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
+            DockPanel.SetDock(listHeader, Dock.Top);
+            listHeader.Children.Add(new TextBlock { Text = L.T("SON RAPORLARIM", "MY RECENT REPORTS"), Foreground = BrushHex("#E2B76B"), FontSize = 12, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center });
             Button fetchBtn = MakeSecondaryButton(L.T("Yenile", "Refresh")); fetchBtn.Width = RailWidth; fetchBtn.Height = 26; fetchBtn.HorizontalAlignment = HorizontalAlignment.Right;
             fetchBtn.Click += (s, e) => RefreshReportListAsync();
-            listHeaderD.Children.Add(fetchBtn);
-            listPanelMain.Children.Add(listHeaderD);
+            listHeader.Children.Add(fetchBtn);
+            listPanelMain.Children.Add(listHeader);
 
             ScrollViewer scrollView = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Height = 360 };
             _repListStack = new StackPanel();
@@ -87,28 +87,28 @@ namespace FenbeTec {
         }
 
         private UIElement BuildSocialQuickVoiceView() {
-            StackPanel quickP = new StackPanel { Margin = new Thickness(2, 4, 2, 0) };
-            quickP.Children.Add(new TextBlock { Text = L.T("HIZLI SES KONTROL", "QUICK VOICE CONTROL"), Foreground = BrushHex("#E2B76B"), FontSize = 11, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 8) });
+            StackPanel quickPanel = new StackPanel { Margin = new Thickness(2, 4, 2, 0) };
+            quickPanel.Children.Add(new TextBlock { Text = L.T("HIZLI SES KONTROL", "QUICK VOICE CONTROL"), Foreground = BrushHex("#E2B76B"), FontSize = 11, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 8) });
 
             _sideVoiceSummaryLbl = new TextBlock { Text = L.T("Mod: Bas-Konuş (V)", "Mode: Push-to-Talk (V)"), Foreground = BrushHex("#D4D4D8"), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
-            quickP.Children.Add(_sideVoiceSummaryLbl);
+            quickPanel.Children.Add(_sideVoiceSummaryLbl);
 
             _sideQuickMuteBtn = MakeSecondaryButton(L.T("Mikrofonu Sustur / Aç", "Mute / Unmute Mic"));
             _sideQuickMuteBtn.Margin = new Thickness(0, 0, 0, 8);
             _sideQuickMuteBtn.Click += (s, e) => { _voiceSelfMute = !_voiceSelfMute; SaveVoiceSettings(); RefreshVoiceControls(); };
-            quickP.Children.Add(_sideQuickMuteBtn);
+            quickPanel.Children.Add(_sideQuickMuteBtn);
 
             _sideQuickModeBtn = MakeSecondaryButton(L.T("Mod Değiştir (PTT / Oto)", "Switch Mode (PTT / Auto)"));
             _sideQuickModeBtn.Margin = new Thickness(0, 0, 0, 8);
             _sideQuickModeBtn.Click += (s, e) => { _voicePtt = !_voicePtt; SaveVoiceSettings(); RefreshVoiceControls(); };
-            quickP.Children.Add(_sideQuickModeBtn);
+            quickPanel.Children.Add(_sideQuickModeBtn);
 
             Button quickVoiceCenterBtn = MakePrimaryButton(L.T("Tam Ses Merkezi & Mic Test", "Full Voice Center & Mic Test"), "#C8923E", "#E2B76B");
             quickVoiceCenterBtn.Height = 34; quickVoiceCenterBtn.FontSize = 11.5; quickVoiceCenterBtn.Foreground = BrushHex("#0B0A08");
             quickVoiceCenterBtn.Click += (s, e) => SwitchCenterPage(2);
-            quickP.Children.Add(quickVoiceCenterBtn);
+            quickPanel.Children.Add(quickVoiceCenterBtn);
 
-            return quickP;
+            return quickPanel;
         }
 
         private void SwitchAuthMode(int tabIdx) {
@@ -267,9 +267,9 @@ namespace FenbeTec {
                         _activeId = id; _activePw = pw; _keepSession = keepChecked; _signedInThisRun = true;
                         SaveActiveSession(_keepSession, false);
                         if (!_autoLoginInGame) UpsertSavedAccount(id, pw);
-                        _sqlCharName = ExtractVal(resp, "char", "-"); int lvv = 0, sv = 0;
-                        int.TryParse(ExtractVal(resp, "lv", "0"), out lvv); int.TryParse(ExtractVal(resp, "silk", "0"), out sv);
-                        _sqlLevel = lvv; _sqlSilk = sv; _pwBox.Clear();
+                        _sqlCharName = ExtractVal(resp, "char", "-"); int level = 0, silk = 0;
+                        int.TryParse(ExtractVal(resp, "lv", "0"), out level); int.TryParse(ExtractVal(resp, "silk", "0"), out silk);
+                        _sqlLevel = level; _sqlSilk = silk; _pwBox.Clear();
                         UpdatePhaseVisibility();
                     } else if (resp.StartsWith("AUTH_ERR|", StringComparison.Ordinal)) {
                         _authErrorLbl.Text = L.T("Kullanıcı adı veya parola yanlış.", "Wrong username or password.");
@@ -291,9 +291,9 @@ namespace FenbeTec {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://auth-server.example/api/v1/launcher/auth");
                 req.Method = "POST"; req.ContentType = "application/x-www-form-urlencoded"; req.AllowAutoRedirect = false; req.Timeout = 4500; req.ReadWriteTimeout = 4500;
-                byte[] b = System.Text.Encoding.UTF8.GetBytes("username=" + Uri.EscapeDataString(id) + "&password=" + Uri.EscapeDataString(password));
-                req.ContentLength = b.Length;
-                using (Stream st = req.GetRequestStream()) st.Write(b, 0, b.Length);
+                byte[] formBytes = System.Text.Encoding.UTF8.GetBytes("username=" + Uri.EscapeDataString(id) + "&password=" + Uri.EscapeDataString(password));
+                req.ContentLength = formBytes.Length;
+                using (Stream st = req.GetRequestStream()) st.Write(formBytes, 0, formBytes.Length);
                 WebResponse resp;
                 try { resp = req.GetResponse(); }
                 catch (WebException ex) {
@@ -302,8 +302,8 @@ namespace FenbeTec {
                 }
                 using (resp)
                 using (StreamReader rd = new StreamReader(resp.GetResponseStream(), System.Text.Encoding.UTF8)) {
-                    char[] ch = new char[1024]; int n = rd.ReadBlock(ch, 0, ch.Length);
-                    string body = new string(ch, 0, n).Trim();
+                    char[] buffer = new char[1024]; int readCount = rd.ReadBlock(buffer, 0, buffer.Length);
+                    string body = new string(buffer, 0, readCount).Trim();
                     return (body.StartsWith("AUTH_OK|", StringComparison.Ordinal) || body.StartsWith("AUTH_ERR|", StringComparison.Ordinal)) ? body : null;
                 }
             } catch (WebException) {
@@ -416,12 +416,12 @@ namespace FenbeTec {
                         else Environment.Exit(0);
                     }));
                 } catch (Exception ex) {
-                    string em = ex.Message;
+                    string errorMessage = ex.Message;
                     Dispatcher.BeginInvoke(new Action(delegate() {
                         _installBusy = false;
                         RefreshAuthInstallButton();
                         if (_hubPlayProgBar != null) _hubPlayProgBar.Visibility = System.Windows.Visibility.Collapsed;
-                        MessageBox.Show(L.T("Kurulum sırasında hata oluştu:\n\n", "Installation failed:\n\n") + em, "ZenveVex", MessageBoxButton.OK, MessageBoxImage.Error);
+                        MessageBox.Show(L.T("Kurulum sırasında hata oluştu:\n\n", "Installation failed:\n\n") + errorMessage, "ZenveVex", MessageBoxButton.OK, MessageBoxImage.Error);
                         RefreshPrimaryCtaState();
                     }));
                 }
