@@ -86,14 +86,14 @@ namespace FenbeTec
             // guards the call.
             header.MouseLeftButtonDown += (s, e) => { if (e.ButtonState == MouseButtonState.Pressed) DragMove(); };
 
-            StackPanel brandCol = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+            StackPanel brandRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
 
             // The same logo source is passed to the QR graphic further down. If loading returns
             // null, the header shows only the brand text, and the QR graphic receives null.
             ImageSource leftLogoSrc = LoadEmbeddedImage("ur_logo.png");
             if (leftLogoSrc != null)
             {
-                brandCol.Children.Add(new Image
+                brandRow.Children.Add(new Image
                 {
                     Source = leftLogoSrc,
                     Width = 74,
@@ -118,8 +118,8 @@ namespace FenbeTec
                 FontSize = 9.5,
                 FontWeight = FontWeights.Bold
             });
-            brandCol.Children.Add(brandTextCol);
-            header.Children.Add(brandCol);
+            brandRow.Children.Add(brandTextCol);
+            header.Children.Add(brandRow);
 
             // With a width of 284 and an 8 px gap, each star-sized tab column gets (284 - 8) / 2 =
             // 138 px.
@@ -406,10 +406,10 @@ namespace FenbeTec
                 Margin = new Thickness(0, 0, 0, 14)
             });
             // This button opens web registration, the same action as the footer's register button.
-            Button fwb = MakePrimaryButton(L.T("SİTEDEN KAYIT OL", "SIGN UP ON WEBSITE"), "#9E141B", "#C82028");
-            fwb.Height = 38;
-            fwb.Click += (s, e) => OpenWebRegister();
-            _authQrPanel.Children.Add(fwb);
+            Button webSignUpBtn = MakePrimaryButton(L.T("SİTEDEN KAYIT OL", "SIGN UP ON WEBSITE"), "#9E141B", "#C82028");
+            webSignUpBtn.Height = 38;
+            webSignUpBtn.Click += (s, e) => OpenWebRegister();
+            _authQrPanel.Children.Add(webSignUpBtn);
 
             middleArea.Children.Add(_authQrPanel);
 
