@@ -49,7 +49,7 @@ namespace FenbeTec
             var stack = new StackPanel();
 
             // User identity display header
-            var ph = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
+            var headerRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 10) };
             // LoadEmbeddedImage can return null. In that case the avatar is left as an empty
             // gold-ringed circle and no Image is added.
             ImageSource logoSrc = LoadEmbeddedImage("ur_logo.png");
@@ -65,7 +65,7 @@ namespace FenbeTec
                 // every side.
                 _popAvatarBorder.Child = new Image { Source = logoSrc, Width = 28, Height = 28, Stretch = Stretch.Uniform };
             }
-            ph.Children.Add(_popAvatarBorder);
+            headerRow.Children.Add(_popAvatarBorder);
 
             var nameStack = new StackPanel();
             // Both header labels start with fixed placeholder text. They are kept in fields, so
@@ -74,8 +74,8 @@ namespace FenbeTec
             _popCharInfoLbl = new TextBlock { Text = L.T("Çevrimiçi", "Online"), Foreground = BrushHex("#E2B76B"), FontSize = 10.5 };
             nameStack.Children.Add(_popUserLbl);
             nameStack.Children.Add(_popCharInfoLbl);
-            ph.Children.Add(nameStack);
-            stack.Children.Add(ph);
+            headerRow.Children.Add(nameStack);
+            stack.Children.Add(headerRow);
 
             // Horizontal divider
             stack.Children.Add(new Border { Height = 1, Background = BrushHex("#2D2720"), Margin = new Thickness(0, 0, 0, 6) });
@@ -157,17 +157,17 @@ namespace FenbeTec
             // MouseEnter/MouseLeave show up. Without the TemplateBinding, the hover colour would
             // have no visible effect.
             var tmpl = new ControlTemplate(typeof(Button));
-            var bFac = new FrameworkElementFactory(typeof(Border));
-            bFac.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
-            bFac.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
-            bFac.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
-            var pFac = new FrameworkElementFactory(typeof(ContentPresenter));
+            var borderFactory = new FrameworkElementFactory(typeof(Border));
+            borderFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+            borderFactory.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
+            var presenterFactory = new FrameworkElementFactory(typeof(ContentPresenter));
             // The presenter is fixed to left and centre alignment inside the template. Because of
             // this, the HorizontalContentAlignment set above has no effect on layout.
-            pFac.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Left);
-            pFac.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-            bFac.AppendChild(pFac);
-            tmpl.VisualTree = bFac;
+            presenterFactory.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Left);
+            presenterFactory.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
+            borderFactory.AppendChild(presenterFactory);
+            tmpl.VisualTree = borderFactory;
             btn.Template = tmpl;
 
             // Hover is handled with events rather than template triggers. Leaving the button
@@ -210,14 +210,14 @@ namespace FenbeTec
                 BorderBrush = Brushes.Transparent, BorderThickness = new Thickness(1),
                 HorizontalAlignment = HorizontalAlignment.Center
             };
-            // The glyph starts in a muted grey. Other code must change tb through its parent
-            // iconBorder, because tb itself is not stored.
-            var tb = new TextBlock
+            // The glyph starts in a muted grey. Other code must change glyphText through its parent
+            // iconBorder, because glyphText itself is not stored.
+            var glyphText = new TextBlock
             {
                 Text = glyph, Foreground = BrushHex("#9CA3AF"), FontSize = 17,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
             };
-            iconBorder.Child = tb;
+            iconBorder.Child = glyphText;
 
             grid.Children.Add(activeBar);
             grid.Children.Add(iconBorder);
@@ -250,13 +250,13 @@ namespace FenbeTec
             var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Bottom };
             // The badge colour comes from badgeHex, so each caller chooses the badge tint. Left
             // alignment keeps the badge only as wide as its text.
-            var badgeB = new Border
+            var badgeBorder = new Border
             {
                 Background = BrushHex(badgeHex), CornerRadius = new CornerRadius(3),
                 Padding = new Thickness(6, 2, 6, 2), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 6)
             };
-            badgeB.Child = new TextBlock { Text = badge, Foreground = Brushes.White, FontSize = 9.5, FontWeight = FontWeights.Bold };
-            stack.Children.Add(badgeB);
+            badgeBorder.Child = new TextBlock { Text = badge, Foreground = Brushes.White, FontSize = 9.5, FontWeight = FontWeights.Bold };
+            stack.Children.Add(badgeBorder);
             stack.Children.Add(new TextBlock { Text = title, Foreground = Brushes.White, FontSize = 11.5, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
             card.Child = stack;
             // Like the rail icons, the card reacts to mouse-button release and runs the caller's
