@@ -39,11 +39,11 @@ namespace FenbeTec
                 {
                     // The connect is started asynchronously so the wait on it can be bounded;
                     // GetServerEndpoint and RelayPort supply the host and port.
-                    IAsyncResult aR = tcp.BeginConnect(GetServerEndpoint(), RelayPort, null, null);
+                    IAsyncResult connectAttempt = tcp.BeginConnect(GetServerEndpoint(), RelayPort, null, null);
                     // WaitOne(1500) gives up after 1.5 seconds, and the Connected check also
                     // catches an attempt that finished without connecting; either way null is
                     // returned and the using block disposes the client.
-                    if (!aR.AsyncWaitHandle.WaitOne(1500) || !tcp.Connected) return null;
+                    if (!connectAttempt.AsyncWaitHandle.WaitOne(1500) || !tcp.Connected) return null;
                     tcp.ReceiveTimeout = 5000;
                     // The writer uses UTF-8 without a byte order mark, so the relay's first line
                     // doesn't begin with BOM bytes. AutoFlush sends the command at WriteLine;
@@ -73,8 +73,8 @@ namespace FenbeTec
             // Every segment, the first one included, is tested for key followed by '=', so key
             // "user" won't match "username=x", and with a repeated key the first match wins.
             // Example: "OK|name=Ali|lvl=3" with key "lvl" gives "3".
-            foreach (string p in msg.Split('|'))
-                if (p.StartsWith(key + "=")) return p.Substring(key.Length + 1);
+            foreach (string segment in msg.Split('|'))
+                if (segment.StartsWith(key + "=")) return segment.Substring(key.Length + 1);
             // Reached when no segment carries the key, so the caller can't tell a missing field
             // from one that equals defVal.
             return defVal;
@@ -229,16 +229,16 @@ namespace FenbeTec
             // Replacing the template removes the default button chrome so only the text shows. The
             // Border's Transparent background, not a null one, lets the padded area take mouse
             // hits, and its Padding is template-bound to the button's 0,2,0,2.
-            ControlTemplate t = new ControlTemplate(typeof(Button));
-            var bFactory = new FrameworkElementFactory(typeof(Border));
-            bFactory.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-            bFactory.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
-            var cFactory = new FrameworkElementFactory(typeof(ContentPresenter));
-            cFactory.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            cFactory.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-            bFactory.AppendChild(cFactory);
-            t.VisualTree = bFactory;
-            btn.Template = t;
+            ControlTemplate template = new ControlTemplate(typeof(Button));
+            var borderFactory = new FrameworkElementFactory(typeof(Border));
+            borderFactory.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+            borderFactory.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
+            var presenterFactory = new FrameworkElementFactory(typeof(ContentPresenter));
+            presenterFactory.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            presenterFactory.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
+            borderFactory.AppendChild(presenterFactory);
+            template.VisualTree = borderFactory;
+            btn.Template = template;
             // Foreground set on the button is inherited by the text the ContentPresenter shows, so
             // this colour swap works through the custom template.
             btn.MouseEnter += (s, e) => { btn.Foreground = BrushHex("#F4D078"); };
@@ -358,7 +358,7 @@ namespace FenbeTec
         /// </summary>
         private Button MakeMiniIconBtn(string glyph, string tip, RoutedEventHandler onClick)
         {
-            Button b = new Button
+            Button btn = new Button
             {
                 Content = glyph,
                 Width = 26,
@@ -372,22 +372,22 @@ namespace FenbeTec
                 ToolTip = tip,
                 Cursor = Cursors.Hand
             };
-            ControlTemplate tM = new ControlTemplate(typeof(Button));
-            FrameworkElementFactory bF = new FrameworkElementFactory(typeof(Border));
-            bF.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
-            bF.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
-            bF.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
-            bF.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
-            FrameworkElementFactory cF = new FrameworkElementFactory(typeof(ContentPresenter));
-            cF.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            cF.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-            bF.AppendChild(cF);
-            tM.VisualTree = bF;
-            b.Template = tM;
-            b.MouseEnter += (s, e) => { b.Background = BrushHex("#2A2E3D"); b.BorderBrush = BrushHex("#E2B76B"); };
-            b.MouseLeave += (s, e) => { b.Background = BrushHex("#1D1F28"); b.BorderBrush = BrushHex("#343846"); };
-            if (onClick != null) b.Click += onClick;
-            return b;
+            ControlTemplate template = new ControlTemplate(typeof(Button));
+            FrameworkElementFactory borderFactory = new FrameworkElementFactory(typeof(Border));
+            borderFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            borderFactory.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+            borderFactory.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+            borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+            FrameworkElementFactory presenterFactory = new FrameworkElementFactory(typeof(ContentPresenter));
+            presenterFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            presenterFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            borderFactory.AppendChild(presenterFactory);
+            template.VisualTree = borderFactory;
+            btn.Template = template;
+            btn.MouseEnter += (s, e) => { btn.Background = BrushHex("#2A2E3D"); btn.BorderBrush = BrushHex("#E2B76B"); };
+            btn.MouseLeave += (s, e) => { btn.Background = BrushHex("#1D1F28"); btn.BorderBrush = BrushHex("#343846"); };
+            if (onClick != null) btn.Click += onClick;
+            return btn;
         }
 
         /// <summary>
@@ -396,7 +396,7 @@ namespace FenbeTec
         /// </summary>
         private Button MakeGlassSquareBtn(string glyph, string tip, RoutedEventHandler onClick)
         {
-            Button b = new Button
+            Button btn = new Button
             {
                 Content = glyph,
                 Width = 34,
@@ -409,32 +409,32 @@ namespace FenbeTec
                 ToolTip = tip,
                 Cursor = Cursors.Hand
             };
-            ControlTemplate tM = new ControlTemplate(typeof(Button));
-            FrameworkElementFactory bF = new FrameworkElementFactory(typeof(Border));
-            bF.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
-            bF.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
-            bF.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
-            bF.SetValue(Border.CornerRadiusProperty, new CornerRadius(7));
-            FrameworkElementFactory cF = new FrameworkElementFactory(typeof(ContentPresenter));
-            cF.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            cF.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-            bF.AppendChild(cF);
-            tM.VisualTree = bF;
-            b.Template = tM;
-            b.MouseEnter += (s, e) =>
+            ControlTemplate template = new ControlTemplate(typeof(Button));
+            FrameworkElementFactory borderFactory = new FrameworkElementFactory(typeof(Border));
+            borderFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            borderFactory.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+            borderFactory.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+            borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(7));
+            FrameworkElementFactory presenterFactory = new FrameworkElementFactory(typeof(ContentPresenter));
+            presenterFactory.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            presenterFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+            borderFactory.AppendChild(presenterFactory);
+            template.VisualTree = borderFactory;
+            btn.Template = template;
+            btn.MouseEnter += (s, e) =>
             {
                 // Hover raises the alpha to 230 and warms the tint; MouseLeave rebuilds the exact
                 // resting brush and border.
-                b.Background = new SolidColorBrush(Color.FromArgb(230, 34, 30, 26));
-                b.BorderBrush = BrushHex("#E2B76B");
+                btn.Background = new SolidColorBrush(Color.FromArgb(230, 34, 30, 26));
+                btn.BorderBrush = BrushHex("#E2B76B");
             };
-            b.MouseLeave += (s, e) =>
+            btn.MouseLeave += (s, e) =>
             {
-                b.Background = new SolidColorBrush(Color.FromArgb(205, 18, 20, 28));
-                b.BorderBrush = BrushHex("#4E3C22");
+                btn.Background = new SolidColorBrush(Color.FromArgb(205, 18, 20, 28));
+                btn.BorderBrush = BrushHex("#4E3C22");
             };
-            if (onClick != null) b.Click += onClick;
-            return b;
+            if (onClick != null) btn.Click += onClick;
+            return btn;
         }
 
         /// <summary>
@@ -595,19 +595,19 @@ namespace FenbeTec
 
             // Unlike the icon buttons, this template also binds Padding, so the 6,2,7,2 padding
             // spaces the flag and label inside the rounded border; no hover handlers are attached.
-            ControlTemplate t = new ControlTemplate(typeof(Button));
-            var bF = new FrameworkElementFactory(typeof(Border));
-            bF.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
-            bF.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
-            bF.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
-            bF.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
-            bF.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
-            var cF = new FrameworkElementFactory(typeof(ContentPresenter));
-            cF.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            cF.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-            bF.AppendChild(cF);
-            t.VisualTree = bF;
-            btn.Template = t;
+            ControlTemplate template = new ControlTemplate(typeof(Button));
+            var borderFactory = new FrameworkElementFactory(typeof(Border));
+            borderFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            borderFactory.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
+            borderFactory.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
+            borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+            borderFactory.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
+            var presenterFactory = new FrameworkElementFactory(typeof(ContentPresenter));
+            presenterFactory.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            presenterFactory.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
+            borderFactory.AppendChild(presenterFactory);
+            template.VisualTree = borderFactory;
+            btn.Template = template;
             btn.Click += (s, e) => onClick();
             return btn;
         }
