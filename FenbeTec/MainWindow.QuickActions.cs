@@ -290,7 +290,7 @@ public sealed partial class MainWindow : Window {
     /// Starts a repair pass, but only while no game process is running.
     /// </summary>
     private void RunRepairCheck() {
-        if (Process.GetProcessesByName("uxroad_client").Length > 0) {
+        if (Process.GetProcessesByName("zenvevex_client").Length > 0) {
             ShowToast(L.T("Onarım için önce oyunu kapatın.", "Close the game before repairing."));
             return;
         }
@@ -313,7 +313,7 @@ public sealed partial class MainWindow : Window {
     /// shows a toast.
     /// </summary>
     private void ForceCloseGame() {
-        Process[] procs = Process.GetProcessesByName("uxroad_client");
+        Process[] procs = Process.GetProcessesByName("zenvevex_client");
         if (procs.Length == 0) {
             ShowToast(L.T("Açık oyun penceresi yok.", "No game window is open."));
             return;
@@ -375,7 +375,7 @@ public sealed partial class MainWindow : Window {
     /// in-memory state. It refuses to run while the game process is running.
     /// </summary>
     private void RestoreSettings() {
-        if (Process.GetProcessesByName("uxroad_client").Length > 0) {
+        if (Process.GetProcessesByName("zenvevex_client").Length > 0) {
             ShowToast(L.T("Geri yüklemeden önce oyunu kapatın.", "Close the game before restoring."));
             return;
         }
@@ -460,7 +460,7 @@ public sealed partial class MainWindow : Window {
         sb.AppendLine("Location: " + (string.IsNullOrEmpty(_geoCity) ? "-" : _geoCity + ", " + _geoCountry)
             + " via " + (string.IsNullOrEmpty(_geoSource) ? "-" : _geoSource));
         sb.AppendLine("Language: " + _gameLang + ", OS: " + Environment.OSVersion + ", 64-bit OS: " + Environment.Is64BitOperatingSystem);
-        sb.AppendLine("Game running: " + (Process.GetProcessesByName("uxroad_client").Length > 0));
+        sb.AppendLine("Game running: " + (Process.GetProcessesByName("zenvevex_client").Length > 0));
         // Clipboard.SetText can throw when another program holds the clipboard. That case becomes
         // a toast instead of an exception.
         try {

@@ -238,14 +238,14 @@ namespace FenbeTec
             _serverPopupOpacityPct = Math.Max(35, Math.Min(100, GetPrivateProfileIntA("Launcher", "ServerPopupOpacity", 100, _iniPath)));
             LoadGeoCache();
             LoadChatState();
-            // The Run key is opened read-only, and only the presence of a "UXROAD" value is
+            // The Run key is opened read-only, and only the presence of a "ZENVEVEX" value is
             // checked. If the key is missing, or opening it throws, start-with-Windows is treated
             // as off.
             try
             {
                 using (RegistryKey runKey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", false))
                 {
-                    _startWithWindows = runKey != null && runKey.GetValue("UXROAD") != null;
+                    _startWithWindows = runKey != null && runKey.GetValue("ZENVEVEX") != null;
                 }
             }
             catch { _startWithWindows = false; }
@@ -258,9 +258,9 @@ namespace FenbeTec
         private void MarkSettingsSaved()
         {
             if (_settingsLoading || _settingsStatusLbl == null) return;
-            // The message depends on whether any "uxroad_client" process is running at the moment
+            // The message depends on whether any "zenvevex_client" process is running at the moment
             // of the write.
-            bool gameRunning = Process.GetProcessesByName("uxroad_client").Length > 0;
+            bool gameRunning = Process.GetProcessesByName("zenvevex_client").Length > 0;
             _settingsStatusLbl.Text = gameRunning
                 ? L.T("✔ Kaydedildi • Oyun içi Oto/HUD ayarları birkaç saniye içinde otomatik uygulanır.", "✔ Saved • In-game Auto/HUD settings apply automatically within seconds.")
                 : L.T("✔ Kaydedildi • Oyunu başlattığında uygulanır.", "✔ Saved • Applied when you start the game.");
@@ -429,7 +429,7 @@ namespace FenbeTec
             {
                 // The game process is checked again on each switch, so the warning reflects the
                 // state at switch time and not later.
-                bool gameRunning = Process.GetProcessesByName("uxroad_client").Length > 0;
+                bool gameRunning = Process.GetProcessesByName("zenvevex_client").Length > 0;
                 _settingsGameWarn.Visibility = gameRunning ? Visibility.Visible : Visibility.Collapsed;
             }
         }

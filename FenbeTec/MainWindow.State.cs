@@ -373,9 +373,9 @@ namespace FenbeTec
             if (changed) RebuildUiForLanguage();
             RefreshLanguageButtons();
 
-            // The game counts as running if any process named uxroad_client exists; this decides
+            // The game counts as running if any process named zenvevex_client exists; this decides
             // both the message shown and whether the pending language is applied now.
-            bool isInGame = Process.GetProcessesByName("uxroad_client").Length > 0;
+            bool isInGame = Process.GetProcessesByName("zenvevex_client").Length > 0;
             var msg = isInGame
                 ? L.T("Launcher Türkçe oldu. Oyun dili bir sonraki girişte değişecek.",
                       "Launcher is now English. The game language changes on your next login.")
