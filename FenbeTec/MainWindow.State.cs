@@ -103,7 +103,9 @@ namespace FenbeTec
             {
                 if (File.Exists(_friendsPath))
                 {
-                    foreach (var line in File.ReadAllLines(_friendsPath, Encoding.UTF8))
+                    string[] lines = File.ReadAllLines(_friendsPath, Encoding.UTF8);
+                    _friends.Clear();
+                    foreach (var line in lines)
                     {
                         var n = line.Trim();
                         if (!string.IsNullOrEmpty(n)) _friends.Add(n);
@@ -164,6 +166,7 @@ namespace FenbeTec
                         Buffer.BlockCopy(raw, 4, blob, 0, blob.Length);
                         byte[] plain = System.Security.Cryptography.ProtectedData.Unprotect(blob, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
                         string contents = Encoding.UTF8.GetString(plain);
+                        _accounts.Clear();
                         foreach (var line in contents.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             // The Id is everything before the first tab and the password is the
