@@ -1,11 +1,12 @@
 /*
  * Builds the sign-in window's controls in code and holds the helpers for a line-based relay
  * protocol. Commands go out as one line and replies come back as one line of '|'-separated
- * key=value fields. San cleans values before they go into a command. SendRelayCommand does one
- * connect, write and read exchange with a 1.5 s connect limit, and ExtractVal pulls fields out of
- * the reply. Each factory method returns a new, unparented control with fixed colours and sizes,
- * and often hover handlers that swap brushes. Several replace the button template with a Border
- * around a ContentPresenter whose brushes are template-bound, so those swaps become visible.
+ * key=value fields. SanitizeRelayField cleans values before they go into a command.
+ * SendRelayCommand does one connect, write and read exchange with a 1.5 s connect limit, and
+ * ExtractVal pulls fields out of the reply. Each factory method returns a new, unparented control
+ * with fixed colours and sizes, and often hover handlers that swap brushes. Several replace the
+ * button template with a Border around a ContentPresenter whose brushes are template-bound, so
+ * those swaps become visible.
  */
 using System;
 using System.Windows;
@@ -54,7 +55,7 @@ namespace FenbeTec
                     using (StreamReader rd = new StreamReader(ns, Encoding.UTF8))
                     {
                         // WriteLine ends the command with Environment.NewLine, so cmdLine itself
-                        // must hold no line breaks; San gives field values that form, otherwise
+                        // must hold no line breaks; SanitizeRelayField gives field values that form, otherwise
                         // the relay would see more than one line.
                         wr.WriteLine(cmdLine);
                         // Only the first reply line is read. The socket's 5-second receive timeout
@@ -81,7 +82,7 @@ namespace FenbeTec
         }
 
         /// <summary>'|' alan ayracı ve satır sonlarını sanitize et.</summary>
-        private static string San(string s)
+        private static string SanitizeRelayField(string s)
         {
             // Null becomes empty, each '|' becomes '/' and each CR or LF becomes a space, so a
             // typed value can't add fields or lines to a relay command; outer whitespace is then

@@ -284,7 +284,7 @@ namespace FenbeTec {
 
         private static string VerifyAccount(string id, string password) {
             if (ServerEndpoint == "") {
-                string relayResp = SendRelayCommand("AUTH|" + San(id) + "|" + ComputeMd5Hex(password));
+                string relayResp = SendRelayCommand("AUTH|" + SanitizeRelayField(id) + "|" + ComputeMd5Hex(password));
                 if (relayResp != null) return relayResp;
             }
             try {
@@ -297,7 +297,7 @@ namespace FenbeTec {
                 WebResponse resp;
                 try { resp = req.GetResponse(); }
                 catch (WebException ex) {
-                    if (ex.Response == null) return SendRelayCommand("AUTH|" + San(id) + "|" + ComputeMd5Hex(password));
+                    if (ex.Response == null) return SendRelayCommand("AUTH|" + SanitizeRelayField(id) + "|" + ComputeMd5Hex(password));
                     resp = ex.Response;
                 }
                 using (resp)
@@ -307,9 +307,9 @@ namespace FenbeTec {
                     return (body.StartsWith("AUTH_OK|", StringComparison.Ordinal) || body.StartsWith("AUTH_ERR|", StringComparison.Ordinal)) ? body : null;
                 }
             } catch (WebException) {
-                return SendRelayCommand("AUTH|" + San(id) + "|" + ComputeMd5Hex(password));
+                return SendRelayCommand("AUTH|" + SanitizeRelayField(id) + "|" + ComputeMd5Hex(password));
             } catch (IOException) {
-                return SendRelayCommand("AUTH|" + San(id) + "|" + ComputeMd5Hex(password));
+                return SendRelayCommand("AUTH|" + SanitizeRelayField(id) + "|" + ComputeMd5Hex(password));
             } catch (UriFormatException) { return null; }
         }
 
@@ -320,7 +320,7 @@ namespace FenbeTec {
                     string pw = (uid == _activeId) ? _activePw : "";
                     string resp = string.IsNullOrEmpty(pw) ? null : VerifyAccount(uid, pw);
                     if (resp == null || !resp.StartsWith("AUTH_OK|")) {
-                        resp = SendRelayCommand("USERINFO|" + San(uid));
+                        resp = SendRelayCommand("USERINFO|" + SanitizeRelayField(uid));
                     }
                     if (resp != null && resp.StartsWith("AUTH_OK|")) {
                         Dispatcher.BeginInvoke((Action)delegate {

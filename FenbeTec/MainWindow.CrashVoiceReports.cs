@@ -704,9 +704,9 @@ namespace FenbeTec
                 bool ok = false;
                 try
                 {
-                    // Fields are passed through San and joined with |. Success means a reply
+                    // Fields are passed through SanitizeRelayField and joined with |. Success means a reply
                     // starting with REPORT_OK, and a null reply or an exception counts as failure.
-                    var resp = AskRelay("SUBMIT_REPORT|" + San(reporter) + "|" + San(suspect) + "|" + San(cat) + "|" + San(details));
+                    var resp = AskRelay("SUBMIT_REPORT|" + SanitizeRelayField(reporter) + "|" + SanitizeRelayField(suspect) + "|" + SanitizeRelayField(cat) + "|" + SanitizeRelayField(details));
                     ok = resp != null && resp.StartsWith("REPORT_OK");
                 }
                 catch { ok = false; }
@@ -737,7 +737,7 @@ namespace FenbeTec
             {
                 try
                 {
-                    List<string> rows = ReadRelayList("LIST_REPORTS|" + San(reporter));
+                    List<string> rows = ReadRelayList("LIST_REPORTS|" + SanitizeRelayField(reporter));
                     Dispatcher.BeginInvoke(new Action(delegate
                     {
                         // The list panel may not exist yet, in which case the result is dropped.

@@ -547,7 +547,7 @@ namespace FenbeTec
                     {
                         // PRESENCE|ID|DURUM|AKTIVITE
                         string cityNow = _selectedServer != null ? _selectedServer.CityName : "";
-                        SendRelayCommand("PRESENCE|" + San(curId) + "|" + (gameOpen ? "Oyunda" : "Çevrimiçi") + "|" + (gameOpen ? "110 Cap • " + cityNow : "Launcher • " + cityNow));
+                        SendRelayCommand("PRESENCE|" + SanitizeRelayField(curId) + "|" + (gameOpen ? "Oyunda" : "Çevrimiçi") + "|" + (gameOpen ? "110 Cap • " + cityNow : "Launcher • " + cityNow));
                         RefreshFriendStateBackground(curId);
                     }
                     SendRelayCommand("PING");

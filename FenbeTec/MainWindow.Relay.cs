@@ -42,7 +42,7 @@ namespace FenbeTec
         {
             if (string.IsNullOrEmpty(me)) return;
             var friends = new List<PresenceRow>(); var incoming = new List<string>(); var outgoing = new List<string>();
-            foreach (string line in ReadRelayList("FRIENDS|" + San(me)))
+            foreach (string line in ReadRelayList("FRIENDS|" + SanitizeRelayField(me)))
             {
                 string[] parts = line.Split('|');
                 if (parts[0] == "USER" && parts.Length >= 4) friends.Add(new PresenceRow { UserId = parts[1], Status = parts[2], Activity = parts[3] });
@@ -104,7 +104,7 @@ namespace FenbeTec
                 var got = new List<ChatLine>();
                 try
                 {
-                    foreach (string line in ReadRelayList("CHAT_POLL|" + San(me) + "|" + after))
+                    foreach (string line in ReadRelayList("CHAT_POLL|" + SanitizeRelayField(me) + "|" + after))
                     {
                         string[] parts = line.Split(new[] { '|' }, 6);
                         int id;
@@ -216,7 +216,7 @@ namespace FenbeTec
             _chatInput.Text = "";
             ThreadPool.QueueUserWorkItem(_ =>
             {
-                string resp = AskRelay("CHAT_SEND|" + San(me) + "|" + San(to) + "|" + San(text));
+                string resp = AskRelay("CHAT_SEND|" + SanitizeRelayField(me) + "|" + SanitizeRelayField(to) + "|" + SanitizeRelayField(text));
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
                     if (resp == null || !resp.StartsWith("CHAT_OK")) ShowToast(L.T("Mesaj gönderilemedi.", "Message not sent."));

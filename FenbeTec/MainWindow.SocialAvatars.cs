@@ -50,8 +50,8 @@ namespace FenbeTec
                 try
                 {
                     // The command has three pipe-separated fields: the verb, the sender and the
-                    // removed name, each passed through San.
-                    SendRelayCommand("FRIEND_REMOVE|" + San(me) + "|" + San(name));
+                    // removed name, each passed through SanitizeRelayField.
+                    SendRelayCommand("FRIEND_REMOVE|" + SanitizeRelayField(me) + "|" + SanitizeRelayField(name));
                 }
                 catch
                 {

@@ -378,8 +378,8 @@ namespace FenbeTec {
             // Exceptions inside are swallowed.
             System.Threading.ThreadPool.QueueUserWorkItem(_ => {
                 try {
-                    // Sends "FRIEND_REQ|me|name" with each part passed through San before joining.
-                    string resp = SendRelayCommand("FRIEND_REQ|" + San(me) + "|" + San(name));
+                    // Sends "FRIEND_REQ|me|name" with each part passed through SanitizeRelayField before joining.
+                    string resp = SendRelayCommand("FRIEND_REQ|" + SanitizeRelayField(me) + "|" + SanitizeRelayField(name));
                     RefreshFriendStateBackground(me);
                     // Toasts and rendering touch WPF elements, so they are posted back to the
                     // window's Dispatcher.
@@ -405,7 +405,7 @@ namespace FenbeTec {
             System.Threading.ThreadPool.QueueUserWorkItem(_ => {
                 try {
                     // Sends "FRIEND_RESP|me|name|accept" or the same ending in "decline".
-                    string resp = SendRelayCommand("FRIEND_RESP|" + San(me) + "|" + San(name) + "|" + (accept ? "accept" : "decline"));
+                    string resp = SendRelayCommand("FRIEND_RESP|" + SanitizeRelayField(me) + "|" + SanitizeRelayField(name) + "|" + (accept ? "accept" : "decline"));
                     RefreshFriendStateBackground(me);
                     Dispatcher.BeginInvoke(new System.Action(() => {
                         // On a null reply the local list is left as it is and the panel is not
