@@ -44,17 +44,17 @@ namespace FenbeTec
         {
             try
             {
-                var nv = new NameValueCollection();
-                nv["v"] = _localVersion.ToString();
+                var form = new NameValueCollection();
+                form["v"] = _localVersion.ToString();
                 // A null account is sent as an empty field rather than being left out.
-                nv["acc"] = account ?? "";
+                form["acc"] = account ?? "";
                 // The code is sent as eight uppercase hex digits, for example 255 becomes
                 // 000000FF.
-                nv["code"] = code.ToString("X8");
+                form["code"] = code.ToString("X8");
                 // Reports longer than 60000 characters are cut to their first 60000, and shorter
                 // ones go as they are. A null report throws here, ends in the catch and returns
                 // false.
-                nv["report"] = report.Length > 60000 ? report.Substring(0, 60000) : report;
+                form["report"] = report.Length > 60000 ? report.Substring(0, 60000) : report;
                 // The dump is optional: a missing path or file just sends the form without it.
                 if (!string.IsNullOrEmpty(dumpPath) && File.Exists(dumpPath))
                 {
@@ -63,14 +63,14 @@ namespace FenbeTec
                     // them by about a third. Larger dumps are left out and the report is still
                     // sent.
                     if (fi.Length <= 4 * 1024 * 1024)
-                        nv["dump"] = Convert.ToBase64String(File.ReadAllBytes(dumpPath));
+                        form["dump"] = Convert.ToBase64String(File.ReadAllBytes(dumpPath));
                 }
                 using (var wc = new WebClient())
                 {
                     wc.Headers[HttpRequestHeader.UserAgent] = "ZENVEVEX-Launcher";
                     // UploadValues sends the fields form-url-encoded and blocks the calling thread
                     // until the reply arrives.
-                    byte[] resp = wc.UploadValues(CrashReportUrl, "POST", nv);
+                    byte[] resp = wc.UploadValues(CrashReportUrl, "POST", form);
                     // The reply is decoded as ASCII and matched by prefix, so OK followed by any
                     // text counts as success.
                     return Encoding.ASCII.GetString(resp).StartsWith("OK");
@@ -90,23 +90,23 @@ namespace FenbeTec
             {
                 byte[] dump = File.ReadAllBytes(dumpPath);
                 byte[] needle = Encoding.ASCII.GetBytes("Start Program");
-                int at = -1;
+                int markerAt = -1;
                 // Searching backwards finds the latest marker, so a dump with several runs yields
-                // the newest one. Starting at Length minus the needle length keeps i + j inside
+                // the newest one. Starting markerAt Length minus the needle length keeps i + j inside
                 // the array.
                 for (int i = dump.Length - needle.Length; i >= 0; i--)
                 {
                     int j = 0;
                     while (j < needle.Length && dump[i + j] == needle[j]) j++;
-                    if (j == needle.Length) { at = i; break; }
+                    if (j == needle.Length) { markerAt = i; break; }
                 }
-                if (at < 0) return "";
+                if (markerAt < 0) return "";
                 var lines = new List<string>();
                 StringBuilder sb = new StringBuilder();
-                // The scan is bounded to 16384 bytes past the marker. For example, a marker at
+                // The scan is bounded to 16384 bytes past the marker. For example, a marker markerAt
                 // offset 100 in a 10000-byte dump scans offsets 100 through 9999.
-                int end = Math.Min(dump.Length, at + 16384);
-                for (int i = at; i < end && lines.Count < 30; i++)
+                int end = Math.Min(dump.Length, markerAt + 16384);
+                for (int i = markerAt; i < end && lines.Count < 30; i++)
                 {
                     byte b = dump[i];
                     // Bytes 32..126 extend the current run, and any other byte ends it. Runs
@@ -567,9 +567,9 @@ namespace FenbeTec
                                                         // -20000 clamps to -32768. Overwriting samples is
                                                         // harmless here because the level was already
                                                         // computed.
-                                                        int s = samples[j] * 2;
-                                                        if (s > 32767) s = 32767; else if (s < -32768) s = -32768;
-                                                        samples[j] = (short)s;
+                                                        int doubled = samples[j] * 2;
+                                                        if (doubled > 32767) doubled = 32767; else if (doubled < -32768) doubled = -32768;
+                                                        samples[j] = (short)doubled;
                                                     }
                                                     Marshal.Copy(samples, 0, outBufs[idx], nSamples);
                                                     // Only the recorded length is played. The done bit
@@ -676,7 +676,7 @@ namespace FenbeTec
         private void SubmitReportAsync()
         {
             string suspect = (_repSuspectBox.Text ?? "").Trim();
-            string cat = _repCategoryCombo.SelectedItem != null ? _repCategoryCombo.SelectedItem.ToString() : L.T("Genel", "General");
+            string category = _repCategoryCombo.SelectedItem != null ? _repCategoryCombo.SelectedItem.ToString() : L.T("Genel", "General");
             string details = (_repDetailsBox.Text ?? "").Trim();
 
             // Appends the current voice mode to the details, for example " [SesMod=PTT]".
@@ -706,7 +706,7 @@ namespace FenbeTec
                 {
                     // Fields are passed through SanitizeRelayField and joined with |. Success means a reply
                     // starting with REPORT_OK, and a null reply or an exception counts as failure.
-                    var resp = AskRelay("SUBMIT_REPORT|" + SanitizeRelayField(reporter) + "|" + SanitizeRelayField(suspect) + "|" + SanitizeRelayField(cat) + "|" + SanitizeRelayField(details));
+                    var resp = AskRelay("SUBMIT_REPORT|" + SanitizeRelayField(reporter) + "|" + SanitizeRelayField(suspect) + "|" + SanitizeRelayField(category) + "|" + SanitizeRelayField(details));
                     ok = resp != null && resp.StartsWith("REPORT_OK");
                 }
                 catch { ok = false; }

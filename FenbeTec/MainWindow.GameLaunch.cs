@@ -455,11 +455,11 @@ namespace FenbeTec
                 if (Process.GetProcessesByName("zenvevex_client").Length > 0)
                     return;
 
-                StringBuilder lb = new StringBuilder(16);
-                GetPrivateProfileStringA("PeldaVanHud", "Language", "tr", lb, 16, _iniPath);
+                StringBuilder langBuf = new StringBuilder(16);
+                GetPrivateProfileStringA("PeldaVanHud", "Language", "tr", langBuf, 16, _iniPath);
                 // Any value other than "en", compared trimmed and case-insensitively, counts as
                 // "tr", and so does a missing key.
-                string langFromIni = string.Equals(lb.ToString().Trim(), "en", StringComparison.OrdinalIgnoreCase) ? "en" : "tr";
+                string langFromIni = string.Equals(langBuf.ToString().Trim(), "en", StringComparison.OrdinalIgnoreCase) ? "en" : "tr";
                 int pendingLang = GetPrivateProfileIntA("PeldaVanHud", "PendingLangApply", 0, _iniPath);
 
                 if (langFromIni != _gameLang)
@@ -514,8 +514,8 @@ namespace FenbeTec
 
                     // online_status.php bakım durumunu (açık/kapalı + açılış saati) bildirir;
                     // bakım işaretliyse gateway erişilebilir olsa da sunucu kapalı sayılır.
-                    string mUntil = "";
-                    int mRem = -1;   // sunucunun bildirdiği kalan süre
+                    string maintUntil = "";
+                    int maintRemMin = -1;   // sunucunun bildirdiği kalan süre
                     bool apiMaint = false;
                     try
                     {
@@ -530,13 +530,13 @@ namespace FenbeTec
                             // literal true follows the key, and maintenanceUntil must be a quoted
                             // string.
                             apiMaint = Regex.IsMatch(onlineJson, "\"maintenance\"\\s*:\\s*true");
-                            Match muM = Regex.Match(onlineJson, "\"maintenanceUntil\"\\s*:\\s*\"([^\"]*)\"");
-                            if (muM.Success) mUntil = muM.Groups[1].Value.Trim();
+                            Match untilMatch = Regex.Match(onlineJson, "\"maintenanceUntil\"\\s*:\\s*\"([^\"]*)\"");
+                            if (untilMatch.Success) maintUntil = untilMatch.Groups[1].Value.Trim();
                             // Only an unsigned digit run matches. A quoted or negative value
-                            // leaves mRem at -1, which later means the remaining time is computed
+                            // leaves maintRemMin at -1, which later means the remaining time is computed
                             // locally.
-                            Match remM = Regex.Match(onlineJson, "\"maintenanceRemainingMin\"\\s*:\\s*(\\d+)");
-                            if (remM.Success) int.TryParse(remM.Groups[1].Value, out mRem);
+                            Match remainingMatch = Regex.Match(onlineJson, "\"maintenanceRemainingMin\"\\s*:\\s*(\\d+)");
+                            if (remainingMatch.Success) int.TryParse(remainingMatch.Groups[1].Value, out maintRemMin);
                         }
                     }
                     catch { }
@@ -559,10 +559,10 @@ namespace FenbeTec
                         // and extra fields are ignored. "USER|a|b|c|d" gives UserId a, Status b
                         // and Activity c.
                         if (!line.StartsWith("USER|")) continue;
-                        string[] p = line.Split('|');
-                        if (p.Length >= 4)
+                        string[] fields = line.Split('|');
+                        if (fields.Length >= 4)
                         {
-                            rows.Add(new PresenceRow { UserId = p[1], Status = p[2], Activity = p[3] });
+                            rows.Add(new PresenceRow { UserId = fields[1], Status = fields[2], Activity = fields[3] });
                         }
                     }
                     // The shared list is cleared and refilled under the lock, so readers holding
@@ -570,7 +570,7 @@ namespace FenbeTec
                     lock (_livePresence)
                     {
                         _livePresence.Clear();
-                        foreach (var r in rows) _livePresence.Add(r);
+                        foreach (var row in rows) _livePresence.Add(row);
                     }
 
                     Dispatcher.BeginInvoke(new Action(() =>
@@ -580,21 +580,21 @@ namespace FenbeTec
                         // game.
                         _hasServerStatusProbe = true;
                         _serverOnline = gwOk;
-                        _maintUntilStr = mUntil;
-                        _maintRemMin = mRem;
+                        _maintUntilStr = maintUntil;
+                        _maintRemMin = maintRemMin;
                         if (_maintenanceBannerLbl != null)
                         {
-                            DateTime muDt;
+                            DateTime maintUntilTime;
                             if (!gwOk && !string.IsNullOrEmpty(_maintUntilStr)
-                                && DateTime.TryParse(_maintUntilStr, out muDt))
+                                && DateTime.TryParse(_maintUntilStr, out maintUntilTime))
                             {
                                 // Kalan süre sunucudan geldiyse o kullanılır, yoksa açılış saatinden hesaplanır.
                                 int minLeft = _maintRemMin >= 0
                                     ? _maintRemMin
-                                    : Math.Max(0, (int)Math.Ceiling((muDt - DateTime.Now).TotalMinutes));
+                                    : Math.Max(0, (int)Math.Ceiling((maintUntilTime - DateTime.Now).TotalMinutes));
                                 _maintenanceBannerLbl.Text = L.T(
-                                    string.Format("Sunucu şu anda bakımdadır. Tahmini açılış: {0:HH:mm} ({1} dk kaldı)", muDt, minLeft),
-                                    string.Format("Server is under maintenance. Est. opening: {0:HH:mm} ({1} min left)", muDt, minLeft));
+                                    string.Format("Sunucu şu anda bakımdadır. Tahmini açılış: {0:HH:mm} ({1} dk kaldı)", maintUntilTime, minLeft),
+                                    string.Format("Server is under maintenance. Est. opening: {0:HH:mm} ({1} min left)", maintUntilTime, minLeft));
                             }
                             else
                             {
@@ -807,66 +807,66 @@ namespace FenbeTec
         /// da assert satırlarını okur.
         private static DumpInfo ReadDumpInfo(string path)
         {
-            DumpInfo di = new DumpInfo();
-            byte[] b;
+            DumpInfo info = new DumpInfo();
+            byte[] dump;
             // A file that cannot be read returns an empty DumpInfo. A file without the minidump
             // signature skips the structured parsing but is still scanned for text.
-            try { b = File.ReadAllBytes(path); } catch { return di; }
+            try { dump = File.ReadAllBytes(path); } catch { return info; }
             try
             {
                 // The header is checked against the four-byte minidump signature. NumberOfStreams
                 // sits at offset 8 and the stream directory RVA at offset 12, as in the minidump
                 // format.
-                if (b.Length > 32 && b[0] == 0x4D && b[1] == 0x44 && b[2] == 0x4D && b[3] == 0x50)
+                if (dump.Length > 32 && dump[0] == 0x4D && dump[1] == 0x44 && dump[2] == 0x4D && dump[3] == 0x50)
                 {
-                    int streamCount = BitConverter.ToInt32(b, 8);
-                    int dirOff = BitConverter.ToInt32(b, 12);
+                    int streamCount = BitConverter.ToInt32(dump, 8);
+                    int dirOff = BitConverter.ToInt32(dump, 12);
                     int excOff = -1, modOff = -1;
                     // Each directory entry is 12 bytes: type, data size and RVA. The loop stops at
                     // the stream count or when an entry would run past the end of the file.
-                    for (int s = 0; s < streamCount && dirOff + s * 12 + 12 <= b.Length; s++)
+                    for (int entry = 0; entry < streamCount && dirOff + entry * 12 + 12 <= dump.Length; entry++)
                     {
-                        int type = BitConverter.ToInt32(b, dirOff + s * 12);
-                        int loc = BitConverter.ToInt32(b, dirOff + s * 12 + 8);
+                        int type = BitConverter.ToInt32(dump, dirOff + entry * 12);
+                        int loc = BitConverter.ToInt32(dump, dirOff + entry * 12 + 8);
                         if (type == 6) excOff = loc;       // ExceptionStream
                         else if (type == 4) modOff = loc;  // ModuleListStream
                     }
-                    if (excOff > 0 && excOff + 32 <= b.Length)
+                    if (excOff > 0 && excOff + 32 <= dump.Length)
                     {
                         // In the exception stream, the exception code is at +8 and the 64-bit
                         // exception address at +24. The address is kept as a 32-bit value.
-                        di.ExceptionCode = BitConverter.ToUInt32(b, excOff + 8);
-                        di.Address = (uint)BitConverter.ToUInt64(b, excOff + 24);
+                        info.ExceptionCode = BitConverter.ToUInt32(dump, excOff + 8);
+                        info.Address = (uint)BitConverter.ToUInt64(dump, excOff + 24);
                     }
                     // The module list is searched only when an address was found. It has a 4-byte
                     // count followed by entries of 108 bytes, and at most 512 are examined.
-                    if (modOff > 0 && di.Address != 0)
+                    if (modOff > 0 && info.Address != 0)
                     {
-                        int n = BitConverter.ToInt32(b, modOff);
-                        for (int i = 0; i < n && i < 512; i++)
+                        int moduleCount = BitConverter.ToInt32(dump, modOff);
+                        for (int i = 0; i < moduleCount && i < 512; i++)
                         {
                             // For example, entry 2 starts at modOff + 4 + 216.
-                            int p = modOff + 4 + i * 108;   // MINIDUMP_MODULE boyutu
-                            if (p + 24 > b.Length) break;
+                            int entryOff = modOff + 4 + i * 108;   // MINIDUMP_MODULE boyutu
+                            if (entryOff + 24 > dump.Length) break;
                             // Each entry holds the image base at +0, the image size at +8 and the
                             // name RVA at +20.
-                            uint baseAddr = (uint)BitConverter.ToUInt64(b, p);
-                            uint size = BitConverter.ToUInt32(b, p + 8);
+                            uint baseAddr = (uint)BitConverter.ToUInt64(dump, entryOff);
+                            uint size = BitConverter.ToUInt32(dump, entryOff + 8);
                             // For example, base 0x00400000 with size 0x00200000 contains address
                             // 0x00412345, which gives an Offset of 0x12345.
-                            if (di.Address >= baseAddr && di.Address < baseAddr + size)
+                            if (info.Address >= baseAddr && info.Address < baseAddr + size)
                             {
-                                int nameRva = BitConverter.ToInt32(b, p + 20);
-                                if (nameRva > 0 && nameRva + 4 <= b.Length)
+                                int nameRva = BitConverter.ToInt32(dump, entryOff + 20);
+                                if (nameRva > 0 && nameRva + 4 <= dump.Length)
                                 {
                                     // The name is a length-prefixed UTF-16 string whose length is
                                     // in bytes and must be under 1024. Only the file name part is
                                     // kept.
-                                    int len = BitConverter.ToInt32(b, nameRva);
-                                    if (len > 0 && len < 1024 && nameRva + 4 + len <= b.Length)
-                                        di.Module = Path.GetFileName(Encoding.Unicode.GetString(b, nameRva + 4, len));
+                                    int len = BitConverter.ToInt32(dump, nameRva);
+                                    if (len > 0 && len < 1024 && nameRva + 4 + len <= dump.Length)
+                                        info.Module = Path.GetFileName(Encoding.Unicode.GetString(dump, nameRva + 4, len));
                                 }
-                                di.Offset = di.Address - baseAddr;
+                                info.Offset = info.Address - baseAddr;
                                 break;
                             }
                         }
@@ -879,43 +879,43 @@ namespace FenbeTec
             // ve satır geri gelebilir)
             try
             {
-                StringBuilder cur = new StringBuilder();
+                StringBuilder run = new StringBuilder();
                 List<String> found = new List<String>();
                 // The scan collects runs of printable ASCII (32 to 126), each capped at 400 chars.
                 // A run of 8 or more chars ending at a non-printable byte is kept if it holds
                 // "LINE:", "CDDJMem", or a "<" before a ">" together with ==, != or ->. Scanning
                 // stops after four runs are found.
-                for (int i = 0; i < b.Length && found.Count < 4; i++)
+                for (int i = 0; i < dump.Length && found.Count < 4; i++)
                 {
-                    byte c = b[i];
-                    if (c >= 32 && c < 127)
+                    byte ch = dump[i];
+                    if (ch >= 32 && ch < 127)
                     {
-                        if (cur.Length < 400) cur.Append((char)c);
+                        if (run.Length < 400) run.Append((char)ch);
                     }
                     else
                     {
-                        if (cur.Length >= 8)
+                        if (run.Length >= 8)
                         {
-                            string t = cur.ToString().Trim();
-                            if (t.IndexOf("LINE:", StringComparison.Ordinal) >= 0
-                                || t.IndexOf("CDDJMem", StringComparison.Ordinal) >= 0
-                                || (t.IndexOf('<') >= 0 && t.IndexOf('>') > t.IndexOf('<') && (t.Contains("==") || t.Contains("!=") || t.Contains("->"))))
+                            string text = run.ToString().Trim();
+                            if (text.IndexOf("LINE:", StringComparison.Ordinal) >= 0
+                                || text.IndexOf("CDDJMem", StringComparison.Ordinal) >= 0
+                                || (text.IndexOf('<') >= 0 && text.IndexOf('>') > text.IndexOf('<') && (text.Contains("==") || text.Contains("!=") || text.Contains("->"))))
                             {
-                                if (!found.Contains(t)) found.Add(t);
+                                if (!found.Contains(text)) found.Add(text);
                             }
                         }
-                        cur.Length = 0;
+                        run.Length = 0;
                     }
                 }
                 // The runs are joined with " | " and IPv4 addresses are masked before the text
                 // reaches the report.
-                di.Assert = MaskIps(string.Join(" | ", found.ToArray()));
+                info.Assert = MaskIps(string.Join(" | ", found.ToArray()));
             }
             catch { }
 
             // Oyun log'unun son satırları eklenir.
-            di.LogTail = ExtractDumpLogTail(path);
-            return di;
+            info.LogTail = ExtractDumpLogTail(path);
+            return info;
         }
 
         /// Metindeki IPv4 adreslerini maskeler.
@@ -943,21 +943,21 @@ namespace FenbeTec
                     DateTime localSince = sinceUtc.ToLocalTime().AddSeconds(-5);
                     for (int i = total - 1; i >= 0 && i >= total - 300; i--)
                     {
-                        System.Diagnostics.EventLogEntry e = log.Entries[i];
+                        System.Diagnostics.EventLogEntry entry = log.Entries[i];
                         // Entries are newest first, so the first one older than the limit ends the
                         // search.
-                        if (e.TimeGenerated < localSince) break;
+                        if (entry.TimeGenerated < localSince) break;
                         // Event 1000 is matched either as the whole InstanceId or in its low 16
                         // bits.
-                        if (e.InstanceId != 1000L && (e.InstanceId & 0xFFFF) != 1000L) continue;
-                        string m = e.Message ?? "";
-                        if (m.IndexOf("zenvevex_client", StringComparison.OrdinalIgnoreCase) < 0
-                            && m.IndexOf("sro_client", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                        m = Regex.Replace(m, @"\s+", " ").Trim();
+                        if (entry.InstanceId != 1000L && (entry.InstanceId & 0xFFFF) != 1000L) continue;
+                        string message = entry.Message ?? "";
+                        if (message.IndexOf("zenvevex_client", StringComparison.OrdinalIgnoreCase) < 0
+                            && message.IndexOf("sro_client", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                        message = Regex.Replace(message, @"\s+", " ").Trim();
                         // The first matching message that names either client executable is
                         // returned with whitespace collapsed, cut to 400 chars and IP-masked. No
                         // match, or any error such as denied log access, yields an empty string.
-                        return MaskIps(m.Length > 400 ? m.Substring(0, 400) : m);
+                        return MaskIps(message.Length > 400 ? message.Substring(0, 400) : message);
                     }
                 }
             }
