@@ -252,10 +252,9 @@ namespace FenbeTec
                             // the full verify again.
                             try
                             {
-                                string[] vBases = HttpPatchBases();
-                                string vDir = _clientDir;
+                                string[] verifyBases = HttpPatchBases();
                                 // Repaint the Play button label as the verify walk advances.
-                                var vProg = new Action<int, string>(delegate(int pct, string pk)
+                                var verifyProgress = new Action<int, string>(delegate(int pct, string pk)
                                 {
                                     Dispatcher.BeginInvoke((Action)delegate
                                     {
@@ -265,18 +264,18 @@ namespace FenbeTec
                                         if (_hubPlayProgBar != null) _hubPlayProgBar.Value = pct;
                                     });
                                 });
-                                HttpPatchResult vRes = HttpPatcher.Verify(vBases, vDir, vProg);
-                                if (vRes != null)
+                                HttpPatchResult verifyRes = HttpPatcher.Verify(verifyBases, _clientDir, verifyProgress);
+                                if (verifyRes != null)
                                 {
                                     // The folder is recorded as verified when nothing differs, or
                                     // when the last successful apply already reached the reported
                                     // non-zero latest version; otherwise the mismatched files
                                     // become the pending HTTP patch and _deepRepairPending is set.
-                                    if (vRes.Files.Count == 0 || (_lastApplyOkVersion >= vRes.LatestVersion && vRes.LatestVersion > 0))
+                                    if (verifyRes.Files.Count == 0 || (_lastApplyOkVersion >= verifyRes.LatestVersion && verifyRes.LatestVersion > 0))
                                         WritePrivateProfileStringA("Launcher", "VerifiedRev", DeepVerifyRev, _iniPath);
                                     else
                                     {
-                                        httpRes = vRes;
+                                        httpRes = verifyRes;
                                         _deepRepairPending = true;
                                     }
                                 }
@@ -352,8 +351,8 @@ namespace FenbeTec
                     // kept only while it still needs applying.
                     _cachedPatch = anyPatch ? res : null;
                     _cachedHttpPatch = httpRes;
-                    bool anyPatch2 = anyPatch || httpRes != null;
-                    _hasPendingUpdate = anyPatch2;
+                    bool anyPending = anyPatch || httpRes != null;
+                    _hasPendingUpdate = anyPending;
                     // The displayed latest version is the highest of the gateway latest, the media
                     // marker, the combined local version and any pending HTTP version, e.g.
                     // gateway 7, media 8, local 8 and HTTP 9 give 9.
@@ -371,10 +370,10 @@ namespace FenbeTec
                         {
                             // The bars end at 0 when updates are pending and at 100 when the
                             // client is current.
-                            _hubPlayProgBar.Value = anyPatch2 ? 0 : 100;
+                            _hubPlayProgBar.Value = anyPending ? 0 : 100;
                             _hubPlayProgBar.Visibility = Visibility.Collapsed;
                         }
-                        if (_authPatchBar != null) _authPatchBar.Value = anyPatch2 ? 0 : 100;
+                        if (_authPatchBar != null) _authPatchBar.Value = anyPending ? 0 : 100;
 
                         // Update local UI telemetry from the probe path. Do not
                         // use full game HTTP reachability as the Server pill.
@@ -382,13 +381,13 @@ namespace FenbeTec
                         _serverOnline = res.ServerOnline;
                         // The startup check counts as verified only when nothing is pending and
                         // the server answered.
-                        if (!anyPatch2 && res.ServerOnline) _startupPatchVerified = true;
+                        if (!anyPending && res.ServerOnline) _startupPatchVerified = true;
 
                         if (launchAfter)
                         {
                             // A check started for launching reports pending updates through a
                             // notice instead of starting the game.
-                            if (anyPatch2)
+                            if (anyPending)
                                 ShowToast(L.T("Yeni güncelleme var (v1.", "New update available (v1.") + _latestVersion + L.T(") • Güncelle'ye basın", ") • Press Update"));
                         }
 
@@ -508,8 +507,8 @@ namespace FenbeTec
                     {
                         // Re-probes with the media marker as it stands after patching; a failed
                         // probe leaves res2 null.
-                        uint mv = ZenvevexPatcher.ReadMediaVersion(_clientDir);
-                        res2 = ZenvevexPatcher.CheckGatewayPatch(GetServerEndpoint(), GatewayPort, mv);
+                        uint mediaVer = ZenvevexPatcher.ReadMediaVersion(_clientDir);
+                        res2 = ZenvevexPatcher.CheckGatewayPatch(GetServerEndpoint(), GatewayPort, mediaVer);
                     }
                     catch { }
 
@@ -722,28 +721,28 @@ namespace FenbeTec
                     if (_showcaseSlideZoom != null && _showcaseSlidePan != null)
                     {
                         TimeSpan dur = TimeSpan.FromSeconds(6);
-                        double fsX = 1.0, feX = 1.0, fpX = 0.0, fpY = 0.0;
+                        double zoomFrom = 1.0, zoomTo = 1.0, panX = 0.0, panY = 0.0;
                         // Six motion styles rotate, one per slide: zoom in, zoom out, pan right,
                         // pan left, pan up, and a zoom up from 0.90; both scale axes share one
                         // range, so slides never stretch.
                         switch ((_showcaseAnimKind++) % 6)
                         {
-                            case 0: fsX = 1.00; feX = 1.05; break;
-                            case 1: fsX = 1.06; feX = 1.00; break;
-                            case 2: fsX = 1.03; feX = 1.03; fpX = 18; break;
-                            case 3: fsX = 1.03; feX = 1.03; fpX = -18; break;
-                            case 4: fsX = 1.03; feX = 1.03; fpY = -10; break;
-                            default: fsX = 0.90; feX = 1.00; break;
+                            case 0: zoomFrom = 1.00; zoomTo = 1.05; break;
+                            case 1: zoomFrom = 1.06; zoomTo = 1.00; break;
+                            case 2: zoomFrom = 1.03; zoomTo = 1.03; panX = 18; break;
+                            case 3: zoomFrom = 1.03; zoomTo = 1.03; panX = -18; break;
+                            case 4: zoomFrom = 1.03; zoomTo = 1.03; panY = -10; break;
+                            default: zoomFrom = 0.90; zoomTo = 1.00; break;
                         }
 
                         QuadraticEase ease = new QuadraticEase { EasingMode = EasingMode.EaseOut };
-                        _showcaseSlideZoom.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(fsX, feX, dur) { EasingFunction = ease });
-                        _showcaseSlideZoom.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(fsX, feX, dur) { EasingFunction = ease });
+                        _showcaseSlideZoom.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(zoomFrom, zoomTo, dur) { EasingFunction = ease });
+                        _showcaseSlideZoom.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(zoomFrom, zoomTo, dur) { EasingFunction = ease });
                         // Pans run from minus the offset to plus the offset, so zoom-only styles
                         // run 0 to 0, which also clears any pan left by the previous slide; style
                         // 4 moves from 10 to -10, upward.
-                        _showcaseSlidePan.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(-fpX, fpX, dur));
-                        _showcaseSlidePan.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(-fpY, fpY, dur));
+                        _showcaseSlidePan.BeginAnimation(TranslateTransform.XProperty, new DoubleAnimation(-panX, panX, dur));
+                        _showcaseSlidePan.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(-panY, panY, dur));
                     }
 
                     _showcasePhase++;
