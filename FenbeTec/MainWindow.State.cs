@@ -81,9 +81,9 @@ namespace FenbeTec
             // The buffer holds 16 characters, so a longer stored value comes back truncated. Only
             // "en", ignoring case and surrounding spaces, selects English; any other value,
             // including an empty one, falls back to "tr".
-            var lsb = new StringBuilder(16);
-            GetPrivateProfileStringA("PeldaVanHud", "Language", "tr", lsb, 16, _iniPath);
-            _gameLang = string.Equals(lsb.ToString().Trim(), "en", StringComparison.OrdinalIgnoreCase) ? "en" : "tr";
+            var langBuf = new StringBuilder(16);
+            GetPrivateProfileStringA("PeldaVanHud", "Language", "tr", langBuf, 16, _iniPath);
+            _gameLang = string.Equals(langBuf.ToString().Trim(), "en", StringComparison.OrdinalIgnoreCase) ? "en" : "tr";
 
             _voiceEnabled     = GetPrivateProfileIntA("PeldaVanHud", "VoiceEnabled", 1, _iniPath) != 0;
             _voiceSelfMute    = GetPrivateProfileIntA("PeldaVanHud", "VoiceSelfMute", 0, _iniPath) != 0;
@@ -139,12 +139,12 @@ namespace FenbeTec
                         {
                             var eq = line.IndexOf('=');
                             if (eq <= 0) continue;
-                            var k = line.Substring(0, eq);
-                            var v = line.Substring(eq + 1);
-                            if (k == "id") _activeId = v;
-                            else if (k == "pw") _activePw = v;
-                            else if (k == "keep") _keepSession = v == "1";
-                            else if (k == "autologin") _autoLoginInGame = v == "1";
+                            var key = line.Substring(0, eq);
+                            var value = line.Substring(eq + 1);
+                            if (key == "id") _activeId = value;
+                            else if (key == "pw") _activePw = value;
+                            else if (key == "keep") _keepSession = value == "1";
+                            else if (key == "autologin") _autoLoginInGame = value == "1";
                         }
                     }
                 }
@@ -240,7 +240,7 @@ namespace FenbeTec
             try
             {
                 var sb = new StringBuilder();
-                foreach (var a in _accounts) sb.Append(a.Id).Append('\t').Append(a.Pw).Append('\n');
+                foreach (var account in _accounts) sb.Append(account.Id).Append('\t').Append(account.Pw).Append('\n');
                 var plain = Encoding.UTF8.GetBytes(sb.ToString());
                 // CurrentUser: şifreler kullanıcı DPAPI'siyle saklanır
                 byte[] blob = System.Security.Cryptography.ProtectedData.Protect(plain, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
@@ -481,41 +481,41 @@ namespace FenbeTec
             byte alpha = 255)
         {
             // Alpha varyantı
-            Func<string, Color> C = h =>
+            Func<string, Color> withAlpha = hex =>
             {
-                var x = Hex(h);
-                return Color.FromArgb(alpha, x.R, x.G, x.B);
+                var color = Hex(hex);
+                return Color.FromArgb(alpha, color.R, color.G, color.B);
             };
             // The center (0.5, 0.5) is in relative units, so the gradient turns about the middle
             // of whatever it fills, at any size.
             var rotate = new RotateTransform(0, 0.5, 0.5);
             // The first and last stops have the same color, so the gradient joins without a seam
-            // as it turns. The C lambda applies the same alpha to every stop.
+            // as it turns. The withAlpha lambda applies the same alpha to every stop.
             var stops = new GradientStopCollection
             {
-                new GradientStop(C("#F6D889"), 0.00),
-                new GradientStop(C("#FF6B2B"), 0.20),
-                new GradientStop(C("#C82028"), 0.42),
-                new GradientStop(C("#540D14"), 0.62),
-                new GradientStop(C("#B88635"), 0.82),
-                new GradientStop(C("#F6D889"), 1.00)
+                new GradientStop(withAlpha("#F6D889"), 0.00),
+                new GradientStop(withAlpha("#FF6B2B"), 0.20),
+                new GradientStop(withAlpha("#C82028"), 0.42),
+                new GradientStop(withAlpha("#540D14"), 0.62),
+                new GradientStop(withAlpha("#B88635"), 0.82),
+                new GradientStop(withAlpha("#F6D889"), 1.00)
             };
-            var br = new LinearGradientBrush(stops, new Point(0, 0), new Point(1, 1))
+            var brush = new LinearGradientBrush(stops, new Point(0, 0), new Point(1, 1))
             {
                 RelativeTransform = rotate
             };
             // Counterclockwise rotation runs from 360 to 0 rather than using negative angles; both
             // directions take the given number of seconds per turn. The animation starts here,
             // before the brush is used anywhere.
-            var a = new DoubleAnimation(
+            var spin = new DoubleAnimation(
                 reverse ? 360 : 0,
                 reverse ? 0 : 360,
                 TimeSpan.FromSeconds(seconds))
             {
                 RepeatBehavior = RepeatBehavior.Forever
             };
-            rotate.BeginAnimation(RotateTransform.AngleProperty, a);
-            return br;
+            rotate.BeginAnimation(RotateTransform.AngleProperty, spin);
+            return brush;
         }
 
         /// <summary>
@@ -543,7 +543,7 @@ namespace FenbeTec
                 double baseX = -24 + (i * 19) % 50 - (i % 2 == 0 ? 4 : -4);
                 var clr = i % 3 == 1 ? Hex("#C82028") : Hex("#E2B76B");
                 double strokeW = 1.35 + (i % 3) * 0.28;
-                double op = Math.Max(0.03, baseOpacity * (0.75 + (i % 3) * 0.18));
+                double opacity = Math.Max(0.03, baseOpacity * (0.75 + (i % 3) * 0.18));
 
                 var translate = new TranslateTransform(0, 0);
                 var xform = new TransformGroup();
@@ -560,7 +560,7 @@ namespace FenbeTec
                     StrokeThickness = strokeW,
                     StrokeStartLineCap = PenLineCap.Round,
                     StrokeEndLineCap = PenLineCap.Round,
-                    Opacity = op,
+                    Opacity = opacity,
                     RenderTransform = xform,
                     IsHitTestVisible = false
                 };
@@ -583,8 +583,8 @@ namespace FenbeTec
                 double wave = 5.5 + (i % 3) * 2.5;
                 double dur = 5.2 + (i % 4) * 1.1;
                 // The float and the pulse each start after a delay that grows with the index, so
-                // the marks never move in step. Until its BeginTime, each path keeps the base
-                // opacity op.
+                // the marks never move in step. Until its BeginTime, each path keeps its base
+                // opacity.
                 var ease = new DoubleAnimation(-wave, wave, TimeSpan.FromSeconds(dur))
                 {
                     AutoReverse = true,
@@ -595,7 +595,7 @@ namespace FenbeTec
                 translate.BeginAnimation(TranslateTransform.YProperty, ease);
                 // The pulse's upper end is capped at 0.16, keeping even bright marks faint.
                 var pulse = new DoubleAnimation(
-                    op * 0.55, Math.Min(0.16, op * 1.35), TimeSpan.FromSeconds(dur * 0.9))
+                    opacity * 0.55, Math.Min(0.16, opacity * 1.35), TimeSpan.FromSeconds(dur * 0.9))
                 {
                     AutoReverse = true,
                     RepeatBehavior = RepeatBehavior.Forever,
@@ -634,13 +634,13 @@ namespace FenbeTec
                         cornerRadius);
             };
             // Primary takes precedence over subtle when both are set; the alpha is 32, 18 or 24.
-            var a = primary ? (byte)32 : subtle ? (byte)18 : (byte)24;
-            var clr = primary
-                ? System.Windows.Media.Color.FromArgb(a, 0xFF, 0xE8, 0xB9)
-                : System.Windows.Media.Color.FromArgb(a, 0xE2, 0xB7, 0x6B);
+            var alpha = primary ? (byte)32 : subtle ? (byte)18 : (byte)24;
+            var color = primary
+                ? System.Windows.Media.Color.FromArgb(alpha, 0xFF, 0xE8, 0xB9)
+                : System.Windows.Media.Color.FromArgb(alpha, 0xE2, 0xB7, 0x6B);
 
             var pen = new System.Windows.Media.Pen(
-                new System.Windows.Media.SolidColorBrush(clr),
+                new System.Windows.Media.SolidColorBrush(color),
                 primary ? 1.0 : 0.75);
             // The pen is frozen before it is shared by all five line drawings.
             pen.Freeze();
