@@ -275,7 +275,7 @@ namespace FenbeTec
             forgotBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
             tailRow.Children.Add(forgotBtn);
 
-            // The text is "v1." followed by _localVersion, so a _localVersion of "24" shows
+            // The text is "v1." followed by _localVersion, so a _localVersion of 24 shows
             // "v1.24". The text is not bound, so it keeps this value unless other code assigns a
             // new one.
             _authVersionLbl = new TextBlock
