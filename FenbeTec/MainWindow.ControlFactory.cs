@@ -55,8 +55,8 @@ namespace FenbeTec
                     using (StreamReader rd = new StreamReader(ns, Encoding.UTF8))
                     {
                         // WriteLine ends the command with Environment.NewLine, so cmdLine itself
-                        // must hold no line breaks; SanitizeRelayField gives field values that form, otherwise
-                        // the relay would see more than one line.
+                        // must hold no line breaks; SanitizeRelayField gives field values that
+                        // form, otherwise the relay would see more than one line.
                         wr.WriteLine(cmdLine);
                         // Only the first reply line is read. The socket's 5-second receive timeout
                         // ends a wait for a reply that never comes in the catch, and ReadLine

@@ -92,7 +92,7 @@ namespace FenbeTec
                 byte[] needle = Encoding.ASCII.GetBytes("Start Program");
                 int markerAt = -1;
                 // Searching backwards finds the latest marker, so a dump with several runs yields
-                // the newest one. Starting markerAt Length minus the needle length keeps i + j inside
+                // the newest one. Starting at Length minus the needle length keeps i + j inside
                 // the array.
                 for (int i = dump.Length - needle.Length; i >= 0; i--)
                 {
@@ -103,7 +103,7 @@ namespace FenbeTec
                 if (markerAt < 0) return "";
                 var lines = new List<string>();
                 StringBuilder sb = new StringBuilder();
-                // The scan is bounded to 16384 bytes past the marker. For example, a marker markerAt
+                // The scan is bounded to 16384 bytes past the marker. For example, a marker at
                 // offset 100 in a 10000-byte dump scans offsets 100 through 9999.
                 int end = Math.Min(dump.Length, markerAt + 16384);
                 for (int i = markerAt; i < end && lines.Count < 30; i++)
@@ -704,8 +704,9 @@ namespace FenbeTec
                 bool ok = false;
                 try
                 {
-                    // Fields are passed through SanitizeRelayField and joined with |. Success means a reply
-                    // starting with REPORT_OK, and a null reply or an exception counts as failure.
+                    // Fields are passed through SanitizeRelayField and joined with |. Success means
+                    // a reply starting with REPORT_OK, and a null reply or an exception counts as
+                    // failure.
                     var resp = AskRelay("SUBMIT_REPORT|" + SanitizeRelayField(reporter) + "|" + SanitizeRelayField(suspect) + "|" + SanitizeRelayField(category) + "|" + SanitizeRelayField(details));
                     ok = resp != null && resp.StartsWith("REPORT_OK");
                 }

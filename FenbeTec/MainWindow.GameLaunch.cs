@@ -532,8 +532,8 @@ namespace FenbeTec
                             apiMaint = Regex.IsMatch(onlineJson, "\"maintenance\"\\s*:\\s*true");
                             Match untilMatch = Regex.Match(onlineJson, "\"maintenanceUntil\"\\s*:\\s*\"([^\"]*)\"");
                             if (untilMatch.Success) maintUntil = untilMatch.Groups[1].Value.Trim();
-                            // Only an unsigned digit run matches. A quoted or negative value
-                            // leaves maintRemMin at -1, which later means the remaining time is computed
+                            // Only an unsigned digit run matches. A quoted or negative value leaves
+                            // maintRemMin at -1, which later means the remaining time is computed
                             // locally.
                             Match remainingMatch = Regex.Match(onlineJson, "\"maintenanceRemainingMin\"\\s*:\\s*(\\d+)");
                             if (remainingMatch.Success) int.TryParse(remainingMatch.Groups[1].Value, out maintRemMin);

@@ -86,7 +86,7 @@ namespace FenbeTec
             _centerPages[3] = BuildReportPage();
             _centerPages[4] = BuildSettingsPage();
             _centerPages[5] = BuildProfilePage();
-            foreach (UIElement p in _centerPages) pages.Children.Add(p);
+            foreach (UIElement page in _centerPages) pages.Children.Add(page);
             center.Children.Add(pages);
 
             // The popover opens under the profile button and draws over the pages.
@@ -151,7 +151,7 @@ namespace FenbeTec
             _socialViews[1] = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = BuildSocialAccountManageView() };
             _socialViews[2] = BuildSocialQuickVoiceView();
             var views = new Grid { Margin = new Thickness(12, 0, 12, 12) };
-            foreach (UIElement v in _socialViews) views.Children.Add(v);
+            foreach (UIElement view in _socialViews) views.Children.Add(view);
             social.Children.Add(views);
             Grid.SetColumn(social, 2);
             _hubScreen.Children.Add(social);

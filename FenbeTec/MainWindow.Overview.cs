@@ -77,13 +77,13 @@ namespace FenbeTec
                 // Keeps the image's aspect ratio at a fixed height of 176, e.g. a 640×352 image
                 // gives 640 / 352 × 176 = 320 wide; a zero width or height falls back to 320 and
                 // avoids dividing by zero.
-                double bw = installArt.Height > 0 && installArt.Width > 0 ? installArt.Width / installArt.Height * 176.0 : 320.0;
+                double bannerWidth = installArt.Height > 0 && installArt.Width > 0 ? installArt.Width / installArt.Height * 176.0 : 320.0;
 
                 // ClipToBounds is false here so the drop-shadow glow can bleed past the 176-high
                 // slot instead of being cut at its edges.
                 Grid bannerHost = new Grid
                 {
-                    Width = bw,
+                    Width = bannerWidth,
                     Height = 176,
                     HorizontalAlignment = HorizontalAlignment.Left,
                     Margin = new Thickness(0, 0, 0, 8),
@@ -106,7 +106,7 @@ namespace FenbeTec
                 });
                 Image artImg = new Image
                 {
-                    Source = installArt, Width = bw, Height = 176,
+                    Source = installArt, Width = bannerWidth, Height = 176,
                     Stretch = Stretch.Uniform,
                     Effect = glowFx
                 };
@@ -125,14 +125,14 @@ namespace FenbeTec
                 // the glow stops exactly where the picture stops.
                 Grid shimArea = new Grid
                 {
-                    Width = bw, Height = 176,
+                    Width = bannerWidth, Height = 176,
                     IsHitTestVisible = false,
                     ClipToBounds = true,
                     OpacityMask = new ImageBrush(installArt) { Stretch = Stretch.Uniform }
                 };
-                // Start offset for the band: with bw = 320 it starts at x = −144, and at 0.36 ×
-                // 320 = 115.2 wide its right edge is at −28.8, just off the art's left side.
-                TranslateTransform shimShift = new TranslateTransform(-bw * 0.45, 0);
+                // Start offset for the band: with bannerWidth = 320 it starts at x = −144, and at
+                // 0.36 × 320 = 115.2 wide its right edge is at −28.8, just off the art's left side.
+                TranslateTransform shimShift = new TranslateTransform(-bannerWidth * 0.45, 0);
                 TransformGroup shimTf = new TransformGroup();
                 // Skew is applied before the translate, so animating X slides the band without
                 // changing its slant; the band is 220 high, taller than the 176 slot, so its
@@ -141,7 +141,7 @@ namespace FenbeTec
                 shimTf.Children.Add(shimShift);
                 Border shimmer = new Border
                 {
-                    Width = bw * 0.36, Height = 220,
+                    Width = bannerWidth * 0.36, Height = 220,
                     HorizontalAlignment = HorizontalAlignment.Left,
                     VerticalAlignment = VerticalAlignment.Center,
                     RenderTransform = shimTf,
@@ -155,13 +155,13 @@ namespace FenbeTec
                         new GradientStop(Color.FromArgb(0, 255, 247, 214), 1.0)
                     }, new Point(0, 0), new Point(1, 0))
                 };
-                // One cycle lasts 2.8 s: the band eases from −0.45 × bw to 1.15 × bw in 1.15 s
-                // (−144 to 368 when bw = 320), then stays past the right edge until 2.8 s and
-                // jumps back to its start when the cycle repeats.
+                // One cycle lasts 2.8 s: the band eases from −0.45 × bannerWidth to 1.15 ×
+                // bannerWidth in 1.15 s (−144 to 368 when bannerWidth = 320), then stays past the
+                // right edge until 2.8 s and jumps back to its start when the cycle repeats.
                 DoubleAnimationUsingKeyFrames shimAnim = new DoubleAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever };
-                shimAnim.KeyFrames.Add(new LinearDoubleKeyFrame(-bw * 0.45, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-                shimAnim.KeyFrames.Add(new SplineDoubleKeyFrame(bw * 1.15, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(1.15)), new KeySpline(0.25, 0.1, 0.25, 1)));
-                shimAnim.KeyFrames.Add(new DiscreteDoubleKeyFrame(bw * 1.15, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(2.8))));
+                shimAnim.KeyFrames.Add(new LinearDoubleKeyFrame(-bannerWidth * 0.45, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+                shimAnim.KeyFrames.Add(new SplineDoubleKeyFrame(bannerWidth * 1.15, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(1.15)), new KeySpline(0.25, 0.1, 0.25, 1)));
+                shimAnim.KeyFrames.Add(new DiscreteDoubleKeyFrame(bannerWidth * 1.15, KeyTime.FromTimeSpan(TimeSpan.FromSeconds(2.8))));
                 shimShift.BeginAnimation(TranslateTransform.XProperty, shimAnim);
                 shimArea.Children.Add(shimmer);
 
@@ -602,29 +602,29 @@ namespace FenbeTec
         /// </summary>
         private ControlTemplate MakeRoundedTemplate(double radius, bool bindBorderThickness)
         {
-            ControlTemplate t = new ControlTemplate(typeof(Button));
-            FrameworkElementFactory bd = new FrameworkElementFactory(typeof(Border));
+            ControlTemplate template = new ControlTemplate(typeof(Button));
+            FrameworkElementFactory borderFactory = new FrameworkElementFactory(typeof(Border));
             // Template bindings pass the button's Background, BorderBrush and BorderThickness
             // through, so later changes to those properties on the button show at once.
-            bd.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
-            bd.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Button.BorderBrushProperty));
-            bd.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Button.BorderThicknessProperty));
+            borderFactory.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
+            borderFactory.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Button.BorderBrushProperty));
+            borderFactory.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Button.BorderThicknessProperty));
             // Corner radius is a constant, so each button keeps the radius it was built with (14
             // for play, 8 for the chip).
-            bd.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
+            borderFactory.SetValue(Border.CornerRadiusProperty, new CornerRadius(radius));
             // Padding is bound on the Border, so it insets the ContentPresenter; a button with no
             // padding set uses the default.
-            bd.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Button.PaddingProperty));
-            FrameworkElementFactory cp = new FrameworkElementFactory(typeof(ContentPresenter));
+            borderFactory.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Button.PaddingProperty));
+            FrameworkElementFactory presenterFactory = new FrameworkElementFactory(typeof(ContentPresenter));
             // Content is always centred, so the button's HorizontalContentAlignment and
             // VerticalContentAlignment have no effect with this template.
-            cp.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
-            cp.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
-            bd.AppendChild(cp);
+            presenterFactory.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
+            presenterFactory.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
+            borderFactory.AppendChild(presenterFactory);
             // With no triggers in the template, pressed, focused and disabled states get no
             // automatic visual change.
-            t.VisualTree = bd;
-            return t;
+            template.VisualTree = borderFactory;
+            return template;
         }
     }
 }

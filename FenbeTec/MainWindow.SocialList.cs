@@ -378,7 +378,8 @@ namespace FenbeTec {
             // Exceptions inside are swallowed.
             System.Threading.ThreadPool.QueueUserWorkItem(_ => {
                 try {
-                    // Sends "FRIEND_REQ|me|name" with each part passed through SanitizeRelayField before joining.
+                    // Sends "FRIEND_REQ|me|name" with each part passed through SanitizeRelayField
+                    // before joining.
                     string resp = SendRelayCommand("FRIEND_REQ|" + SanitizeRelayField(me) + "|" + SanitizeRelayField(name));
                     RefreshFriendStateBackground(me);
                     // Toasts and rendering touch WPF elements, so they are posted back to the

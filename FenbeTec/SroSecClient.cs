@@ -176,8 +176,8 @@ namespace FenbeTec
                     return;
                 }
                 // Fields sit at fixed offsets: count seed at 9, check seed at 13, Blowfish seed at
-                // 17, the base at 25, the modulus at 29 and the server value A at 33, so 37 bytes is the
-                // minimum.
+                // 17, the base at 25, the modulus at 29 and the server value A at 33, so 37 bytes
+                // is the minimum.
                 if ((mode & 0x0E) == 0x0E && body.Length >= 37)
                 {
                     uint countSeed = BitConverter.ToUInt32(body, 9);
@@ -199,7 +199,8 @@ namespace FenbeTec
                     uint privateExp = BitConverter.ToUInt32(rnd, 0) & 0x7FFFFFFF;
                     if (privateExp < 100) privateExp += 79225;
                     // GPowXModP takes the modulus first and the base last, so these two calls give
-                    // B = powBase^x mod modulus, the value sent back, and K = A^x mod modulus, the shared value.
+                    // B = powBase^x mod modulus, the value sent back, and K = A^x mod modulus, the
+                    // shared value.
                     _B = GPowXModP(modulus, privateExp, powBase);
                     _K = GPowXModP(modulus, privateExp, _A);
                     // The first Blowfish key mixes B and A with K and K's low 2 bits; the
