@@ -1,9 +1,9 @@
 /*
- * The relay jobs that were still missing: the one-line request AskRelay, the friend state and
- * presence texts, and the chat. The chat speaks to the same relay in the same line style:
- * "CHAT_SEND|from|to|text" answers "CHAT_OK|id=N", and "CHAT_POLL|me|afterId" answers the lines
- * after that id, "MSG|id|from|to|time|text" each, ending with END. The friend state comes from
- * "FRIENDS|me": "USER|id|status|activity" per friend, "REQ_IN|id" and "REQ_OUT|id", then END.
+ * The relay jobs: the one-line request AskRelay, the friend state and presence texts, and the
+ * chat. The chat speaks to the same relay in the same line style: "CHAT_SEND|from|to|text"
+ * answers "CHAT_OK|id=N", and "CHAT_POLL|me|afterId" answers the lines after that id,
+ * "MSG|id|from|to|time|text" each, ending with END. The friend state comes from "FRIENDS|me":
+ * "USER|id|status|activity" per friend, "REQ_IN|id" and "REQ_OUT|id", then END.
  */
 using System;
 using System.Collections.Generic;
