@@ -290,12 +290,12 @@ namespace FenbeTec
                     // it is ignored. Example: exe 5, gateway 7, HTTP reachable at 7 gives true;
                     // exe 5, gateway 7, HTTP unreachable and no earlier apply gives false, so the
                     // gateway patch stays pending.
-                    bool localPatchStale = (exeVer <= 0 || exeVer < res.LatestVersion)
+                    bool ignoreGatewayPatch = (exeVer <= 0 || exeVer < res.LatestVersion)
                         && (!httpReach || httpLatest < res.LatestVersion)
                         ? _lastApplyOkVersion > 0 && _lastApplyOkVersion >= res.LatestVersion
                         : true;
 
-                    if (localPatchStale)
+                    if (ignoreGatewayPatch)
                     {
                         // Repair a lost version marker proactively so one failed
                         // GitHub zip cannot leave the launcher stuck in repair.
